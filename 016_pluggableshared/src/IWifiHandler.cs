@@ -1,0 +1,7 @@
+namespace pluggableshared
+{
+    public interface IWifiHandler
+    {
+        WifiInfo GetWiFiInfo();
+    }
+}

@@ -1,0 +1,11 @@
+namespace pluggableshared
+{
+    public enum OutputFormats
+    {
+        json,
+        /// <summary>
+        /// Adds the evaluation trace to the JSON output.
+        /// </summary>
+        jsonWithTrace,
+    }
+}

@@ -1,0 +1,8 @@
+namespace pluggableshared {
+
+    public enum PlatformTypes {
+        Windows,
+        Mac,
+        Linux
+    }
+}

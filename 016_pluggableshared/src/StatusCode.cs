@@ -1,0 +1,10 @@
+namespace pluggableshared
+{
+    public enum StatusCode
+    {
+        InvalidRequest,
+        Failure,
+        RetryLater,
+        Success
+    }
+}
