@@ -6,6 +6,7 @@ namespace Ixbeza.Common
     {
         DateTime CurrentTimeUtc { get; }
         DateTime CurrentTimeLocal { get; }
+        DateTime LastSystemBootTimeUtc { get; }
         /// <summary>
         /// The overload without a CultureInfo leaves the choice of culture to the implementation.
         /// </summary>

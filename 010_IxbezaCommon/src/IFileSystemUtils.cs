@@ -23,7 +23,7 @@ namespace Ixbeza.Common
         /// MD5 is the default; pass HashType.SHA256 for a stronger digest.
         /// </summary>
         string FileHash(string path, HashType hashType = HashType.MD5);
-        bool FileWrite(string path, string content, bool append);
+        bool FileWrite(string path, string content, bool append = false);
         bool FileWrite(string path, byte[] content, bool append);
         /// <summary>
         /// Marked obsolete: the other FileWriteAtomic overloads fall back to a normal write when
@@ -57,6 +57,11 @@ namespace Ixbeza.Common
         bool DirectoryClean(string path, string searchPattern);
         bool DirectoryClean(string path);
         IEnumerable<string> DirectorySubDirs(string path);
-        bool DirectoryCopy(string sourcePath, string destPath, bool recursive);
+        bool DirectoryCopy(string sourcePath, string destPath, bool recursive = false);
+        /// <summary>
+        /// Walks every file on the computer's fixed drives, less the folders under the excluded
+        /// paths, and hands each path to the callback until it returns false.
+        /// </summary>
+        void TraverseComputer(List<string> excludedPaths, Func<string, bool> callback);
     }
 }

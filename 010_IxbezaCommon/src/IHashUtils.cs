@@ -8,6 +8,7 @@ namespace Ixbeza.Common
         MD5,
         SHA1,
         SHA256,
+        Sha256 = SHA256,
     }
 
     /// <summary>

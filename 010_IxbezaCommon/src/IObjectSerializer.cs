@@ -1,3 +1,5 @@
+using Ixbeza.Common.Interfaces.Serialization;
+
 namespace Ixbeza.Common
 {
     public interface IObjectSerializer

@@ -10,6 +10,10 @@ namespace Ixbeza.Common
     {
         int Id { get; }
         string Name { get; }
+        /// <summary>
+        /// The full path of the process's main module.
+        /// </summary>
+        string Path { get; }
         TimeSpan TotalProcessorTime { get; }
         DateTime StartTime { get; }
         string MainWindowTitle { get; }

@@ -10,6 +10,10 @@ namespace Ixbeza.Common
     {
         X86 = 0,
         X64 = 1,
+
+        // The names the callers across the tree use for the two views.
+        Registry32Bit = X86, Standard = X86, SoftwareWOW6432Node = X86,
+        Registry64 = X64, Software = X64, Native = X64, Software6432Node = X64,
     }
 
     /// <summary>
@@ -60,5 +64,6 @@ namespace Ixbeza.Common
         /// </summary>
         string ConvertQWORDValueToDateUTC(string registrypath, string key);
         string ConvertDWORDValueToDateUTC(string registrypath, string key);
+        string GetRegistryValueHKUString(string user, string registryPath, string registryKey);
     }
 }

@@ -365,7 +365,7 @@ namespace SoftwareInventoryLib
                 var whitelistFile = _policyConfig.CurrentPolicy.PlatformWindows.WhiteListFile;
                 if (_fileSystemUtils.FileExists(whitelistFile))
                 {
-                    var json = _fileSystemUtils.ReadFileAsString(whitelistFile);
+                    var json = _fileSystemUtils.FileReadAllText(whitelistFile);
                     var root = JsonConvert.DeserializeObject<WhitelistRoot>(json);
 
                     if (root.UseRegex)

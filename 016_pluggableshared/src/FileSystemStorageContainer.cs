@@ -203,7 +203,7 @@ namespace pluggableshared
                             this._logger.Log(LogLevel.Warning, $"Removing storage file '{s}' as it cannot be loaded: {ex.Message}");
 
                             // something wrong here, just nuke the file and move on
-                            this._fileSystemUtils.FileDelete(s, suppressExceptions: true);
+                            this._fileSystemUtils.FileDelete(s);
                             continue;
                         }
                         store.StorageContainer = this;
@@ -232,7 +232,7 @@ namespace pluggableshared
                     if(store.Data.Count == 0)
                     {
                         // no data left in store - remove the file
-                        this._fileSystemUtils.FileDelete(s, suppressExceptions: true);
+                        this._fileSystemUtils.FileDelete(s);
                     }
                     else
                     {

@@ -506,15 +506,15 @@ namespace pluggableshared
                 // cleanup temp files
                 if (_fileSystemUtils.FileExists(tempRuleFile))
                 {
-                    _fileSystemUtils.FileDelete(tempRuleFile, ignoreErrors: true);
+                    _fileSystemUtils.FileDelete(tempRuleFile);
                 }
                 if (_fileSystemUtils.FileExists(tempResultFile))
                 {
-                    _fileSystemUtils.FileDelete(tempResultFile, ignoreErrors: true);
+                    _fileSystemUtils.FileDelete(tempResultFile);
                 }
                 if (_fileSystemUtils.FileExists(traceFile))
                 {
-                    _fileSystemUtils.FileDelete(traceFile, ignoreErrors: true);
+                    _fileSystemUtils.FileDelete(traceFile);
                 }
                 // The lock is null when no group was used, or when the code threw before the lock
                 // was acquired.
@@ -1134,7 +1134,7 @@ namespace pluggableshared
                 var impersonationFilePath = Path.Join(_environment.UserEvaluationFilesPath, "policy.zip");
                 // Any policy archive in the user folder is deleted on every copy, so a user
                 // context helper never finds a stale one.
-                _fileSystemUtils.FileDelete(impersonationFilePath, ignoreErrors: true);
+                _fileSystemUtils.FileDelete(impersonationFilePath);
 
             }
             catch (Exception ex)

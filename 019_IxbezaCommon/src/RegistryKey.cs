@@ -7,7 +7,7 @@ namespace Ixbeza.Common
 	/// <summary>
 	/// Wraps a Microsoft.Win32.RegistryKey and keeps the hive and hive type it was opened with, so
 	/// subkeys and the last-modified lookup reuse them. Construction throws on any platform other
-	/// than Windows.
+	/// than Windows, unless Mono's registry serves it.
 	/// </summary>
 	public class RegistryKey : IRegistryKey
 	{
@@ -20,7 +20,7 @@ namespace Ixbeza.Common
 
         public RegistryKey(Microsoft.Win32.RegistryKey regkey, RegistryHive hive, RegistryHiveType hiveType)
 		{
-			if (!System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+			if (!System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) && Type.GetType("Mono.Runtime") == null)
 			{
 				throw new PlatformNotSupportedException("RegistryKey is only supported on Windows platforms");
 			}
@@ -230,7 +230,9 @@ namespace Ixbeza.Common
 						break;
 					}
 			}
-			return strOut + _regKey.ToString();
+			// The wrapped key's name starts with its own hive name: keep only the path after it.
+			int separator = _regKey.Name.IndexOf('\\');
+			return strOut + (separator < 0 ? "" : _regKey.Name.Substring(separator));
 		}
 
 		public DateTime? LastModifiedDateUtc

@@ -95,8 +95,7 @@ namespace Ixbeza.Common
 
         public string GetHash(string input)
         {
-            // Resets the state so one instance can hash several strings. GetHash(byte[]) doesn't
-            // reset, so calling it directly continues from any earlier data.
+            // Resets the state so one instance can hash several strings.
             Init();
             string ret = string.Empty;
             try
@@ -148,6 +147,7 @@ namespace Ixbeza.Common
 
         public string GetHash(byte[] bytes)
         {
+            Init();
             string ret = string.Empty;
             try
             {

@@ -42,10 +42,10 @@ namespace Ixbeza.CDFClientLibrary
 
                 Uri uriPath = null;
 
-                // Only ixbeza paths whose URI is loopback are accepted; local file paths
+                // Only absolute paths whose URI is loopback are accepted; local file paths
                 // qualify, remote hosts do not. Any exception, such as from a null path, makes the
                 // call return false.
-                bool isLocalFile = Uri.TryCreate(filePath, UriKind.Ixbeza, out uriPath) && uriPath != null && uriPath.IsLoopback;
+                bool isLocalFile = Uri.TryCreate(filePath, UriKind.Absolute, out uriPath) && uriPath != null && uriPath.IsLoopback;
 
                 if (isLocalFile)
                     cdfOutputFilePath = filePath;
