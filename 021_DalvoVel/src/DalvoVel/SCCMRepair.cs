@@ -26,6 +26,9 @@ namespace DalvoVel
         public void RepairSccmClient(string SCCMClientVersion, string SCCMInstalPath, List<FailedTest> failedtests, Dictionary<string,bool> options)
         {
             bool wmiRepaired = false;
+            // A key the caller's dictionary lacks counts as false.
+            options.TryGetValue(Constants.StartupOptions.Lanman, out bool lanman);
+            options.TryGetValue(Constants.StartupOptions.SitecodeCheck, out bool sitecodeCheck);
 
             // Any non-zero flag combination enters the repair path, and each step below then
             // checks its own bit, so the order here is the order of repair.
@@ -37,21 +40,19 @@ namespace DalvoVel
                     RepairRegistry();
                 }
 
-                // Reading options["lanman"] throws KeyNotFoundException if the caller did not
-                // supply that key; "sitecode" is read the same way below.
-                if ((GlobalDefinitions.repair & RepairOptions.AdminShare) == RepairOptions.AdminShare && options["lanman"])
+                if ((GlobalDefinitions.repair & RepairOptions.AdminShare) == RepairOptions.AdminShare && lanman)
                 {
                     RepairAdminShare();
                 }
 
                 if ((GlobalDefinitions.repair & RepairOptions.Services) == RepairOptions.Services)
                 {
-                    RepairServices(SCCMClientVersion, SCCMInstalPath, options["lanman"], options["sitecode"]);
+                    RepairServices(SCCMClientVersion, SCCMInstalPath, lanman, sitecodeCheck);
                 }
 
                 if ((GlobalDefinitions.repair & RepairOptions.WMI) == RepairOptions.WMI)
                 {
-                    wmiRepaired = RepairWMI(SCCMInstalPath, options["sitecode"]);
+                    wmiRepaired = RepairWMI(SCCMInstalPath, sitecodeCheck);
                 }
                 // Inventory runs unconditionally only when WMI repair was not requested. If it was
                 // requested, inventory is triggered only after WMI repair reports success, because
@@ -139,16 +140,15 @@ namespace DalvoVel
 
                     if (servicename == "ccmexec")
                     {
-                        // The cast throws if the value is missing or not a DWORD; the catch then
-                        // turns this into a false result even though the service may exist.
-                        if ((int)key.GetValue("DelayedAutostart") != 1)
+                        // A missing value counts as 0.
+                        if ((int)key.GetValue("DelayedAutostart", 0) != 1)
                         {
                             key.SetValue("DelayedAutostart", 1);
                         }
                     }
 
                     // automatic start
-                    if ((int)key.GetValue("Start") != 2)
+                    if ((int)key.GetValue("Start", 0) != 2)
                     {
                         key.SetValue("Start", 2);
                     }

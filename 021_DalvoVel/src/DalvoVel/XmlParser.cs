@@ -130,8 +130,7 @@ namespace DalvoVel
 
         /// <summary>
         /// The .lst file is always replaced with the current result. The main file is created once
-        /// and afterwards grows by having each .lst appended, so it holds one root element per run
-        /// and is not a single well-formed document.
+        /// and afterwards overwritten with a copy of the .lst, so it holds the last run's result.
         /// </summary>
         public void SaveRepairResultToFile()
         {
@@ -168,7 +167,7 @@ namespace DalvoVel
                     // file name, which matches it.
                     using (Stream s1 = File.OpenRead(result_out + ".lst"))
                     {
-                        using (Stream s2 = new FileStream(result_out, FileMode.Append, FileAccess.Write, FileShare.None))
+                        using (Stream s2 = new FileStream(result_out, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             CopyTo(s1, s2);
                         }
