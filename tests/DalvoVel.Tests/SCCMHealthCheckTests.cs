@@ -10,18 +10,16 @@ namespace DalvoVel.Tests
 {
     /// <summary>
     /// The tool through its start on a registry, services and WMI data of the tests' own. Mono
-    /// reads MONO_REGISTRY_PATH once a process, so the tests share one registry folder, reseed it
-    /// and run in turn (one class).
+    /// reads MONO_REGISTRY_PATH once a process and writes the registry out at its exit, so the
+    /// tests share one registry folder beside the test assembly, reseed it and run in turn (one class).
     /// </summary>
     public class SCCMHealthCheckTests : IDisposable
     {
         const string PendingWmi = "Pending the WMI stand-in (issue 3): WriteWmiData and InvokedMethods follow its data format at merge";
         const string HKLM = "HKEY_LOCAL_MACHINE\\";
-        static readonly string registryDir = NewFolder();
-
         static SCCMHealthCheckTests()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registryDir);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
         }
 
         readonly string root = NewFolder();
