@@ -48,7 +48,8 @@ namespace Ixbeza.PluginCore
     {
         Windows = 1,
         Mac = 2,
-        Linux = 4
+        Linux = 4,
+        CrossPlatform = Windows | Mac | Linux
     }
     public enum MethodSignature
     {

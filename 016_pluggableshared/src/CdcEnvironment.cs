@@ -214,7 +214,7 @@ namespace pluggableshared
             {
                 // Clean up and running CDC eval processes
                 int currPid = _processUtils.GetCurrentProcessId();
-                IProcess[] processes = _processUtils.GetProcesses("pluggablesvc");
+                IProcess[] processes = _processUtils.GetProcesses("pluggablesvc").ToArray();
                 foreach (IProcess proc in processes)
                 {
                     // Skipping our own pid keeps the service from killing itself.

@@ -69,9 +69,11 @@ namespace pluggableshared
             bool validated = false;
             switch(Type)
             {
-                case EvaluationThresholdTypes.CPU:
-                case EvaluationThresholdTypes.MEMORY_USED:
-                case EvaluationThresholdTypes.DISK_FREE:
+                // Whole numbers for the types measured in bytes or milliseconds, as in
+                // PayloadDefinition.ThresholdsDefault; Cpu percentages are fractional.
+                case EvaluationThresholdTypes.Memory:
+                case EvaluationThresholdTypes.Timeout:
+                case EvaluationThresholdTypes.DataSize:
                     validated = this.Value is int || this.Value is long;
                     break;
                 default:

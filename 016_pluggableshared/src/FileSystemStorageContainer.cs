@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Ixbeza.Common;
+using Ixbeza.Common.Interfaces.Serialization;
 using Ixbeza.PluginCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

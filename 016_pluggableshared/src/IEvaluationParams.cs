@@ -1,5 +1,4 @@
 using Ixbeza.Common;
-using Ixbeza.Common.Storage.Serialization;
 using JsonLogic.Net;
 using System.Collections.Generic;
 

@@ -80,7 +80,7 @@ namespace pluggableshared
                 string thresholdMessage = $"Rule '{evalParams.key}' exceeded {threshold.Type} {threshold.Level} threshold '{threshold.Name}'.  {val} {threshold.Comparison} {threshold.Value}.";
                 // Only error-level thresholds throw, which aborts the whole evaluation;
                 // warning-level thresholds are logged and evaluation goes on.
-                _logger.Log(threshold.Level, thresholdMessage);
+                _logger.Log((LogLevel)threshold.Level, thresholdMessage);
 
                 // if a threshold is of error type - exception must be thrown to abort evaluate operator
                 if (threshold.Level.HasFlag(EvalStatus.error))

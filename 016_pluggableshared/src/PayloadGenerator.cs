@@ -1,8 +1,8 @@
 using Ixbeza.Common;
+using Ixbeza.Common.Interfaces.Serialization;
 using Ixbeza.Compression;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using pluggablecore;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,9 +11,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using JsonLogic.Net;
 using Mono.Unix.Native;
-using Ixbeza.Alpha.Api.Client.Components.Common.Implementation;
-using pluginmanager;
-using Ixbeza.Alpha.Api.Client.Components.Common.Converters;
 
 namespace pluggableshared
 {
@@ -291,7 +288,7 @@ namespace pluggableshared
             }
 
             // This check avoids serializing the whole payload when trace logging is off.
-            if (_logger.GetCurrentLogLevel() >= LogLevel.trace)
+            if (_logger.GetCurrentLogLevel() >= (int)LogLevel.trace)
             {
                 _logger.Log(LogLevel.trace, $"Generated output payload in payload format '{payloadDef.OutputFormat}':\n\n{JsonConvert.SerializeObject(payloadDict, Formatting.Indented)}");
             }
@@ -350,7 +347,7 @@ namespace pluggableshared
                     if (payloadJsonByteCount.CompareTo(th.Value) == (int)th.Comparison)
                     {
                         string log = $"Payload '{payloadDefinition.PayloadId}' exceeded {th.Type} {th.Level} threshold '{th.Name}'.  {payloadJsonByteCount} {th.Comparison} {th.Value}.";
-                        _logger.Log(th.Level, log);
+                        _logger.Log((LogLevel)th.Level, log);
                         return false;
                     }
                 }

@@ -1,5 +1,4 @@
 using Ixbeza.Common;
-using pluginmanager;
 using System.Collections.Generic;
 
 namespace pluggableshared

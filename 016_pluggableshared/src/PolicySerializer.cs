@@ -42,7 +42,7 @@ namespace pluggableshared
             builder.RegisterType<Policy>().As<IPolicy>();
             builder.RegisterType<PolicyV1>().As<IPolicyV1>();
             builder.Register(c => _logger).As<ILogService>();
-            IContainer serializationContainer = builder.Build();
+            Autofac.IContainer serializationContainer = builder.Build();
 
             AutofacContractResolver contractResolver = new AutofacContractResolver(serializationContainer);
             IPolicy policy = JsonConvert.DeserializeObject<IPolicy>(policyJson,

@@ -154,7 +154,6 @@ namespace pluggableshared
             // Also ends after an uninstall request clears IsRunning.
             while (IsRunning && !token.IsCancellationRequested)
             {
-                // When the RPC server is not running, the loop has no sleep and spins.
                 if (_rpcServer.IsRunning())
                 {
                     try
@@ -236,10 +235,11 @@ namespace pluggableshared
                     {
                         _logger.Log(LogLevel.Warn, "ProviderService::ProcessMessages: Failed to process message. error: " + exc.Message);
                     }
-
-                    // Polls once a second, after each receive whether or not a message arrived.
-                    Thread.Sleep(1000);
                 }
+
+                // Polls once a second, after each receive whether or not a message arrived, and
+                // also while the RPC server is not running.
+                Thread.Sleep(1000);
             }
 
             _logger.Log(LogLevel.Debug, "ProviderService::ProcessMessages - Stopped");

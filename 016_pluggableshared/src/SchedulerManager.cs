@@ -1,5 +1,4 @@
 using Ixbeza.Common;
-using Ixbeza.Common.Data;
 using System.Timers;
 
 namespace pluggableshared

@@ -758,7 +758,7 @@ namespace pluggableshared
                 evalParams.evaluationTrace.EvalStatus = threshold.Level;
                 string msg = $"Rule '{evalParams.key}' exceeded {threshold.Type} {threshold.Level} threshold '{threshold.Name}'." +
                     $"  {val} {threshold.Comparison} {threshold.Value}.";
-                _logger.Log(threshold.Level, msg);
+                _logger.Log((LogLevel)threshold.Level, msg);
                 if (threshold.Level.HasFlag(EvalStatus.error))
                 {
                     throw new ThresholdViolationException(threshold, msg);
@@ -835,7 +835,7 @@ namespace pluggableshared
                     var registration = cancellationToken.Register(() => {
                         if(_fileSystemUtils.FileExists(requestFilename))
                         {
-                            _fileManager.FileDelete(requestFilename, ignoreErrors: true);
+                            _fileManager.FileDelete(requestFilename);
                         }
                     });
                     try
@@ -864,7 +864,7 @@ namespace pluggableshared
                             System.Threading.Thread.Sleep(100);
 
                             // check thresholds for CPU and Memory
-                            foreach (var threshold in evalParams.thresholds.Where(t => t.Type == EvaluationThresholdTypes.Memory || t.Type == EvaluationThresholdTypes.CpuPercent))
+                            foreach (var threshold in evalParams.thresholds.Where(t => t.Type == EvaluationThresholdTypes.Memory || t.Type == EvaluationThresholdTypes.Cpu))
                             {
                                 // Memory is measured as the change in working set since monitoring
                                 // started, not the ixbeza size, because the helper is
@@ -1155,5 +1155,12 @@ namespace pluggableshared
             CleanupEvalProcesses();
         }
 
+        /// <summary>
+        /// Formats as the in-process evaluator does, which runs the rules inside the evaluation process.
+        /// </summary>
+        public List<string> FormatParameters(IEnumerable<object> parameters)
+        {
+            return new InProcessPayloadItemEvaluator(_logger, null, _environment, _storageContainer).FormatParameters(parameters);
+        }
     }
 }
