@@ -1,0 +1,103 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Text;
+using Autofac;
+using Ixbeza.PluginManager;
+using Mono.Unix.Native;
+using Newtonsoft.Json.Linq;
+using pluggableshared;
+using Xunit;
+
+namespace pluggablesvc.Tests;
+
+public class HostTests
+{
+    [Fact]
+    public void HostWritesPeriodicPayloadsWithHeadersAndStopsOnSigterm()
+    {
+        var dir = Directory.CreateTempSubdirectory("pluggablesvc-host").FullName;
+        try
+        {
+            foreach (var file in Directory.GetFiles(Engine.HostDir, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(dir, Path.GetRelativePath(Engine.HostDir, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            var motd = Path.Combine(dir, "motd.txt");
+            File.WriteAllText(motd, "hello\n");
+            var policy = new JObject
+            {
+                ["version1"] = new JObject
+                {
+                    ["payloads"] = new JArray(new JObject
+                    {
+                        ["payloadId"] = "demo",
+                        ["triggers"] = new JObject { ["periodic"] = "1" },
+                        ["items"] = JArray.Parse($$"""
+                            [ {"dataitem": ["motd", "string", {"fileread": [{{new JValue(motd).ToString(Newtonsoft.Json.Formatting.None)}}]}]},
+                              {"dataitem": ["product", "string", {"regvalue": ["LocalMachine", "x64", "SOFTWARE", "Product"]}]},
+                              {"dataitem": ["os", "string", {"platform": []}]} ]
+                            """)
+                    })
+                }
+            };
+            using (var zip = ZipFile.Open(Path.Combine(dir, "policy.zip"), ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("policy.json").Open()))
+            {
+                writer.Write(policy.ToString());
+            }
+
+            var output = new StringBuilder();
+            using var host = Process.Start(new ProcessStartInfo(Path.Combine(dir, "pluggablesvc")) { RedirectStandardOutput = true, WorkingDirectory = dir });
+            host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            host.BeginOutputReadLine();
+            var outbox = Path.Combine(dir, "Outbox");
+            var waited = Stopwatch.StartNew();
+            while ((!Directory.Exists(outbox) || Directory.GetFiles(outbox, "*.zip").Length < 2) && waited.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Thread.Sleep(200);
+            }
+            Syscall.kill(host.Id, Signum.SIGTERM);
+            Assert.True(host.WaitForExit(15000));
+            Assert.Equal(0, host.ExitCode);
+            Assert.Contains("pluggablesvc stopped", output.ToString());
+
+            var payloads = Directory.GetFiles(outbox, "*.zip");
+            Assert.True(payloads.Length >= 2, output.ToString());
+            var header = File.ReadAllText(Path.ChangeExtension(payloads[0], ".hdr"));
+            Assert.Contains("\"PayloadId\": \"demo\"", header);
+            Assert.Contains("\"Reason\": \"Periodic (1)\"", header);
+            using var payload = ZipFile.OpenRead(payloads[0]);
+            var json = JObject.Parse(new StreamReader(payload.Entries.Single().Open()).ReadToEnd());
+            Assert.Equal("hello\n", (string)json["motd"]);
+            Assert.Equal("linux", (string)json["os"]);
+            Assert.Null(json["product"]);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void PluginManagerMapsTheExecutionNamesOfAllThreePlugins()
+    {
+        using var engine = new Engine();
+        var map = engine.Container.Resolve<IPluginManager>().ExecutionMethodToPlugin;
+        Assert.Equal("builtin", map["DataItem"].Name);
+        Assert.Equal("FilePlugin", map["fileread"].Name);
+        Assert.Equal("RegistryPlugin", map["REGVALUE"].Name);
+    }
+
+    [Fact]
+    public void WindowsOnlyMethodIsRefusedWithThePlatformError()
+    {
+        using var engine = new Engine();
+        var trace = new PayloadEvaluationTrace();
+        var result = engine.Evaluate("""{"dataitem": ["v", "", {"regenumkeys": ["LocalMachine", "x64", "SOFTWARE"]}]}""", trace);
+        Assert.Null(result);
+        Assert.Equal(1, trace.ErrorCount);
+        Assert.Contains("Unable to execute method:regenumkeys targeting Windows on operating system:linux", trace.LastError.Message);
+    }
+}
