@@ -40,8 +40,8 @@ namespace Ixbeza.PluginCore
     }
 
     /// <summary>
-    /// Flags, so values combine; each member must stay a distinct power of two for the mask tests
-    /// in PluginAttribute and PluginBase.
+    /// Flags, so values combine; each single-system member must stay a distinct power of two for
+    /// the mask tests in PluginAttribute and PluginBase. CrossPlatform names all three.
     /// </summary>
     [Flags]
     public enum TargetPlatform

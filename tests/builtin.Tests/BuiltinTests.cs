@@ -75,8 +75,14 @@ public class BuiltinTests : IDisposable
         Assert.Null(_engine.Value("""{"get": ["k"]}"""));
 
         _engine.Value("""{"set": ["k", "kept", "mystore"]}""");
+        _engine.Value("""{"set": ["o", {"keyvaluepair": ["since", {"dateparse": ["2024-01-02"]}]}, "mystore"]}""");
         Assert.Equal("kept", _engine.Value("""{"get": ["k", "mystore"]}"""));
-        Assert.True(File.Exists(Path.Combine(_engine.Environment.DataStoragePath, "mystore.json")));
+
+        // A new process reads the store back from its file, values with their types.
+        var logger = new pluggablesvc.ConsoleLogService();
+        var reloaded = new FileSystemStorageContainer(logger, new Ixbeza.Common.FileSystemUtils(logger), new Ixbeza.Common.Serialization.Json.JsonObjectSerializer(), _engine.Environment).GetStorage("mystore");
+        Assert.Equal("kept", reloaded.GetValue("k"));
+        Assert.Equal(new Dictionary<string, object> { ["since"] = 1704153600000L }, reloaded.GetValue("o"));
     }
 
     [Fact]

@@ -18,9 +18,16 @@ public class HostTests
         var dir = Directory.CreateTempSubdirectory("pluggablesvc-host").FullName;
         try
         {
+            // The host's build, less what a run there leaves (policies, payloads, state).
+            var leftByRuns = new[] { "policy.zip", "policies", "Outbox", "Temp", "cache", "lastscanresults.json" };
             foreach (var file in Directory.GetFiles(Engine.HostDir, "*", SearchOption.AllDirectories))
             {
-                var target = Path.Combine(dir, Path.GetRelativePath(Engine.HostDir, file));
+                var relative = Path.GetRelativePath(Engine.HostDir, file);
+                if (leftByRuns.Contains(relative.Split('/')[0]))
+                {
+                    continue;
+                }
+                var target = Path.Combine(dir, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
@@ -58,6 +65,11 @@ public class HostTests
             {
                 Thread.Sleep(200);
             }
+            // Without an RPC server, ProviderService still polls once a second rather than spinning.
+            var cpu = host.TotalProcessorTime;
+            Thread.Sleep(2000);
+            host.Refresh();
+            Assert.True(host.TotalProcessorTime - cpu < TimeSpan.FromSeconds(1), $"{host.TotalProcessorTime - cpu} of CPU in 2 s");
             Syscall.kill(host.Id, Signum.SIGTERM);
             Assert.True(host.WaitForExit(15000));
             Assert.Equal(0, host.ExitCode);
