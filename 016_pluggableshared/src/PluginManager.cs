@@ -23,7 +23,7 @@ namespace Ixbeza.PluginManager
 
     /// <summary>
     /// Loads every assembly in the plugins folder, creates each non-abstract IPlugin type in it and
-    /// keeps those whose Initialize succeeds. An assembly or type that fails is logged and skipped.
+    /// keeps those whose Initialize succeeds. An assembly that fails to load is logged and skipped.
     /// </summary>
     public class PluginLoader : IPluginLoader
     {
