@@ -25,7 +25,9 @@ for proj in tests/*/*.csproj; do
   name=$(basename "$proj" .csproj)
   dir=$(dirname "$proj")
   if grep -q '<TargetFramework>net48<' "$proj"; then
-    mono "$xunit" "$dir/bin/Release/net48/$name.dll" -noshadow -xml "$results/$name.xml" || status=1
+    # Windows Forms tests need a display: they run under xvfb-run.
+    run=mono; grep -q 'System.Windows.Forms' "$proj" && run="xvfb-run -a mono"
+    $run "$xunit" "$dir/bin/Release/net48/$name.dll" -noshadow -xml "$results/$name.xml" || status=1
   else
     dotnet test "$proj" -c Release --no-build -nologo --logger "trx;LogFileName=$results/$name.trx" || status=1
   fi

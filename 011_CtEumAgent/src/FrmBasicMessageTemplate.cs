@@ -183,10 +183,11 @@ namespace CtEumAgent
             catch (Exception ex)
             {
                 m_logger.Log(LogLevel.Error, "Handle snooze option exception actionUid {0}, error {1}", m_actionUid, ex.Message);
+                PostEmptyResult();
             }
 
             // Runs even if the callback failed, so the dialog still closes; in that case
-            // DialogResult is left unset.
+            // DialogResult is left unset and the answer is "".
             this.m_monitorScreenTimer.Stop();
             // Close() reports CloseReason.UserClosing, so without this flag FormClosing would
             // cancel it.
@@ -291,7 +292,7 @@ namespace CtEumAgent
                 if (!LoadActionInfo(m_actionJsonStr))
                 {
                     m_logger.Log(LogLevel.Error, "Failed to load action info from file.");
-                    this.Close();
+                    CloseWithoutAnswer();
                     return;
                 }
 
@@ -300,22 +301,38 @@ namespace CtEumAgent
                 if (!m_actionUid.Equals(m_actionInfo.actionUid))
                 {
                     m_logger.Log(LogLevel.Error, "actionUid does not match argument {0}, file {1}.", m_actionUid, m_actionInfo.actionUid);
-                    this.Close();
+                    CloseWithoutAnswer();
                     return;
                 }
                 if (!SetupUI())
                 {
                     m_logger.Log(LogLevel.Error, "Failed to display message.");
-                    this.Close();
+                    CloseWithoutAnswer();
                     return;
                 }
             }
             catch (Exception ex)
             {
                 m_logger.Log(LogLevel.Error, "Basic form load error, actionUid {0}, error {1}.", m_actionUid, ex.Message);
-                this.Close();
+                CloseWithoutAnswer();
             }
             m_logger.Log(LogLevel.Debug2, "Form Loaded.");
+        }
+
+        /// <summary>
+        /// Closes a message that could not be shown; FormClosing lets it close and "" is its
+        /// answer, so DisplayMessage returns.
+        /// </summary>
+        private void CloseWithoutAnswer()
+        {
+            PostEmptyResult();
+            m_userAcknowledged = true;
+            this.Close();
+        }
+
+        private void PostEmptyResult()
+        {
+            m_postResultCallback(new ActionResult { actionUid = m_actionUid, actionJson = "", isTerminated = false });
         }
 
         private void btnSubmit_Click(object sender, EventArgs e)
@@ -360,6 +377,7 @@ namespace CtEumAgent
             catch (Exception ex)
             {
                 m_logger.Log(LogLevel.Error, "Handle submit exception actionUid {0}, error {1}", m_actionUid, ex.Message);
+                PostEmptyResult();
             }
 
             this.m_monitorScreenTimer.Stop();
@@ -496,9 +514,9 @@ namespace CtEumAgent
                     return;
                 }
                 Uri linkUri;
-                // Only ixbeza http, https and mailto links are opened, and only after the user
+                // Only absolute http, https and mailto links are opened, and only after the user
                 // confirms.
-                if (!Uri.TryCreate(hyperLink, UriKind.Ixbeza, out linkUri) ||
+                if (!Uri.TryCreate(hyperLink, UriKind.Absolute, out linkUri) ||
                     (linkUri.Scheme != Uri.UriSchemeHttp && linkUri.Scheme != Uri.UriSchemeHttps && linkUri.Scheme != Uri.UriSchemeMailto))
                 {
                     return;
@@ -509,7 +527,7 @@ namespace CtEumAgent
                 {
                     // Opens through the shell, so the system's default handler for the scheme is
                     // used.
-                    Process.Start(linkUri.IxbezaUri);
+                    Process.Start(linkUri.AbsoluteUri);
                 }
             }
             catch (Exception ex)
