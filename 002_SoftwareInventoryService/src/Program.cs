@@ -40,7 +40,6 @@ namespace SoftwareInventoryService
             container.Register<IProcessUtils, ProcessUtils>();
             container.Register<IFileSystemUtils, FileSystemUtils>();
             container.Register<IAppxManifestParser, AppxManifestParser>();
-            container.Register<IPriScanner, PriScanner>();
             container.Register<IWindowsInstallerApi, WindowsInstallerApi>();
             container.Register<IWindowsInstallerScanner, WindowsInstallerScanner>();
             container.Register<IExecutableScan, ExecutableScan>();
@@ -76,8 +75,8 @@ namespace SoftwareInventoryService
             // before ServiceMain is built.
             ServiceMain service = container.Resolve<ServiceMain>();
             // UserInteractive is true when launched from a console rather than by the service
-            // control manager.
-            if (Environment.UserInteractive)
+            // control manager; Mono reports false there too, so a typed command also counts.
+            if (Environment.UserInteractive || args.Length > 0)
             {
                 logger.SetLogLevel(LogLevel.Debug);
                 service.DebugService(args);

@@ -8,6 +8,7 @@ using System.Management;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
+using IContainer = System.ComponentModel.IContainer;
 
 namespace SoftwareInventoryService
 {

@@ -333,7 +333,7 @@ namespace SoftwareInventoryLib
                 this._logger.Log(LogLevel.Trace, string.Format("IsServerFullScanDue: SNG full scan is due. Last full scan time: {0} fullScanServerIntervalSeconds:{1}", lastFullPayloadDateTime.ToString("u"), fullScanServerInterval));
                 serverFullScanIsDue = true;
             }
-            else if (_logger.GetCurrentLogLevel() >= LogLevel.Verbose)
+            else if ((LogLevel)_logger.GetCurrentLogLevel() >= LogLevel.Verbose)
             {
                 DateTime lastFullPayloadDateTime = DateTime.MinValue + TimeSpan.FromSeconds(_lastFullPayloadTime);
                 this._logger.Log(LogLevel.Verbose, string.Format("IsServerFullScanDue: SNG full scan is not due. FullScanServerIntervalSeconds:{0} isWindowsServer:{1} lastFullPayloadTime:{2}", fullScanServerInterval, fullScanIsDue, lastFullPayloadDateTime));

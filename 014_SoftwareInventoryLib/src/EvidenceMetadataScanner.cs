@@ -1,5 +1,4 @@
 using Ixbeza.Common;
-using PublisherAbstractions.SoftwareInventory;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,7 @@ namespace SoftwareInventoryLib
         /// Splits on the first space of each unquoted run, so "a  b" yields "a", " b"; quotes are
         /// kept in the parts and an empty input yields one empty string.
         /// </summary>
-        public static String[] ParseMultiSpacedArguments(String commandLine)
+        public static String[] ParseMultiSpacedArguments(this String commandLine)
         {
             bool isSpace = false;
             char[] commandLineChars = commandLine.ToCharArray();

@@ -7,8 +7,9 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Ixbeza.Common;
-using Windows.Win32.Security.Cryptography;
 using Windows.Win32;
+
+using SHA256 = System.Security.Cryptography.SHA256;
 
 namespace SoftwareInventoryLib
 {

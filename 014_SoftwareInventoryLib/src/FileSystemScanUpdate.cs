@@ -1,19 +1,11 @@
-using Ixbeza.DeviceGeo;
-using Ixbeza.DeviceGeo.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
-using SoftwareInventoryLib.Common;
-using SoftwareInventoryLib.Configuration;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using PriFormat;
-using AgentCoreLib.Configuration;
-using SoftwareInventoryLib.Interface;
-using SoftwareInventoryLib.Utility;
 
 namespace SoftwareInventoryLib
 {

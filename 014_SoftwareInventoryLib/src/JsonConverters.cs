@@ -1,3 +1,4 @@
+global using static SoftwareInventoryLib.MaxStringLengthConverter;
 using System;
 using System.Collections.Generic;
 using Ixbeza.Common;
@@ -70,6 +71,17 @@ namespace SoftwareInventoryLib
     /// </summary>
     public class MaxStringLengthConverter : JsonConverter
     {
+        /// <summary>
+        /// Which end of an over-long string is cut: Right keeps the start, Left keeps the end,
+        /// Middle keeps both ends around a marker.
+        /// </summary>
+        public enum TruncateType
+        {
+            Right,
+            Left,
+            Middle
+        }
+
         private const string MidTruncateTrunc = "///";
 
         private readonly int _maxLength;

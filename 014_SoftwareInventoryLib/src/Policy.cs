@@ -29,6 +29,11 @@ namespace SoftwareInventoryLib
         public int WindowsInstallerScanSleepModulus { get; set; } = 25;
         public int MaxFolderDepth { get; set; } = 20;
         /// <summary>
+        /// When set, ServiceScanner reads the service white-list from WhiteListFile.
+        /// </summary>
+        public bool WhiteListEnable { get; set; }
+        public string WhiteListFile { get; set; }
+        /// <summary>
         /// A public field rather than a property; Json.NET still serializes it, and the
         /// force-fullscan hash reads only properties, so this list never enters that hash.
         /// </summary>

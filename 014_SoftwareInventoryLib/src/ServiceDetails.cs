@@ -1,7 +1,4 @@
-using Ixbeza.Sensor;
-using AgentCore.Interfaces;
 using Newtonsoft.Json;
-using PriFormat.Common;
 using System;
 using System.ServiceProcess;
 

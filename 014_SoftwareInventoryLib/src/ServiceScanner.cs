@@ -14,6 +14,8 @@ using Ixbeza.Common;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 
+using RegistryKey = Microsoft.Win32.RegistryKey;
+
 namespace SoftwareInventoryLib
 {
     public class ServiceScanner : IServiceScanner

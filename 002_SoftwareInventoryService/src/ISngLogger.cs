@@ -1,0 +1,11 @@
+using Ixbeza.Common;
+
+namespace SoftwareInventoryService
+{
+    /// <summary>
+    /// The service's own logger.
+    /// </summary>
+    public interface ISngLogger : ILogService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace SoftwareInventoryLib
+{
+    public interface IAppFocusService
+    {
+        bool IsRunning { get; }
+        void Start();
+        void Stop();
+    }
+}

@@ -1,0 +1,6 @@
+namespace SoftwareInventoryLib
+{
+    public interface IAppxManifestParser
+    {
+    }
+}

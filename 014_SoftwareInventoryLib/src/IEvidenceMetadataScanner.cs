@@ -1,0 +1,7 @@
+namespace SoftwareInventoryLib
+{
+    public interface IEvidenceMetadataScanner
+    {
+        string GetMetadataValue(Application app, string type);
+    }
+}

@@ -1,0 +1,7 @@
+namespace SoftwareInventoryLib
+{
+    public interface IGetInstallLocation
+    {
+        string GetInstallLocation(string applicationName, string userkeyName);
+    }
+}

@@ -1,0 +1,8 @@
+namespace SoftwareInventoryLib
+{
+    public interface IHasRunData
+    {
+        bool HasRunDataLoad();
+        bool HasRunDataSync(IApplicationPayload payload);
+    }
+}

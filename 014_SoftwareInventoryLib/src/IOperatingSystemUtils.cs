@@ -1,0 +1,7 @@
+namespace SoftwareInventoryLib
+{
+    public interface IOperatingSystemUtils
+    {
+        bool IsWow64();
+    }
+}

@@ -1,0 +1,8 @@
+namespace SoftwareInventoryLib
+{
+    public interface IPolicyStorage
+    {
+        string GetPolicyHash();
+        string ReadPolicyFromStorage();
+    }
+}

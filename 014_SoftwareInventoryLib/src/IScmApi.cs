@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace SoftwareInventoryLib
+{
+    public interface IScmApi
+    {
+        Dictionary<string, ServiceDetails> GetAllServices(IncludeServiceTypes includeServiceTypes);
+    }
+}

@@ -1,0 +1,7 @@
+namespace SoftwareInventoryLib
+{
+    public interface ITCGImplementation
+    {
+        bool GetTCGSupport();
+    }
+}

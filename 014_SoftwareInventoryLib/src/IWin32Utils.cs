@@ -1,0 +1,9 @@
+namespace SoftwareInventoryLib
+{
+    public interface IWin32Utils
+    {
+        string GetHDDFirmware();
+        string GetHDDModel();
+        string GetHDDSerialNumber();
+    }
+}

@@ -1,0 +1,6 @@
+namespace SoftwareInventoryLib.MessageBroker
+{
+    public class RpcServer : IRpcServer
+    {
+    }
+}
