@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DalvoVel.Tests
@@ -15,7 +16,6 @@ namespace DalvoVel.Tests
     /// </summary>
     public class SCCMHealthCheckTests : IDisposable
     {
-        const string PendingWmi = "Pending the WMI stand-in (issue 3): WriteWmiData and InvokedMethods follow its data format at merge";
         const string HKLM = "HKEY_LOCAL_MACHINE\\";
         static SCCMHealthCheckTests()
         {
@@ -26,6 +26,7 @@ namespace DalvoVel.Tests
         readonly string output;
         readonly string ccmPath;
         readonly string data;
+        readonly string wmi;
 
         public SCCMHealthCheckTests()
         {
@@ -33,6 +34,8 @@ namespace DalvoVel.Tests
             ccmPath = Directory.CreateDirectory(Path.Combine(root, "CCM")).FullName + Path.DirectorySeparatorChar;
             data = Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
             Environment.SetEnvironmentVariable("SECURITY_STUB_DATA", data);
+            wmi = Directory.CreateDirectory(Path.Combine(root, "wmi")).FullName;
+            Environment.SetEnvironmentVariable("SECURITY_WMI_DATA", wmi);
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
             Registry.LocalMachine.DeleteSubKeyTree("System", false);
             GlobalDefinitions.repair = RepairOptions.None;
@@ -81,7 +84,7 @@ namespace DalvoVel.Tests
         /// </summary>
         void SeedWmi()
         {
-            string yesterday = DateTime.UtcNow.AddDays(-1).ToString("yyyyMMddHHmmss") + ".000000+000";
+            DateTime yesterday = DateTime.UtcNow.AddDays(-1);
             WriteWmiData(@"root\cimv2", "Win32_OperatingSystem", new Dictionary<string, object> { ["LastBootUpTime"] = yesterday });
             WriteWmiData(@"root\cimv2", "Win32_ComputerSystem", new Dictionary<string, object> { ["Domain"] = "CORP" });
             WriteWmiData(@"root\ccm", "SMS_Client", new Dictionary<string, object> { ["ClientVersion"] = "5.00.9106.1000" });
@@ -92,20 +95,24 @@ namespace DalvoVel.Tests
         }
 
         /// <summary>
-        /// Pending: writes the class's instances into the WMI stand-in's data folder (DateTime values
-        /// in DMTF form, marked as such), once its format is merged.
+        /// Writes the class's instances into the WMI stand-in's data folder, DateTime values as
+        /// DMTF dates marked as such.
         /// </summary>
         void WriteWmiData(string nameSpace, string className, params Dictionary<string, object>[] instances)
         {
-            throw new NotImplementedException(PendingWmi);
+            string folder = Directory.CreateDirectory(Path.Combine(new[] { wmi }.Concat(nameSpace.Split('\\')).ToArray())).FullName;
+            JArray array = new JArray(instances.Select(instance => new JObject(instance.Select(property => new JProperty(property.Key,
+                property.Value is DateTime time ? new JObject(new JProperty("DateTime", time.ToUniversalTime().ToString("yyyyMMddHHmmss.ffffff") + "+000")) : JToken.FromObject(property.Value))))));
+            File.WriteAllText(Path.Combine(folder, className + ".json"), array.ToString());
         }
 
         /// <summary>
-        /// Pending: the ManagementClass.InvokeMethod calls that the WMI stand-in recorded.
+        /// The ManagementClass.InvokeMethod calls that the WMI stand-in recorded.
         /// </summary>
         string InvokedMethods()
         {
-            throw new NotImplementedException(PendingWmi);
+            string calls = Path.Combine(wmi, "calls");
+            return File.Exists(calls) ? File.ReadAllText(calls) : string.Empty;
         }
 
         XmlDocument SavedResult()
@@ -120,7 +127,7 @@ namespace DalvoVel.Tests
             return result.SelectSingleNode("/SCCMHealthCheck/Tests/HealthCheck[@TestDescription='" + description + "']/@" + attribute).Value;
         }
 
-        [Fact(Skip = PendingWmi)]
+        [Fact]
         public void Healthy_client_passes_every_test()
         {
             SeedClient(healthy: true);
@@ -168,7 +175,7 @@ namespace DalvoVel.Tests
             Assert.Contains("ccmexec running", File.ReadAllText(Path.Combine(data, "services")));
         }
 
-        [Fact(Skip = PendingWmi)]
+        [Fact]
         public void Repair_run_mends_the_client_and_triggers_both_inventories()
         {
             SeedClient(healthy: false);
@@ -181,8 +188,8 @@ namespace DalvoVel.Tests
             Assert.Equal("Repaired", Test(result, "Check CCM Service Status", "RepairResult"));
             Assert.Equal("Repaired", result.SelectSingleNode("//OverallStatus/@RepairResult").Value);
             string calls = InvokedMethods();
-            Assert.Contains("{00000000-0000-0000-0000-000000000001}", calls);
-            Assert.Contains("{00000000-0000-0000-0000-000000000002}", calls);
+            Assert.Contains(@"root\ccm SMS_Client TriggerSchedule sScheduleID={00000000-0000-0000-0000-000000000001}", calls);
+            Assert.Contains(@"root\ccm SMS_Client TriggerSchedule sScheduleID={00000000-0000-0000-0000-000000000002}", calls);
         }
 
         [Fact]
