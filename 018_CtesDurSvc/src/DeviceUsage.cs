@@ -190,6 +190,10 @@ namespace CtesDurSvc
                                                     continue;
                                                 }
                                             }
+                                            else
+                                            {
+                                                continue;
+                                            }
                                         }
 
                                         var tempFile = Path.Combine(Constants.TempPath, string.Format("DUR{0}.zip", noext));
@@ -450,7 +454,7 @@ namespace CtesDurSvc
                             writer.Flush();
                             m.Position = 0;
                             if(!_fileSystemUtils.FileWriteAtomic(outputFile, m)) {
-                                jsonString = "hi";
+                                _logger.Log(LogLevel.Warning, "WriteJson: Failed to write usage report " + outputFile);
                             }
                         }
                     }

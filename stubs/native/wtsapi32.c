@@ -3,6 +3,7 @@
  * sets which users are logged on and whether their sessions are locked.
  * aliases: libWtsapi32.so libwtsapi32.dll.so libWtsapi32.dll.so */
 #include <stdint.h>
+#include <sys/stat.h>
 #include "stubdata.h"
 
 typedef struct {
@@ -47,6 +48,19 @@ int WTSEnumerateSessions(void *server, uint32_t reserved, uint32_t version, WTS_
     return 1;
 }
 
+/* A session with a user is logged on since the sessions file last changed, as a FILETIME (100 ns
+ * steps since 1601). */
+static uint64_t logon_time(const stub_session *s)
+{
+    char path[4096];
+    struct stat st;
+    const char *dir = getenv("SECURITY_STUB_DATA");
+    if (!s->user[0] || !dir) return 0;
+    snprintf(path, sizeof path, "%s/sessions", dir);
+    if (stat(path, &st) != 0) return 0;
+    return ((uint64_t)st.st_mtime + 11644473600ULL) * 10000000ULL;
+}
+
 static char *copy_string(const char *s, uint32_t *bytes)
 {
     *bytes = (uint32_t)strlen(s) + 1;
@@ -87,6 +101,7 @@ int WTSQuerySessionInformation(void *server, uint32_t sessionId, int infoClass, 
             strncpy(ex->WinStationName, s->winstation, sizeof ex->WinStationName - 1);
             strncpy(ex->UserName, s->user, sizeof ex->UserName - 1);
             strncpy(ex->DomainName, s->domain, sizeof ex->DomainName - 1);
+            ex->LogonTime = logon_time(s);
             *buffer = ex;
             *bytesReturned = sizeof *ex;
             return 1;

@@ -1,0 +1,8 @@
+namespace CtesDurSvc
+{
+    public interface IPolicyConfig
+    {
+        Policy CurrentPolicy { get; }
+        bool CheckForUpdatedPolicy();
+    }
+}

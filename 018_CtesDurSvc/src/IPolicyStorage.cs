@@ -1,0 +1,8 @@
+namespace CtesDurSvc
+{
+    public interface IPolicyStorage
+    {
+        string GetPolicyHash();
+        string ReadPolicyFromStorage();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CtesUsgSvc
+{
+    public interface IUsageReportFactory
+    {
+        IUsageReport Create();
+    }
+}
