@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceProcess;
 using CtesDurSvc;
 using CtesUsgSvc;
 using Ixbeza.Common;
@@ -95,6 +96,22 @@ namespace CtesDurSvc.Tests
         }
 
         [Fact]
+        public void Service_RecordsSessionAndPowerEventsIntoTheReport()
+        {
+            SetSessions("1 active unlocked local alice WORKGROUP Console");
+            _clock.Now = new DateTime(2026, 3, 5, 10, 0, 0);
+            var service = new Service(_log, NewDeviceUsage(), NewPolicyConfig(), _clock);
+
+            service.SessionChange((SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
+                BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { SessionChangeReason.SessionLock, 1 }, null));
+            service.PowerEvent(PowerBroadcastStatus.Suspend);
+
+            var events = ReadReport(_clock.Now).events;
+            Assert.Equal(new[] { UsageEventTypes.sessionLock, UsageEventTypes.sleep }, events.Select(e => e.eventType).ToArray());
+            Assert.Equal("WORKGROUP\\alice", events[0].userName);
+        }
+
+        [Fact]
         public void RecordEvent_CollapsesSleepsAndWakesWithinTheSleepWakeDelay()
         {
             SetSessions("1 active unlocked local alice WORKGROUP Console");
@@ -109,7 +126,7 @@ namespace CtesDurSvc.Tests
             var events = ReadReport(_clock.Now).events;
             Assert.Equal(new[] { UsageEventTypes.sleep, UsageEventTypes.sleep, UsageEventTypes.wake }, events.Select(e => e.eventType).ToArray());
             Assert.Equal("1", events[1].skippedWakes);
-            Assert.Equal("alice", events[2].userName.Split('\\').Last());
+            Assert.Equal("WORKGROUP\\alice", events[2].userName);
         }
 
         [Fact]
@@ -154,6 +171,14 @@ namespace CtesDurSvc.Tests
                 Assert.Equal(hash, key.GetValue(Constants.LastPolicyHashKeyName));
             }
             Assert.False(NewPolicyConfig().CheckForUpdatedPolicy());
+        }
+
+        class Service : ServiceMain
+        {
+            public Service(ILogService log, IDeviceUsage deviceUsage, IPolicyConfig policyConfig, IDateTimeUtils clock)
+                : base(log, deviceUsage, policyConfig, clock) { }
+            public void SessionChange(SessionChangeDescription description) => OnSessionChange(description);
+            public void PowerEvent(PowerBroadcastStatus status) => OnPowerEvent(status);
         }
 
         class Clock : IDateTimeUtils
