@@ -24,6 +24,12 @@ namespace Ixbeza.Common
         /// </summary>
         public static DateTime? GetRegistryKeyLastModifiedDate(this RegistryHive hive, RegistryHiveType type, string path)
         {
+            // Mono's registry keeps no last write time (no RegQueryInfoKey), and closing the second
+            // handle opened below would invalidate the caller's open handle on the same key.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                return null;
+            }
             try
             {
                 using (var baseKey = OpenBaseKey(hive, type))

@@ -1,14 +1,14 @@
 using Ixbeza.Common;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SoftwareInventoryLib
 {
     /// <summary>
-    /// How an application was found: its files, uninstall keys, services, OS component name and
-    /// encryption detection. The file evidence (file records with signatures) belongs to the
-    /// inventory scans and the antivirus evidence to the antivirus detection; until that work
-    /// fills them those Add methods throw.
+    /// How an application was found: its files, uninstall keys, services, OS component name,
+    /// encryption detection and Store package manifest. The antivirus evidence belongs to the
+    /// antivirus detection; until that work fills it AddAntivirusEvidence throws.
     /// </summary>
     public class Evidence
     {
@@ -21,11 +21,12 @@ namespace SoftwareInventoryLib
             _fileRecordUtils = fileRecordUtils;
         }
 
-        public FileSystemEvidence FileSystem { get; set; }
+        public FileSystemEvidence FileSystem { get; set; } = new FileSystemEvidence();
         public RegistryEvidence UninstallRegistry { get; set; }
         public ServiceEvidence Service { get; set; } = new ServiceEvidence();
         public OsComponentEvidence OsComponent { get; set; } = new OsComponentEvidence();
         public EncryptionEvidence Encryption { get; set; }
+        public AppxManifestEvidence AppxManifest { get; set; }
 
         public void AddRegistryEvidence(string key)
         {
@@ -66,14 +67,53 @@ namespace SoftwareInventoryLib
             FileSystem.metaData = metaData;
         }
 
+        /// <summary>
+        /// A file record per path, with its hash when includeFileHash is set and its signature
+        /// with app signing on, its path kept lower-cased as the evidence paths are matched; see
+        /// the other overload.
+        /// </summary>
         public void AddFileSystemEvidence(IEnumerable<string> files, ref Dictionary<string, SignInfo> cache, bool enableAppSigning, bool includeFileHash = false)
         {
-            throw new NotImplementedException();
+            var records = new List<FileRecord>();
+            foreach (string file in files ?? Enumerable.Empty<string>())
+            {
+                if (!string.IsNullOrWhiteSpace(file))
+                {
+                    var record = _fileRecordUtils.GetFileRecord(file, includeFileHash);
+                    if (enableAppSigning)
+                    {
+                        record.SignInfo = _fileRecordUtils.GetCertificateInfo(record, ref cache);
+                    }
+                    record.Path = file.ToLower();
+                    records.Add(record);
+                }
+            }
+            AddFileSystemEvidence(records, ref cache, enableAppSigning);
         }
 
+        /// <summary>
+        /// Adds each record whose path the evidence does not hold yet; with app signing on, a
+        /// record without signature information gets it through the cache.
+        /// </summary>
         public void AddFileSystemEvidence(List<FileRecord> files, ref Dictionary<string, SignInfo> cache, bool enableAppSigning)
         {
-            throw new NotImplementedException();
+            if (FileSystem == null)
+            {
+                FileSystem = new FileSystemEvidence();
+            }
+            foreach (FileRecord record in files ?? new List<FileRecord>())
+            {
+                if (record == null || FileSystem.Files.Exists(f => string.Equals(f?.Path, record.Path, StringComparison.OrdinalIgnoreCase)))
+                {
+                    continue;
+                }
+                if (enableAppSigning && record.SignInfo == null && _fileRecordUtils != null)
+                {
+                    record.SignInfo = _fileRecordUtils.GetCertificateInfo(record, ref cache);
+                }
+                FileSystem.Files.Add(record);
+                _logger?.Log(LogLevel.Trace, "AddFileSystemEvidence: " + record.Path);
+            }
         }
 
         public void AddAntivirusEvidence(string reportingPath)

@@ -2,5 +2,6 @@ namespace SoftwareInventoryLib
 {
     public interface IAppxManifestParser
     {
+        AppxPackage Parse(string manifestPath);
     }
 }

@@ -39,11 +39,26 @@ namespace SoftwareInventoryLib
         }
 
         /// <summary>
-        /// Belongs to the inventory scans; until that work fills it, it throws.
+        /// Compares two dotted versions part by part: numerically where both parts are numbers
+        /// ("10.0" is later than "9.12"), else as text without regard to case. A version that runs
+        /// out of parts first is the earlier ("1.2" before "1.2.0"); null counts as empty. Above
+        /// zero when version1 is the later.
         /// </summary>
         public int VersionNumberCompare(string version1, string version2)
         {
-            throw new NotImplementedException();
+            string[] parts1 = (version1 ?? "").Trim().Split('.');
+            string[] parts2 = (version2 ?? "").Trim().Split('.');
+            for (int i = 0; i < parts1.Length && i < parts2.Length; i++)
+            {
+                int result = long.TryParse(parts1[i], out long number1) && long.TryParse(parts2[i], out long number2)
+                    ? number1.CompareTo(number2)
+                    : string.Compare(parts1[i], parts2[i], StringComparison.OrdinalIgnoreCase);
+                if (result != 0)
+                {
+                    return result;
+                }
+            }
+            return parts1.Length.CompareTo(parts2.Length);
         }
     }
 }

@@ -180,7 +180,9 @@ namespace Ixbeza.Common
             if (!Directory.Exists(path)) return Enumerable.Empty<string>();
             var files = Directory.EnumerateFiles(path, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             if (exts == null || exts.Length == 0) return files;
-            return files.Where(f => exts.Any(e => f.EndsWith(e.StartsWith(".") ? e : "." + e, StringComparison.OrdinalIgnoreCase)));
+            // An extension comes as "exe", ".exe" or, from most callers, as the pattern "*.exe".
+            var suffixes = exts.Select(e => e.TrimStart('*')).Select(e => e.StartsWith(".") ? e : "." + e).ToList();
+            return files.Where(f => suffixes.Any(e => f.EndsWith(e, StringComparison.OrdinalIgnoreCase)));
         }
 
         public IEnumerable<DirectoryInfo> EnumerateDirectories(string path, bool recursive)
