@@ -22,7 +22,7 @@ namespace SoftwareInventoryLib
         }
 
         public FileSystemEvidence FileSystem { get; set; } = new FileSystemEvidence();
-        public RegistryEvidence UninstallRegistry { get; set; }
+        public RegistryEvidence UninstallRegistry { get; set; } = new RegistryEvidence();
         public ServiceEvidence Service { get; set; } = new ServiceEvidence();
         public OsComponentEvidence OsComponent { get; set; } = new OsComponentEvidence();
         public EncryptionEvidence Encryption { get; set; }

@@ -11,7 +11,9 @@ namespace SoftwareInventoryLib
     /// Ties executables to applications: each application's install folder gives it its
     /// executables as file evidence (so running programs can be matched to applications), and,
     /// when the policy includes non-ARP applications, each executable under the program-files
-    /// folders that no application claims becomes an application of its own.
+    /// folders that no application claims becomes an application of its own. Those are hidden:
+    /// kept in the last scan for matching running programs, not listed in the payload, as the
+    /// change scans do not look for them (a visible one would count as removed on each).
     /// </summary>
     public class ExecutableScan : IExecutableScan
     {
@@ -107,7 +109,7 @@ namespace SoftwareInventoryLib
                     InstallLocation = folder,
                     InstallDate = record.Created,
                     LastModifiedUtc = record.Modified,
-                    IsVisible = true,
+                    IsVisible = false,
                     AddedOrUpdated = true,
                     QuickScanFound = true
                 };

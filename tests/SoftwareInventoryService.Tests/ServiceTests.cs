@@ -14,11 +14,12 @@ namespace SoftwareInventoryService.Tests
     /// <summary>
     /// The service through its start and its policy, on a component folder and a registry of the
     /// tests' own beside the test assembly. Mono reads MONO_REGISTRY_PATH once a process and
-    /// Constants caches the component folder, so the tests share both and run in turn (one class).
+    /// Constants caches the component folder, so the tests share both and run in turn (ScanTests
+    /// too: the assembly runs no two tests at once).
     /// </summary>
     public class ServiceTests : IDisposable
     {
-        static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sng-test");
+        internal static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sng-test");
         static readonly string ComponentFolder = Path.Combine(Root, "SNG") + Path.DirectorySeparatorChar;
 
         static ServiceTests()
@@ -48,7 +49,7 @@ namespace SoftwareInventoryService.Tests
             Console.SetOut(oldConsole);
         }
 
-        static void WritePolicy(string json)
+        internal static void WritePolicy(string json)
         {
             File.WriteAllText(Constants.ComponentPolicyPath, json);
         }
@@ -56,7 +57,7 @@ namespace SoftwareInventoryService.Tests
         /// <summary>
         /// The graph Program builds: each interface of the service's libraries to its one class.
         /// </summary>
-        static ServiceMain BuildService(ILogService logger)
+        internal static SimpleContainer BuildContainer(ILogService logger)
         {
             var container = new SimpleContainer();
             container.Register<ILogService>(logger);
@@ -68,7 +69,12 @@ namespace SoftwareInventoryService.Tests
                 register.MakeGenericMethod(group.Key, group.Single().c).Invoke(container, new object[] { ContainerLifestyles.Singleton });
             }
             container.Register<ServiceMain, ServiceMain>();
-            return container.Resolve<ServiceMain>();
+            return container;
+        }
+
+        static ServiceMain BuildService(ILogService logger)
+        {
+            return BuildContainer(logger).Resolve<ServiceMain>();
         }
 
         static Timer TimerOf(ServiceMain service, string name)
