@@ -254,7 +254,7 @@ namespace pluggableshared
             {
                 // Fixed under common application data and not under the component folder, so it is
                 // outside what cleanup deletes.
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ExampleCorp\\CDC");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ExampleCorp", "CDC");
             }
         }
         public string PluginsFolder 

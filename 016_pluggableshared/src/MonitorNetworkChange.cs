@@ -99,14 +99,14 @@ namespace pluggableshared
         {
             if (!_started)
                 return;
-            // Stop disposes the timer without setting the field to null, so a later Start keeps
-            // the disposed instance.
+            // The disposed timer is dropped, so a later Start creates a new one.
             lock (_timerLock)
             {
                 if (_networkChangeTimer != null)
                 {
                     _networkChangeTimer.Stop();
                     _networkChangeTimer.Dispose();
+                    _networkChangeTimer = null;
                 }
             }
             NetworkChange.NetworkAddressChanged -= on_NetworkAddressChanged;
@@ -301,7 +301,7 @@ namespace pluggableshared
         public string GetPublicIP()
         {
             string ip_address = string.Empty;
-            var httpGetTask = GetHttpResponse("http://ipcheck.example");
+            var httpGetTask = GetHttpResponse(Environment.GetEnvironmentVariable("PLUGGABLESVC_PUBLIC_IP_URL") ?? "http://ipcheck.example");
             if (httpGetTask != null)
             {
                 // this call not async - running on a background thread

@@ -458,7 +458,7 @@ namespace pluggableshared
                     case "periodic":
                         {
                             // Add new periodic trigger with specified interval (nb. only 1 can be specified in periodic type)
-                            string periodString = (string)triggerSetting.Value;
+                            string periodString = Convert.ToString(triggerSetting.Value);
                             var periodicTrigger = new PeriodicTrigger(_logger, periodString);
                             if (!periodicTrigger.Valid)
                             {

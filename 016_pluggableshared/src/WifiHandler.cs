@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Ixbeza.Common;
 using Ixbeza.PluginManager;
@@ -33,7 +34,13 @@ namespace pluggableshared
         // Get Wifi Info
         public WifiInfo GetWiFiInfo()
         {
-            // Windows only, via netsh. A failed or empty netsh run still returns a WifiInfo with
+            // On Linux the adapters are asked through nmcli, networkctl or iw.
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            {
+                return GetWifiInfoLinux(NetworkInterface.GetAllNetworkInterfaces());
+            }
+
+            // Elsewhere via netsh. A failed or empty netsh run still returns a WifiInfo with
             // empty fields. Null comes only from an exception.
             WifiInfo? wifi_info = null;
             try

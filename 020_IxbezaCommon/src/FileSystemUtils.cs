@@ -180,7 +180,8 @@ namespace Ixbeza.Common
             if (!Directory.Exists(path)) return Enumerable.Empty<string>();
             var files = Directory.EnumerateFiles(path, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             if (exts == null || exts.Length == 0) return files;
-            return files.Where(f => exts.Any(e => f.EndsWith(e.StartsWith(".") ? e : "." + e, StringComparison.OrdinalIgnoreCase)));
+            // Callers pass patterns such as "*.json": the part after the leading '*' must end the name.
+            return files.Where(f => exts.Any(e => f.EndsWith(e.StartsWith("*") ? e.Substring(1) : e.StartsWith(".") ? e : "." + e, StringComparison.OrdinalIgnoreCase)));
         }
 
         public IEnumerable<DirectoryInfo> EnumerateDirectories(string path, bool recursive)
