@@ -18,9 +18,28 @@ public sealed class Engine : IDisposable
     public readonly TestEnvironment Environment = new TestEnvironment();
     public readonly Autofac.IContainer Container;
 
+    /// <summary>
+    /// Copies the host's build into dir, less what a run there leaves (policies, payloads, state).
+    /// </summary>
+    public static void CopyHost(string dir)
+    {
+        var leftByRuns = new[] { "policy.zip", "policies", "Outbox", "Temp", "cache", "lastscanresults.json" };
+        foreach (var file in Directory.GetFiles(HostDir, "*", SearchOption.AllDirectories))
+        {
+            var relative = Path.GetRelativePath(HostDir, file);
+            if (leftByRuns.Contains(relative.Split('/')[0]))
+            {
+                continue;
+            }
+            var target = Path.Combine(dir, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+    }
+
     public Engine()
     {
-        var builder = Program.Compose();
+        var builder = Program.Compose(inProcessEvaluation: true);
         builder.RegisterInstance(Environment).As<IEnvironment>();
         Container = builder.Build();
     }

@@ -18,19 +18,7 @@ public class HostTests
         var dir = Directory.CreateTempSubdirectory("pluggablesvc-host").FullName;
         try
         {
-            // The host's build, less what a run there leaves (policies, payloads, state).
-            var leftByRuns = new[] { "policy.zip", "policies", "Outbox", "Temp", "cache", "lastscanresults.json" };
-            foreach (var file in Directory.GetFiles(Engine.HostDir, "*", SearchOption.AllDirectories))
-            {
-                var relative = Path.GetRelativePath(Engine.HostDir, file);
-                if (leftByRuns.Contains(relative.Split('/')[0]))
-                {
-                    continue;
-                }
-                var target = Path.Combine(dir, relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            Engine.CopyHost(dir);
             var motd = Path.Combine(dir, "motd.txt");
             File.WriteAllText(motd, "hello\n");
             var policy = new JObject
