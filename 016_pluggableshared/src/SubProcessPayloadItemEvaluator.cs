@@ -869,7 +869,7 @@ namespace pluggableshared
                                 // Memory is measured as the change in working set since monitoring
                                 // started, not the ixbeza size, because the helper is
                                 // long-lived.
-                                var val = threshold.Type == EvaluationThresholdTypes.Memory ? procMonitor.WorkingSetDelta : procMonitor.AverageCpuPercentage;
+                                var val = threshold.Type == EvaluationThresholdTypes.Memory ? (IComparable)procMonitor.WorkingSetDelta : procMonitor.AverageCpuPercentage;
 
                                 CheckForThresholdViolation(threshold, val, evalParams);
                             }
