@@ -1046,10 +1046,12 @@ namespace pluggableshared
                         }
 
                         _logger.Log(LogLevel.LOGLEVEL_DEBUG, $"Started standalone rule evaluation process with pid {proc.Id}.");
-                        // Reading stdout to the end waits for the helper to exit, and also keeps a
-                        // full pipe from blocking it. Only the agent token is passed here; a rule
-                        // cancellation works by killing the process.
+                        // Reading stdout to the end waits for the helper to close it, and also keeps
+                        // a full pipe from blocking it; its exit code is there once it has exited.
+                        // Only the agent token is passed here; a rule cancellation works by killing
+                        // the process.
                         proc.StandardOutput.ReadToEndAsync().Wait(_environment.CancellationToken);
+                        proc.WaitForExit();
 
                         int exitCode = proc.ExitCode;
                         _logger.Log(LogLevel.LOGLEVEL_DEBUG, $"Rule evaluation process with pid {proc.Id} finished with exit code {exitCode}");
