@@ -545,8 +545,6 @@ namespace SoftwareInventoryLib
             string avProduct = product.Name;
             string avVersion = product.Version;
             string avFile = product.ExePath;
-            // avVersion is a local copy. Several branches replace or normalise it, but only the
-            // branches that assign product.Version change what the product reports.
             _logger.Log(LogLevel.Trace, "VirusDefDateAndFile: avProduct:{0}, avVersion:{1}, action:{2}, avFile:{3}", avProduct, avVersion, action, avFile);
             string avFileDefinition = string.Empty;
             string avFileDefinitionDate = string.Empty;
@@ -790,7 +788,7 @@ namespace SoftwareInventoryLib
                                 avExtraFileInfo = _registryUtils.GetRegistryValueHKLMToString(regPath13, "ProductVersion");
                                 if (avExtraFileInfo.Length > 0)
                                 {
-                                    avVersion = avExtraFileInfo;
+                                    product.Version = avVersion = avExtraFileInfo;
                                 }
                                 // The registry ScannerVersion takes priority. lastupd.ver is
                                 // parsed only when it is empty, but its timestamp is always used
@@ -836,13 +834,13 @@ namespace SoftwareInventoryLib
                                 avExtraFileInfo = _registryUtils.GetRegistryValueHKLMToString(regPath15, "CurrentVersion");
                                 if (avExtraFileInfo.Length > 0)
                                 {
-                                    avVersion = avExtraFileInfo;
+                                    product.Version = avVersion = avExtraFileInfo;
                                 }
                                 break;
                             }
                         case "COMAV":
                             {
-                                avVersion = avVersion.Replace(" ", "");
+                                product.Version = avVersion = avVersion.Replace(" ", "");
                                 avFileDefinition = _registryUtils.GetRegistryValueHKLMToString(@"Software\COMODO\CIS\Data", "AvDbVersion");
                                 // The date comes from a scanner file whose name ends in the
                                 // database version plus ".cav". The AvDbUpdateDate QWORD is the
@@ -973,7 +971,7 @@ namespace SoftwareInventoryLib
                                 string displayVersion = _registryUtils.GetRegistryValueHKLMToString(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\OfficeScanNT", "DisplayVersion");
                                 if (displayVersion.Length > 0)
                                 {
-                                    avVersion = displayVersion;
+                                    product.Version = avVersion = displayVersion;
                                 }
                                 break;
                             }
@@ -999,7 +997,7 @@ namespace SoftwareInventoryLib
 
                                 if (defVer.Length > 0)
                                 {
-                                    avVersion = defVer;
+                                    product.Version = avVersion = defVer;
                                 }
 
                                 break;
@@ -1233,7 +1231,7 @@ namespace SoftwareInventoryLib
                                 {
                                     break;
                                 }
-                                avVersion = avVersion2;
+                                product.Version = avVersion = avVersion2;
                                 break;
                             }
                         case "LANDesk9":
@@ -1517,7 +1515,7 @@ namespace SoftwareInventoryLib
                                 string avExtraFileInfo9 = _registryUtils.GetRegistryValueHKLMToString(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\winprof", "DisplayVersion");
                                 if (avExtraFileInfo9.Length > 0)
                                 {
-                                    avVersion = avExtraFileInfo9;
+                                    product.Version = avVersion = avExtraFileInfo9;
                                 }
                                 avFileDefinition = _registryUtils.GetRegistryValueHKLMToString(@"Software\Central Command\Professional\Components\VDB\Database", "#versionstr");
                                 avFileDefinitionDate = _registryUtils.ConvertDWORDValueToDateUTC(@"Software\Central Command\Professional\Components\VDB\Database", "#date");
@@ -1554,7 +1552,7 @@ namespace SoftwareInventoryLib
                                         }
                                     }
                                 }
-                                avVersion = avVersion.Replace(" ", "");
+                                product.Version = avVersion = avVersion.Replace(" ", "");
                                 break;
                             }
                         case "VIPREAV":
@@ -1573,13 +1571,13 @@ namespace SoftwareInventoryLib
                             }
                         case "IMMUNET":
                             {
-                                avVersion = avVersion.Replace(" ", "");
+                                product.Version = avVersion = avVersion.Replace(" ", "");
                                 GetImmunetAVDefinition(out avFileDefinition, out avFileDefinitionDate);
                                 break;
                             }
                         case "VIROBOT":
                             {
-                                avVersion = avVersion.Replace(" ", "");
+                                product.Version = avVersion = avVersion.Replace(" ", "");
                                 GetHauriAVDefinition(out avFileDefinition, out avFileDefinitionDate);
                                 break;
                             }
@@ -1613,7 +1611,7 @@ namespace SoftwareInventoryLib
                                 {
                                     break;
                                 }
-                                avVersion = currentVersion;
+                                product.Version = avVersion = currentVersion;
                                 break;
                             }
                         case "WinDef4.0":
@@ -1726,7 +1724,7 @@ namespace SoftwareInventoryLib
                         case "CISCO6":
                             {
                                 GetCiscoVirusDefinitions(out avFileDefinition, out avFileDefinitionDate);
-                                avVersion = avVersion.Replace(" ", "");
+                                product.Version = avVersion = avVersion.Replace(" ", "");
                                 break;
                             }
                         case "CISCO8":
@@ -1754,11 +1752,11 @@ namespace SoftwareInventoryLib
                                 string buildNumber = _registryUtils.GetRegistryValueHKLMToString(@"Software\AhnLab\V3IS80", "FirstBuildNumber");
                                 if (buildNumber.Length > 0)
                                 {
-                                    avVersion = buildNumber;
+                                    product.Version = avVersion = buildNumber;
                                 }
                                 else
                                 {
-                                    avVersion = avVersion.Replace(" ", "");
+                                    product.Version = avVersion = avVersion.Replace(" ", "");
                                 }
                                 avFileDefinition = _registryUtils.GetRegistryValueHKLMToString(@"Software\AhnLab\V3IS80", "V3EngineDate");
                                 avFileDefinitionDate = _avUtils.GetTimeStampFromDirectory(_registryUtils.GetRegistryValueHKLMToString(@"Software\AhnLab\V3IS80", "InstallPath") + "ASC");
@@ -1772,6 +1770,10 @@ namespace SoftwareInventoryLib
                         case "AUTHAV":
                             {
                                 avVersion = _registryUtils.GetRegistryValueHKLMToString(@"Software\iolo\System Shield", "Version");
+                                if (!string.IsNullOrWhiteSpace(avVersion))
+                                {
+                                    product.Version = avVersion;
+                                }
                                 string avPath = Environment.GetEnvironmentVariable("ProgramFiles");
                                 avPath += @"\Common Files\Authentium\AntiVirus5\antivir.def";
                                 if (File.Exists(avPath))
@@ -1889,7 +1891,7 @@ namespace SoftwareInventoryLib
                                                        Convert.ToInt32(hexVersion.Substring(hexVersion.Length - 4), 16);
                                 }
                                 avFileDefinitionDate = _registryUtils.ConvertDWORDValueToDateUTC(path3, "VDefDate");
-                                avVersion = avVersion.Replace(" ", "");
+                                product.Version = avVersion = avVersion.Replace(" ", "");
                                 break;
                             }
                         case "BGAV":

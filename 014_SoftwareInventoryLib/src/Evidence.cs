@@ -6,9 +6,8 @@ namespace SoftwareInventoryLib
 {
     /// <summary>
     /// How an application was found: its files, uninstall keys, services, OS component name and
-    /// encryption detection. The file evidence (file records with signatures) belongs to the
-    /// inventory scans and the antivirus evidence to the antivirus detection; until that work
-    /// fills them those Add methods throw.
+    /// encryption and antivirus detection. The file evidence (file records with signatures)
+    /// belongs to the inventory scans; until that work fills it those Add methods throw.
     /// </summary>
     public class Evidence
     {
@@ -26,6 +25,7 @@ namespace SoftwareInventoryLib
         public ServiceEvidence Service { get; set; } = new ServiceEvidence();
         public OsComponentEvidence OsComponent { get; set; } = new OsComponentEvidence();
         public EncryptionEvidence Encryption { get; set; }
+        public AntivirusEvidence Antivirus { get; set; }
 
         public void AddRegistryEvidence(string key)
         {
@@ -78,7 +78,7 @@ namespace SoftwareInventoryLib
 
         public void AddAntivirusEvidence(string reportingPath)
         {
-            throw new NotImplementedException();
+            Antivirus = new AntivirusEvidence { ReportingPath = reportingPath };
         }
     }
 }

@@ -2,5 +2,6 @@ namespace SoftwareInventoryLib
 {
     public interface IOSInfo
     {
+        bool IsOperatingSystemBitlockerCapable();
     }
 }

@@ -1,5 +1,5 @@
 /* Stand-in for the service control manager calls of advapi32.dll (OpenSCManager, OpenService,
- * QueryServiceStatus, StartService, CloseServiceHandle), which Linux lacks. The services come
+ * QueryServiceStatus, StartService, EnumServicesStatusEx, CloseServiceHandle), which Linux lacks. The services come
  * from the "services" file of the stand-ins' data folder (stubdata.h), one service a line:
  *   name state start_type type binary_path display_name
  * e.g. "ccmexec stopped auto own C:\Windows\CCM\CcmExec.exe SMS Agent Host". StartService
@@ -11,7 +11,7 @@
 
 enum { SERVICE_STOPPED = 1, SERVICE_START_PENDING, SERVICE_STOP_PENDING, SERVICE_RUNNING,
        SERVICE_CONTINUE_PENDING, SERVICE_PAUSE_PENDING, SERVICE_PAUSED };
-enum { ERROR_SERVICE_ALREADY_RUNNING = 1056, ERROR_SERVICE_DISABLED = 1058,
+enum { ERROR_MORE_DATA = 234, ERROR_SERVICE_ALREADY_RUNNING = 1056, ERROR_SERVICE_DISABLED = 1058,
        ERROR_SERVICE_DOES_NOT_EXIST = 1060, ERROR_INVALID_HANDLE = 6 };
 
 typedef struct {
@@ -184,5 +184,98 @@ int CloseServiceHandle(void *handle)
     }
     h->magic = 0;
     free(h);
+    return 1;
+}
+
+typedef struct {
+    uint32_t dwServiceType;
+    uint32_t dwCurrentState;
+    uint32_t dwControlsAccepted;
+    uint32_t dwWin32ExitCode;
+    uint32_t dwServiceSpecificExitCode;
+    uint32_t dwCheckPoint;
+    uint32_t dwWaitHint;
+    uint32_t dwProcessId;
+    uint32_t dwServiceFlags;
+} SERVICE_STATUS_PROCESS;
+
+typedef struct {
+    uint16_t *lpServiceName;
+    uint16_t *lpDisplayName;
+    SERVICE_STATUS_PROCESS ServiceStatusProcess;
+} ENUM_SERVICE_STATUS_PROCESSW;
+
+/* Copies text as UTF-16 to *end and moves *end past it. */
+static uint16_t *widen(const char *text, uint8_t **end)
+{
+    uint16_t *out = (uint16_t *)*end;
+    size_t i = 0;
+    for (; text[i]; i++) out[i] = (unsigned char)text[i];
+    out[i] = 0;
+    *end += (i + 1) * sizeof(uint16_t);
+    return out;
+}
+
+/* Lists the services whose type is in serviceType (SERVICE_WIN32 0x30, SERVICE_DRIVER 0x0B) and
+ * whose state is in serviceState (1 active, 2 inactive, 3 all). Information level 0
+ * (SC_ENUM_PROCESS_INFO) only; the names follow the records in the buffer. A buffer too small
+ * fails with ERROR_MORE_DATA and the size needed, as Windows does. */
+int EnumServicesStatusExW(void *manager, int infoLevel, uint32_t serviceType, uint32_t serviceState,
+                          uint8_t *services, uint32_t bufSize, uint32_t *bytesNeeded,
+                          uint32_t *servicesReturned, uint32_t *resumeHandle, const uint16_t *groupName)
+{
+    char line[4096], display[4096];
+    char *f[STUB_MAX_FIELDS];
+    size_t total = 0, size = 0;
+    uint8_t *end = NULL;
+    if (!manager || ((stub_handle *)manager)->magic != STUB_HANDLE_MAGIC || infoLevel != 0) {
+        errno = ERROR_INVALID_HANDLE;
+        return 0;
+    }
+    *servicesReturned = 0;
+    if (resumeHandle) *resumeHandle = 0;
+    /* The first pass counts and sizes; the second, when the buffer holds them, fills it. */
+    for (int pass = 0; pass < 2; pass++) {
+        size_t count = 0;
+        int n;
+        FILE *file = stub_open("services", "r");
+        if (!file) break;
+        while ((n = stub_next_record(file, line, sizeof line, f)) >= 0) {
+            int state = state_value(n > 1 ? f[1] : "stopped");
+            uint32_t type = type_value(n > 3 ? f[3] : "own");
+            if (!(type & serviceType) || !((state == SERVICE_STOPPED ? 2 : 1) & serviceState)) continue;
+            display[0] = 0;
+            for (int i = 5; i < n; i++) {
+                size_t used = strlen(display);
+                snprintf(display + used, sizeof display - used, "%s%s", i > 5 ? " " : "", f[i]);
+            }
+            if (!display[0]) snprintf(display, sizeof display, "%s", f[0]);
+            if (pass == 0) {
+                size += sizeof(ENUM_SERVICE_STATUS_PROCESSW) + (strlen(f[0]) + strlen(display) + 2) * sizeof(uint16_t);
+            } else {
+                ENUM_SERVICE_STATUS_PROCESSW *e = (ENUM_SERVICE_STATUS_PROCESSW *)services + count;
+                memset(e, 0, sizeof *e);
+                e->lpServiceName = widen(f[0], &end);
+                e->lpDisplayName = widen(display, &end);
+                e->ServiceStatusProcess.dwServiceType = type;
+                e->ServiceStatusProcess.dwCurrentState = (uint32_t)state;
+            }
+            count++;
+        }
+        fclose(file);
+        if (pass == 0) {
+            total = count;
+            if (size > bufSize || !services) {
+                *bytesNeeded = (uint32_t)size;
+                if (size == 0) return 1;
+                errno = ERROR_MORE_DATA;
+                return 0;
+            }
+            end = services + total * sizeof(ENUM_SERVICE_STATUS_PROCESSW);
+        } else {
+            *servicesReturned = (uint32_t)count;
+        }
+    }
+    *bytesNeeded = 0;
     return 1;
 }
