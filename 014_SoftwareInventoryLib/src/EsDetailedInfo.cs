@@ -12,7 +12,7 @@ namespace SoftwareInventoryLib
     /// Detects encryption products from the drivers WMI lists, the running processes and the
     /// services and devices of the service control manager, by the names in GlobalEncDefinition's
     /// driver and process lists. Every finding carries its product's name and version and what
-    /// found it; a full scan also fills its state, hardware encryption, algorithm and key size (a
+    /// found it; a full scan also fills its state (where it is seen), hardware encryption, algorithm and key size (a
     /// change scan only matches findings against the evidence it has).
     /// </summary>
     public class EsDetailedInfo : IEsDetailedInfo
@@ -130,7 +130,7 @@ namespace SoftwareInventoryLib
                 {
                     string path = _registryUtils.GetRegistryValueHKLMToString(@"SYSTEM\CurrentControlSet\Services\" + name, "ImagePath");
                     bool hw = tcgSupport && (isDriver ? GlobalEncDefinition.stringSupportedDriversHW : GlobalEncDefinition.stringSupportedProcessesHW).Contains(name, StringComparer.OrdinalIgnoreCase);
-                    products.Add(NewProduct(name, item.c.DisplayName, item.by, path, item.c.Status.ToString(), hw));
+                    products.Add(NewProduct(name, item.c.DisplayName, item.by, path, null, hw));
                 }
             }
         }

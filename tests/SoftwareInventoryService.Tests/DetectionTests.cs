@@ -1,150 +1,149 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Ixbeza.Common;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using SoftwareInventoryLib;
 using Xunit;
-
-// The detection tests point the stand-ins' environment at folders of their own.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using static SoftwareInventoryService.Tests.ScanTests;
 
 namespace SoftwareInventoryService.Tests
 {
     /// <summary>
-    /// Antivirus and encryption detection as the scans run it: WMI answers from a data folder of
-    /// the tests, the services from the advapi32 stand-in's file, the vendors' keys from the
-    /// tests' registry (the one ServiceTests sets up).
+    /// Antivirus and encryption detection in the scans, on a seeded machine: Security Center's
+    /// products and the disk in WMI data of the tests, the vendors' registry keys and files, a
+    /// service of the advapi32 stand-in and a running process named as an encryption agent.
     /// </summary>
     public class DetectionTests : IDisposable
     {
-        readonly string data = Path.Combine(Path.GetTempPath(), "sng-detect-" + Guid.NewGuid().ToString("N"));
-        readonly List<Process> started = new List<Process>();
+        const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        static readonly string Folder = Path.Combine(ServiceTests.Root, "detect");
+        readonly Process agent;
+
+        static DetectionTests()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(ServiceTests).TypeHandle);
+        }
 
         public DetectionTests()
         {
-            RuntimeHelpers.RunClassConstructor(typeof(ServiceTests).TypeHandle);
-            Environment.SetEnvironmentVariable("SECURITY_WMI_DATA", data);
-            Environment.SetEnvironmentVariable("SECURITY_STUB_DATA", data);
-            Wmi(@"root\cimv2\Win32_DiskDrive", "[{\"DeviceID\": \"\\\\\\\\.\\\\PHYSICALDRIVE0\", \"Model\": \"TEST DISK 512\", \"FirmwareRevision\": \"FW01\"}]");
-            Wmi(@"root\cimv2\Win32_PhysicalMedia", "[{\"Tag\": \"\\\\\\\\.\\\\PHYSICALDRIVE0\", \"SerialNumber\": \"SN 42\"}]");
-            Wmi(@"root\cimv2\Win32_SystemDriver", "[{\"Name\": \"disk\", \"DisplayName\": \"Disk Driver\", \"PathName\": \"C:\\\\Windows\\\\system32\\\\drivers\\\\disk.sys\", \"State\": \"Running\"}]");
-            Wmi(@"root\cimv2\Win32_OperatingSystem", "[{\"Version\": \"10.0.19045\", \"OperatingSystemSKU\": {\"UInt32\": 4}, \"ProductType\": {\"UInt32\": 1}}]");
-            foreach (var field in new[] { "sHDDModel", "sHDDFirmwareRev", "sHDDSerialNumber" })
-            {
-                typeof(GlobalEncDefinition).GetField(field).SetValue(null, "");
-            }
+            Directory.CreateDirectory(Constants.ComponentPath);
+            Environment.SetEnvironmentVariable("SECURITY_WMI_DATA", Path.Combine(Folder, "wmi"));
+            Wmi(@"cimv2\Win32_DiskDrive", new { DeviceID = @"\\.\PHYSICALDRIVE0", Model = "TEST DISK 512", FirmwareRevision = "FW01" });
+            Wmi(@"cimv2\Win32_PhysicalMedia", new { Tag = @"\\.\PHYSICALDRIVE0", SerialNumber = "SN 42" });
+            Wmi(@"cimv2\Win32_SystemDriver", new { Name = "disk", DisplayName = "Disk Driver", State = "Running" });
+            Wmi(@"SecurityCenter2\AntivirusProduct",
+                new { displayName = "ESET Endpoint Antivirus", versionNumber = "9.1", productState = 266240, pathToSignedProductExe = Seed(@"eset\egui.exe"), pathToSignedReportingExe = Seed(@"eset\ekrn.exe") },
+                new { displayName = "Sentinel Agent", versionNumber = "23.1.2.400", productState = 397312, pathToSignedProductExe = Seed(@"s1\SentinelUI.exe"), pathToSignedReportingExe = Seed(@"s1\SentinelAgent.exe") });
+            Seed(@"eset\Updfiles\lastupd.ver");
+            Key(Registry.LocalMachine, @"Software\ESET\ESET Security\CurrentVersion\Info", "ProductVersion", "9.1.2051.0", "ScannerVersion", "27400 (20230612)",
+                "AppDataDir", Path.Combine(Folder, "eset") + Path.DirectorySeparatorChar);
+            Key(Registry.LocalMachine, Uninstall + @"\ESET Security", "DisplayName", "ESET Endpoint Antivirus", "UninstallString", "eset-uninstall.exe");
+            Key(Registry.LocalMachine, Uninstall + @"\SGEasy", "DisplayName", "SafeGuard Easy", "DisplayVersion", "4.60.1", "UninstallString", "sge-uninstall.exe");
+            Key(Registry.LocalMachine, @"SOFTWARE\Utimaco\SGEasy", "Version", "4.60.1");
+            Key(Registry.LocalMachine, @"Software\Dell\Dell Data Protection", "ProductVersion", "10.2.0");
+            Key(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\QuasaliaSngSvc");
+            Key(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
+            File.WriteAllText(Path.Combine(ServiceTests.Root, "data", "services"), $"SgeCtl running auto own {Seed(@"sge\SgeCtl.exe")} SafeGuard Easy Control\n");
+            // A copy of a program, run under the process name of an encryption product's agent.
+            File.Copy("/bin/sleep", Seed("DPAgent"), true);
+            agent = Process.Start(new ProcessStartInfo(Path.Combine(Folder, "DPAgent"), "120") { UseShellExecute = false });
+            ServiceTests.WritePolicy("{\"EnableRealTimeProtection\": true, \"EnableEncryption\": true, \"IncludeFileEvidence\": true}");
         }
 
         public void Dispose()
         {
-            started.ForEach(p => { p.Kill(); p.WaitForExit(); });
-            Directory.Delete(data, true);
-        }
-
-        void Wmi(string classPath, string json)
-        {
-            string file = Path.Combine(data, "wmi", classPath.Replace('\\', Path.DirectorySeparatorChar) + ".json");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, json);
-            Environment.SetEnvironmentVariable("SECURITY_WMI_DATA", Path.Combine(data, "wmi"));
-        }
-
-        static void SetValue(string key, string name, string value)
-        {
-            using (var k = Registry.LocalMachine.CreateSubKey(key))
+            if (!agent.HasExited)
             {
-                k.SetValue(name, value);
+                agent.Kill();
             }
+            agent.WaitForExit();
+            Environment.SetEnvironmentVariable("SECURITY_WMI_DATA", null);
+            foreach (var folder in new[] { Constants.OutboxPath, Constants.TempPath, Folder })
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+            File.Delete(Path.Combine(Constants.ComponentPath, "LastScan.json"));
+            Registry.LocalMachine.DeleteSubKeyTree(Uninstall, false);
         }
 
         /// <summary>
-        /// A copy of a program under the process name an encryption product's agent has.
+        /// An empty file under the test's folder; returns its path.
         /// </summary>
-        void StartProcess(string name)
+        static string Seed(string file)
         {
-            string exe = Path.Combine(data, name);
-            File.Copy("/bin/sleep", exe);
-            started.Add(Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false }));
+            string path = Path.Combine(Folder, file.Replace('\\', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "");
+            return path;
         }
 
-        /// <summary>
-        /// The classes Program registers, each interface of the service's libraries to its one class.
-        /// </summary>
-        static T Resolve<T>()
+        static void Wmi(string classPath, params object[] instances)
         {
-            var container = new SimpleContainer();
-            container.Register<ILogService>(new SngLogService());
-            var register = typeof(SimpleContainer).GetMethods().Single(m => m.Name == "Register" && m.GetGenericArguments().Length == 2);
-            var classes = new[] { typeof(PolicyConfig), typeof(RegistryUtils), typeof(Ixbeza.Compression.CompressionUtils) }
-                .SelectMany(a => a.Assembly.GetTypes()).Where(t => t.IsClass && t.IsPublic && !t.IsAbstract).ToList();
-            foreach (var group in classes.SelectMany(c => c.GetInterfaces().Select(i => new { i, c })).GroupBy(p => p.i).Where(g => g.Count() == 1 && g.Key != typeof(ILogService)))
-            {
-                register.MakeGenericMethod(group.Key, group.Single().c).Invoke(container, new object[] { ContainerLifestyles.Singleton });
-            }
-            return container.Resolve<T>();
+            Seed(@"wmi\root\" + classPath + ".json");
+            File.WriteAllText(Path.Combine(Folder, "wmi", "root", classPath.Replace('\\', Path.DirectorySeparatorChar) + ".json"), JArray.FromObject(instances).ToString());
         }
 
-        static Application App(string name)
+        static JObject App(JObject payload, string name)
         {
-            var app = new Application(new SngLogService(), new HashUtils(), null) { Name = name, IsVisible = true };
-            app.Evidence.FileSystem = new FileSystemEvidence();
-            return app;
+            return (JObject)payload["applications"].Single(a => (string)a["name"] == name);
         }
 
         [Fact]
-        public void EncryptionFullScan_FindsAProductByItsServiceAndOneByItsProcess_WithVersionsAndDisk()
+        public void FullScan_AttachesAntivirusAndEncryptionToTheirApplications_AndAddsApplicationsForProductsNoneMatches()
         {
-            File.WriteAllText(Path.Combine(data, "services"), "SgeCtl running auto own C:\\SGEasy\\SgeCtl.exe SafeGuard Easy Control\nspooler running auto own C:\\Windows\\spoolsv.exe Print Spooler\n");
-            SetValue(@"SOFTWARE\Utimaco\SGEasy", "Version", "4.60.1");
-            SetValue(@"Software\Dell\Dell Data Protection", "ProductVersion", "10.2.0");
-            StartProcess("DPAgent");
-            var payload = new ApplicationPayload();
-            payload.Applications.Add(App("SafeGuard Easy"));
-            payload.Applications.Add(App("Dell Encryption"));
+            RunProgram("fullscan");
 
-            Assert.True(Resolve<IEncryptionScanner>().ScanAndReportEncryption(payload, new Dictionary<string, SignInfo>(), new Dictionary<string, ServiceDetails>()));
+            var payload = ReadPayload(Assert.Single(Payloads()));
+            var eset = App(payload, "ESET Endpoint Antivirus");
+            Assert.Equal("9.1.2051.0", (string)eset["version"]);
+            Assert.Equal(new[] { "27400 (20230612)", "266240", "AVP200" }, new[] { "defFile", "status", "errorCode" }.Select(p => (string)eset["antivirus"][p]));
+            Assert.NotEqual("", (string)eset["antivirus"]["defDate"]);
+            var sentinel = App(payload, "Sentinel Agent");
+            Assert.Equal(new[] { "SentinelOne Inc", "23.1.2.400", "AVP200" }, new[] { (string)sentinel["publisher"], (string)sentinel["version"], (string)sentinel["antivirus"]["errorCode"] });
+            Assert.Equal(Path.Combine(Folder, "s1", "SentinelAgent.exe"), (string)sentinel["evidence"]["antivirus"]["reportingPath"]);
 
-            var byService = payload.Applications[0].Encryption;
-            Assert.Equal(new[] { "service", "SgeCtl", "4.60.1", "Running" }, new[] { byService.DetectedBy, byService.DetectedValue, byService.Ver, byService.Status });
-            var byProcess = payload.Applications[1].Encryption;
-            Assert.Equal(new[] { "process", "DPAgent", "10.2.0", "Running" }, new[] { byProcess.DetectedBy, byProcess.DetectedValue, byProcess.Ver, byProcess.Status });
-            Assert.Equal(Path.Combine(data, "DPAgent"), byProcess.PathNames.Single());
-            Assert.Equal(new[] { "TEST DISK 512", "FW01", "SN42" }, new[] { byProcess.HDDDescription, byProcess.HDDFirmware, byProcess.HDDSerialNumber });
-            Assert.Equal("No", byProcess.HWEncryption);
+            var safeGuard = App(payload, "SafeGuard Easy")["encryption"];
+            Assert.Equal(new[] { "TEST DISK 512", "FW01", "SN42", "No" }, new[] { "hddDescription", "hddFirmware", "hddSerialNumber", "hwEncryption" }.Select(p => (string)safeGuard[p]));
+            var dell = App(payload, "Dell Encryption");
+            Assert.Equal(new[] { "Dell", "10.2.0", "Running" }, new[] { (string)dell["publisher"], (string)dell["version"], (string)dell["encryption"]["status"] });
+            Assert.Equal("DPAgent", (string)dell["evidence"]["encryption"]["process"]);
+        }
+
+        [Fact]
+        public void ChangeScan_FindsTheEncryptionProductsAgain_AndScansAnewWhenOneHasGone()
+        {
+            RunProgram("fullscan");
+            var first = Assert.Single(Payloads());
+
+            RunProgram("changescan");
+            Assert.Equal(new[] { first }, Payloads());
+
+            agent.Kill();
+            agent.WaitForExit();
+            RunProgram("changescan");
+
+            var second = ReadPayload(Assert.Single(Payloads().Except(new[] { first })));
+            Assert.DoesNotContain("Dell Encryption", second["applications"].Select(a => (string)a["name"]));
+            Assert.NotNull(App(second, "SafeGuard Easy")["encryption"]);
         }
 
         [Fact]
         public void EncryptionScan_FindsAVeraCryptDevice_AndReportsTheDriverItCannotAsk()
         {
-            File.WriteAllText(Path.Combine(data, "services"), "veracrypt running system kernel C:\\Windows\\System32\\drivers\\veracrypt.sys VeraCrypt\n");
-            SetValue(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeraCrypt", "DisplayVersion", "1.26.7");
+            File.WriteAllText(Path.Combine(ServiceTests.Root, "data", "services"), "veracrypt running system kernel C:\\Windows\\System32\\drivers\\veracrypt.sys VeraCrypt\n");
+            Key(Registry.LocalMachine, Uninstall + @"\VeraCrypt", "DisplayVersion", "1.26.7");
 
-            var product = Resolve<IEncryptionParser>().GetAllEncryptionProduct(false, ScanTypes.Full).Single();
+            var product = ServiceTests.BuildContainer(new SngLogService()).Resolve<IEncryptionParser>().GetAllEncryptionProduct(false, ScanTypes.Full)
+                .Single(p => p.DetectedBy == "device");
 
-            Assert.Equal(new[] { "VeraCrypt", "1.26.7", "device", "veracrypt" }, new[] { product.Name, product.Ver, product.DetectedBy, product.DetectedValue });
-            Assert.Equal("N/A", product.Algorithm);
+            Assert.Equal(new[] { "VeraCrypt", "1.26.7", "veracrypt", "N/A" }, new[] { product.Name, product.Ver, product.DetectedValue, product.Algorithm });
             Assert.Equal("The driver gave no boot drive properties", product.ErrorString);
-        }
-
-        [Fact]
-        public void EncryptionChangeScan_FlagsTheApplicationWhoseEvidenceNamesTheFinding()
-        {
-            File.WriteAllText(Path.Combine(data, "services"), "SgeCtl running auto own C:\\SGEasy\\SgeCtl.exe SafeGuard Easy Control\n");
-            var known = App("SafeGuard Easy");
-            known.Evidence.AddEncryptionEvidence("service", "SgeCtl");
-            var other = App("SafeGuard Easy");
-            other.Evidence.AddEncryptionEvidence("process", "SgeCtl");
-            var payload = new ApplicationPayload();
-            payload.Applications.AddRange(new[] { known, other });
-
-            Assert.True(Resolve<IEncryptionScanner>().EncryptionChangeScan(payload));
-
-            Assert.True(known.QuickScanFound);
-            Assert.False(other.QuickScanFound);
         }
     }
 }
