@@ -47,10 +47,10 @@ namespace SoftwareInventoryService.Tests
             Key(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\QuasaliaSngSvc");
             Key(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
             File.WriteAllText(Path.Combine(ServiceTests.Root, "data", "services"), $"SgeCtl running auto own {Seed(@"sge\SgeCtl.exe")} SafeGuard Easy Control\n");
+            ServiceTests.WritePolicy("{\"EnableRealTimeProtection\": true, \"EnableEncryption\": true, \"IncludeFileEvidence\": true}");
             // A copy of a program, run under the process name of an encryption product's agent.
             File.Copy("/bin/sleep", Seed("DPAgent"), true);
             agent = Process.Start(new ProcessStartInfo(Path.Combine(Folder, "DPAgent"), "120") { UseShellExecute = false });
-            ServiceTests.WritePolicy("{\"EnableRealTimeProtection\": true, \"EnableEncryption\": true, \"IncludeFileEvidence\": true}");
         }
 
         public void Dispose()
