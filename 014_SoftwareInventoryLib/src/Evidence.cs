@@ -7,8 +7,7 @@ namespace SoftwareInventoryLib
 {
     /// <summary>
     /// How an application was found: its files, uninstall keys, services, OS component name,
-    /// encryption detection and Store package manifest. The antivirus evidence belongs to the
-    /// antivirus detection; until that work fills it AddAntivirusEvidence throws.
+    /// encryption and antivirus detection and Store package manifest.
     /// </summary>
     public class Evidence
     {
@@ -26,6 +25,7 @@ namespace SoftwareInventoryLib
         public ServiceEvidence Service { get; set; } = new ServiceEvidence();
         public OsComponentEvidence OsComponent { get; set; } = new OsComponentEvidence();
         public EncryptionEvidence Encryption { get; set; }
+        public AntivirusEvidence Antivirus { get; set; }
         public AppxManifestEvidence AppxManifest { get; set; }
 
         public void AddRegistryEvidence(string key)
@@ -118,7 +118,7 @@ namespace SoftwareInventoryLib
 
         public void AddAntivirusEvidence(string reportingPath)
         {
-            throw new NotImplementedException();
+            Antivirus = new AntivirusEvidence { ReportingPath = reportingPath };
         }
     }
 }

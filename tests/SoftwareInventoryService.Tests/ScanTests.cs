@@ -68,7 +68,7 @@ namespace SoftwareInventoryService.Tests
             Registry.Users.DeleteSubKeyTree("S-1-5-21-1001", false);
         }
 
-        static void Key(Microsoft.Win32.RegistryKey hive, string path, params object[] nameValues)
+        internal static void Key(Microsoft.Win32.RegistryKey hive, string path, params object[] nameValues)
         {
             using (var key = hive.CreateSubKey(path))
             {
@@ -97,17 +97,17 @@ namespace SoftwareInventoryService.Tests
                 "<Applications><Application Id=\"App\" Executable=\"Notes.exe\" /></Applications></Package>");
         }
 
-        static void RunProgram(string command)
+        internal static void RunProgram(string command)
         {
             typeof(ServiceMain).Assembly.EntryPoint.Invoke(null, new object[] { new[] { command } });
         }
 
-        static string[] Payloads()
+        internal static string[] Payloads()
         {
             return Directory.Exists(Constants.OutboxPath) ? Directory.GetFiles(Constants.OutboxPath, "*.zip").OrderBy(f => f).ToArray() : new string[0];
         }
 
-        static JObject ReadPayload(string zip)
+        internal static JObject ReadPayload(string zip)
         {
             var logger = new SngLogService();
             return JObject.Parse(new CompressionUtils(logger, new FileSystemUtils(logger)).DecompressZipEntryToString(zip));
