@@ -75,8 +75,11 @@ namespace SoftwareInventoryService
             // before ServiceMain is built.
             ServiceMain service = container.Resolve<ServiceMain>();
             // UserInteractive is true when launched from a console rather than by the service
-            // control manager; Mono reports false there too, so a typed command also counts.
-            if (Environment.UserInteractive || args.Length > 0)
+            // control manager; Mono reports false there too, so a typed command also counts, and so
+            // does a start by plain mono rather than by mono-service (which stands in for the
+            // service control manager).
+            bool monoConsole = Type.GetType("Mono.Runtime") != null && !Environment.GetCommandLineArgs()[0].EndsWith("mono-service.exe", StringComparison.OrdinalIgnoreCase);
+            if (Environment.UserInteractive || args.Length > 0 || monoConsole)
             {
                 logger.SetLogLevel(LogLevel.Debug);
                 service.DebugService(args);

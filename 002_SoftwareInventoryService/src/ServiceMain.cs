@@ -517,11 +517,13 @@ namespace SoftwareInventoryService
 
         /// <summary>
         /// ServiceName identifies this service to the service control manager and must match the
-        /// installed name.
+        /// installed name. The service asks for session changes (usage monitoring) and shutdown.
         /// </summary>
         void InitializeComponent()
         {
             ServiceName = "GalneDex";
+            CanHandleSessionChangeEvent = true;
+            CanShutdown = true;
         }
     }
 }

@@ -395,11 +395,17 @@ namespace SoftwareInventoryLib
             return map;
         }
 
-        // Win32_Process.CreationDate is a CIM datetime (yyyyMMddHHmmss.ffffff±UUU).
+        // Win32_Process.CreationDate is a CIM datetime (yyyyMMddHHmmss.ffffff±UUU), or the local
+        // DateTime that WMIUtils has already made of it.
         // Convert through ManagementDateTimeConverter and pin to UTC. Never throws.
         public static bool TryParseWmiUtcStartTime(object rawCreationDate, out DateTime utc)
         {
             utc = default(DateTime);
+            if (rawCreationDate is DateTime converted)
+            {
+                utc = converted.ToUniversalTime();
+                return true;
+            }
             string text = rawCreationDate != null ? rawCreationDate.ToString() : null;
             if (string.IsNullOrEmpty(text))
             {

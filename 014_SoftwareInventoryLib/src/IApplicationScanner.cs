@@ -8,5 +8,6 @@ namespace SoftwareInventoryLib
         ScanTypes CheckIfScanIsDue();
         bool Scan(ScanTypes scanType);
         bool IsLastFullPayloadCorrelated();
+        Application GetRegisteredApplication(string executablePath);
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace SoftwareInventoryLib
 {
     public interface IApplicationWatcher
@@ -7,5 +10,6 @@ namespace SoftwareInventoryLib
         bool EnableHasRunActive { get; }
         void Start();
         void Stop();
+        void CollectMetrics(Action<IEnumerable<ApplicationMetric>> collect);
     }
 }

@@ -14,5 +14,6 @@ namespace SoftwareInventoryLib
         string ComputeApplicationsHash(IApplicationPayload payload);
         bool LoadHasRunDataFile(string path, HasRunData hasRunData);
         bool SaveHasRunDataFile(string path, HasRunData hasRunData);
+        bool QueueUsagePayload(string payloadName, ApplicationUsagePayload payload);
     }
 }

@@ -116,14 +116,85 @@ namespace SoftwareInventoryLib
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Reads HasRunData.json (path to record) into hasRunData's dictionary, replacing what it
+        /// held; false when there is no file or it cannot be read, and the dictionary stays as it
+        /// was.
+        /// </summary>
         public bool LoadHasRunDataFile(string path, HasRunData hasRunData)
         {
-            throw new NotImplementedException();
+            if (!_fileSystemUtils.FileExists(path))
+            {
+                _logger.Log(LogLevel.Debug, "LoadHasRunDataFile: no has-run file " + path);
+                return false;
+            }
+            try
+            {
+                var loaded = JsonConvert.DeserializeObject<Dictionary<string, HasRunRecord>>(_fileSystemUtils.FileReadAllText(path));
+                if (loaded == null)
+                {
+                    return false;
+                }
+                hasRunData.HasRunDict.Clear();
+                foreach (var entry in loaded)
+                {
+                    hasRunData.HasRunDict[entry.Key] = entry.Value;
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                _logger.Log(LogLevel.Error, "LoadHasRunDataFile: failed to read " + path + ": " + e.Message);
+                return false;
+            }
         }
 
+        /// <summary>
+        /// Writes hasRunData's dictionary to path (only HasRun of each record is persisted).
+        /// </summary>
         public bool SaveHasRunDataFile(string path, HasRunData hasRunData)
         {
-            throw new NotImplementedException();
+            try
+            {
+                var json = JsonConvert.SerializeObject(hasRunData.HasRunDict, Formatting.Indented);
+                return _fileSystemUtils.FileWriteAtomic(path, System.Text.Encoding.UTF8.GetBytes(json));
+            }
+            catch (Exception e)
+            {
+                _logger.Log(LogLevel.Error, "SaveHasRunDataFile: failed to write " + path + ": " + e.Message);
+                return false;
+            }
+        }
+    
+
+        /// <summary>
+        /// Queues a usage payload ("app_usage", "uregistered_apps"): written into Temp as
+        /// payloadName_ticks.json, then compressed and moved to the Outbox with its metadata header,
+        /// so CleanupPendingPayloads(payloadName) finds it there.
+        /// </summary>
+        public bool QueueUsagePayload(string payloadName, ApplicationUsagePayload payload)
+        {
+            try
+            {
+                EnsureTempExists();
+                var now = DateTime.UtcNow;
+                var payloadFile = Path.Combine(Constants.TempPath, payloadName + "_" + now.Ticks + ".json");
+                if (!_fileSystemUtils.FileWrite(payloadFile, JsonConvert.SerializeObject(payload, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore })))
+                {
+                    return false;
+                }
+                var metadata = new MetadataHeaders { Component = "SNG", Version = Constants.AssemblyVersion, PayloadSchemaVersion = payload.PayloadSchemaVersion, ContainsAppData = payload.Applications.Count > 0, ScanTimeUtc = now, SubFeature = payloadName };
+                var headers = new Dictionary<string, string>
+                {
+                    { "X-NG-metadata", JsonConvert.SerializeObject(metadata, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DateFormatHandling = DateFormatHandling.IsoDateFormat }) }
+                };
+                return CompressAndMoveToOutbox(payloadFile, headers);
+            }
+            catch (Exception e)
+            {
+                _logger.Log(LogLevel.Error, "QueueUsagePayload: failed to queue " + payloadName + ": " + e.Message);
+                return false;
+            }
         }
     }
 }

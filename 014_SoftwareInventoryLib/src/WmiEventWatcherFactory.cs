@@ -1,8 +1,8 @@
 namespace SoftwareInventoryLib
 {
     /// <summary>
-    /// Makes WMI event watchers. Nothing calls it yet; the usage monitoring gives it its members
-    /// if it watches process starts through WMI events.
+    /// Makes WMI event watchers. Program registers it, but nothing calls it: the application
+    /// watcher follows the processes by looking at them each interval.
     /// </summary>
     public class WmiEventWatcherFactory : IWmiEventWatcherFactory
     {

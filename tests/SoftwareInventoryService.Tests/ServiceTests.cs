@@ -56,7 +56,7 @@ namespace SoftwareInventoryService.Tests
         /// <summary>
         /// The graph Program builds: each interface of the service's libraries to its one class.
         /// </summary>
-        static ServiceMain BuildService(ILogService logger)
+        internal static ServiceMain BuildService(ILogService logger)
         {
             var container = new SimpleContainer();
             container.Register<ILogService>(logger);

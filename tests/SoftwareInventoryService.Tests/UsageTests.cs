@@ -1,0 +1,162 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.ServiceProcess;
+using System.Threading;
+using Ixbeza.Common;
+using SoftwareInventoryLib;
+using Xunit;
+
+// The usage tests share the service tests' component folder, registry and stand-in data.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SoftwareInventoryService.Tests
+{
+    /// <summary>
+    /// Application usage, has-run and unregistered applications, through the service's graph on
+    /// the component folder of ServiceTests.
+    /// </summary>
+    public class UsageTests : IDisposable
+    {
+        static UsageTests()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(ServiceTests).TypeHandle);
+        }
+
+        readonly StringWriter console = new StringWriter();
+        readonly TextWriter oldConsole = Console.Out;
+        Process started;
+
+        public UsageTests()
+        {
+            Directory.CreateDirectory(Constants.ComponentPath);
+            Console.SetOut(console);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(oldConsole);
+            if (started != null && !started.HasExited)
+            {
+                started.Kill();
+            }
+        }
+
+        class Clock : IDateTimeUtils
+        {
+            public DateTime Now = new DateTime(2026, 12, 14, 9, 5, 0, DateTimeKind.Utc);
+            public DateTime CurrentTimeUtc => Now;
+            public DateTime CurrentTimeLocal => Now.ToLocalTime();
+            public DateTime LastSystemBootTimeUtc => Now;
+            public string GetDateTimeIso8601(DateTime date_time) => throw new NotImplementedException();
+            public string GetDateTimeIso8601(DateTime date_time, System.Globalization.CultureInfo ci) => throw new NotImplementedException();
+        }
+
+        static T FieldOf<T>(ServiceMain service, string name)
+        {
+            return (T)typeof(ServiceMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+        }
+
+        /// <summary>
+        /// The service with the policy read; a copy of sleep as an executable of its own folder.
+        /// </summary>
+        ServiceMain ServiceWithPolicy(string policyJson)
+        {
+            File.WriteAllText(Constants.ComponentPolicyPath, policyJson);
+            var service = ServiceTests.BuildService(new SngLogService());
+            FieldOf<IPolicyConfig>(service, "_policyConfig").CheckForUpdatedPolicy();
+            return service;
+        }
+
+        string StartExecutable(string folder)
+        {
+            var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(Constants.ComponentPath, folder)).FullName, "tool.exe");
+            File.Copy("/bin/sleep", exe, true);
+            started = Process.Start(exe, "30");
+            return exe;
+        }
+
+        static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void Monitor_SumsAnHourOfTwoMetricsIntoOneSummary()
+        {
+            var logger = new SngLogService();
+            var clock = new Clock();
+            var processUtils = new ProcessUtils(logger);
+            var sessions = new SessionManagement(logger);
+            var app = new Application(logger, new HashUtils(), null) { Name = "Demo" };
+            int pid = Process.GetCurrentProcess().Id;
+            var monitor = new ApplicationMonitor(logger, null, null, null, clock);
+            var hour = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Local);
+
+            var main = new ApplicationMetric(logger, processUtils, clock, sessions, "demo.exe", pid, 1, "c:\\demo\\demo.exe", app, "WORKGROUP\\alice", true);
+            clock.Now = clock.Now.AddSeconds(10);
+            var helper = new ApplicationMetric(logger, processUtils, clock, sessions, "helper.exe", pid, 1, "c:\\demo\\helper.exe", app, "WORKGROUP\\alice", true);
+            clock.Now = clock.Now.AddSeconds(20);
+            main.UpdateMetrics();
+            helper.UpdateMetrics();
+            monitor.AddUsage(hour, new[] { main, helper });
+
+            main.ResetMetricTimes();
+            helper.ResetMetricTimes();
+            clock.Now = clock.Now.AddSeconds(15);
+            main.UpdateMetrics();
+            helper.UpdateMetrics();
+            monitor.AddUsage(hour, new[] { main, helper });
+
+            var report = ((ApplicationUsagePayload)typeof(ApplicationMonitor).GetField("_usagePayload", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).AppUsageReport;
+            var entry = Assert.Single(Assert.Single(report).Usage);
+            Assert.Equal(app.Id, entry.AppId);
+            Assert.Equal("WORKGROUP\\alice", entry.User);
+            Assert.Equal(45, entry.TotalSecs);
+            Assert.Equal(new[] { 45.0, 35.0 }, entry.Executables.Select(e => e.TotalSecs));
+            Assert.All(entry.Executables, e => Assert.Equal(2, e.NumSamples));
+        }
+
+        [Fact]
+        public void SessionLock_ReachesTheMonitor()
+        {
+            var service = ServiceWithPolicy("{\"EnableApplicationUsage\": true}");
+            Assert.True(service.CanHandleSessionChangeEvent);
+            Assert.True(service.CanShutdown);
+            var change = (SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription), BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new object[] { SessionChangeReason.SessionLock, 1 }, null);
+
+            typeof(ServiceMain).GetMethod("OnSessionChange", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { change });
+
+            Assert.Contains("Info: ApplicationMonitor: session change SessionLocked", console.ToString());
+            Assert.DoesNotContain("failed", console.ToString());
+        }
+
+        [Fact]
+        public void Watcher_MarksAnExecutableAsRunOnceItsProcessIsSeen()
+        {
+            var service = ServiceWithPolicy("{\"EnableHasRun\": true, \"ApplicationMetricIntervalMs\": 200}");
+            var hasRunData = FieldOf<HasRunData>(service, "_hasRunData");
+            var watcher = FieldOf<IApplicationWatcher>(service, "_applicationWatcher");
+            var exe = StartExecutable("hasrun");
+            hasRunData.HasRunDataAddOrUpdate(exe.ToLower(), false);
+
+            watcher.Start();
+            try
+            {
+                WaitFor(() => hasRunData.HasRunDataTryGet(exe, out HasRunRecord record) && record.HasRun);
+                WaitFor(() => File.ReadAllText(Path.Combine(Constants.ComponentPath, "HasRunData.json")).Contains("\"HasRun\": true"));
+            }
+            finally
+            {
+                watcher.Stop();
+            }
+        }
+    }
+}
