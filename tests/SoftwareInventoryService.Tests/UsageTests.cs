@@ -10,14 +10,11 @@ using Ixbeza.Common;
 using SoftwareInventoryLib;
 using Xunit;
 
-// The usage tests share the service tests' component folder, registry and stand-in data.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace SoftwareInventoryService.Tests
 {
     /// <summary>
     /// Application usage, has-run and unregistered applications, through the service's graph on
-    /// the component folder of ServiceTests.
+    /// the component folder, registry and stand-in data of ServiceTests.
     /// </summary>
     public class UsageTests : IDisposable
     {
@@ -65,8 +62,8 @@ namespace SoftwareInventoryService.Tests
         /// </summary>
         ServiceMain ServiceWithPolicy(string policyJson)
         {
-            File.WriteAllText(Constants.ComponentPolicyPath, policyJson);
-            var service = ServiceTests.BuildService(new SngLogService());
+            ServiceTests.WritePolicy(policyJson);
+            var service = ServiceTests.BuildContainer(new SngLogService()).Resolve<ServiceMain>();
             FieldOf<IPolicyConfig>(service, "_policyConfig").CheckForUpdatedPolicy();
             return service;
         }
