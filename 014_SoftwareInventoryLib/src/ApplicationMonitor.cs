@@ -7,10 +7,10 @@ namespace SoftwareInventoryLib
 {
     /// <summary>
     /// Sums the application watcher's metrics per hour, user and application into an
-    /// ApplicationUsagePayload at each run and at each session change, and queues it as an
-    /// "app_usage" payload every AppUsagePayloadFlushIntervalSecs: at the interval's boundaries
-    /// plus AppUsageReportingOffsetSecs and up to AppUsageReportingMaxJitterSecs (neither in
-    /// DebugMode).
+    /// ApplicationUsagePayload (with the applications used) at each run and at each session
+    /// change, and queues it as an "app_usage" payload every AppUsagePayloadFlushIntervalSecs: at
+    /// the interval's boundaries plus AppUsageReportingOffsetSecs and up to
+    /// AppUsageReportingMaxJitterSecs (neither in DebugMode).
     /// </summary>
     public class ApplicationMonitor : IApplicationMonitor
     {
@@ -106,6 +106,11 @@ namespace SoftwareInventoryLib
         /// </summary>
         public void AddUsage(DateTime hour, IEnumerable<ApplicationMetric> metrics)
         {
+            var byUserAndApp = metrics.Where(m => m.RegisteredApplication != null).GroupBy(m => new { m.Username, m.RegisteredApplication.Id }).ToList();
+            if (byUserAndApp.Count == 0)
+            {
+                return;
+            }
             var summary = _usagePayload.AppUsageReport.FirstOrDefault(h => h.Hour == hour);
             if (summary == null)
             {
@@ -113,13 +118,17 @@ namespace SoftwareInventoryLib
                 _usagePayload.AppUsageReport.Add(summary);
             }
 
-            foreach (var appMetrics in metrics.Where(m => m.RegisteredApplication != null).GroupBy(m => new { m.Username, m.RegisteredApplication.Id }))
+            foreach (var appMetrics in byUserAndApp)
             {
                 var entry = summary.Usage.FirstOrDefault(u => u.User == appMetrics.Key.Username && u.AppId == appMetrics.Key.Id);
                 if (entry == null)
                 {
                     entry = new UserAppUsageEntry { User = appMetrics.Key.Username, AppId = appMetrics.Key.Id };
                     summary.Usage.Add(entry);
+                    if (!_usagePayload.Applications.Any(a => a.Id == entry.AppId))
+                    {
+                        _usagePayload.Applications.Add(appMetrics.First().RegisteredApplication);
+                    }
                 }
                 entry.TotalSecs += appMetrics.Max(m => m.RuntimeSeconds);
 

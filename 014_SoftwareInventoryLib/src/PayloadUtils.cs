@@ -237,15 +237,15 @@ namespace SoftwareInventoryLib
 
         /// <summary>
         /// Reads HasRunData.json (path to record) into hasRunData's dictionary, replacing what it
-        /// held; false when there is no file or it cannot be read, and the dictionary stays as it
-        /// was.
+        /// held; without the file (nothing has been tracked yet) the dictionary stays as it was.
+        /// False when the file cannot be read.
         /// </summary>
         public bool LoadHasRunDataFile(string path, HasRunData hasRunData)
         {
             if (!_fileSystemUtils.FileExists(path))
             {
-                _logger.Log(LogLevel.Debug, "LoadHasRunDataFile: no has-run file " + path);
-                return false;
+                _logger.Log(LogLevel.Debug, "LoadHasRunDataFile: no has-run file yet " + path);
+                return true;
             }
             try
             {

@@ -7,6 +7,8 @@ using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
 using Ixbeza.Common;
+using Ixbeza.Compression;
+using Newtonsoft.Json.Linq;
 using SoftwareInventoryLib;
 using Xunit;
 
@@ -39,6 +41,18 @@ namespace SoftwareInventoryService.Tests
             if (started != null && !started.HasExited)
             {
                 started.Kill();
+                started.WaitForExit(5000);
+            }
+            foreach (var folder in new[] { Constants.OutboxPath, Constants.TempPath })
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+            foreach (var file in new[] { "LastScan.json", "HasRunData.json", "policy_configuration.json" })
+            {
+                File.Delete(Path.Combine(Constants.ComponentPath, file));
             }
         }
 
@@ -58,7 +72,7 @@ namespace SoftwareInventoryService.Tests
         }
 
         /// <summary>
-        /// The service with the policy read; a copy of sleep as an executable of its own folder.
+        /// The service with the policy read.
         /// </summary>
         ServiceMain ServiceWithPolicy(string policyJson)
         {
@@ -68,12 +82,32 @@ namespace SoftwareInventoryService.Tests
             return service;
         }
 
+        /// <summary>
+        /// Starts a copy of sleep as tool.exe in a new folder under folder.
+        /// </summary>
         string StartExecutable(string folder)
         {
-            var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(Constants.ComponentPath, folder)).FullName, "tool.exe");
+            var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(Constants.ComponentPath, folder, Guid.NewGuid().ToString("N"))).FullName, "tool.exe");
             File.Copy("/bin/sleep", exe, true);
             started = Process.Start(exe, "30");
             return exe;
+        }
+
+        /// <summary>
+        /// A correlated last full scan in which the application "Tool" holds exe, read at the
+        /// service's start.
+        /// </summary>
+        static void WriteLastScan(string exe)
+        {
+            File.WriteAllText(Path.Combine(Constants.ComponentPath, "LastScan.json"), "{\"hasCorrelated\": true, \"applications\": [{\"name\": \"Tool\", \"publisher\": \"Tools Inc\", " +
+                "\"evidence\": {\"fileSystem\": {\"files\": [{\"path\": " + Newtonsoft.Json.JsonConvert.ToString(exe.ToLower()) + "}]}}}]}");
+        }
+
+        static JObject ReadOutboxPayload(string name)
+        {
+            var zip = Directory.Exists(Constants.OutboxPath) ? Directory.GetFiles(Constants.OutboxPath, name + "_*.zip").FirstOrDefault() : null;
+            var logger = new SngLogService();
+            return zip == null ? null : JObject.Parse(new CompressionUtils(logger, new FileSystemUtils(logger)).DecompressZipEntryToString(zip));
         }
 
         static void WaitFor(Func<bool> condition)
@@ -154,6 +188,54 @@ namespace SoftwareInventoryService.Tests
             {
                 watcher.Stop();
             }
+        }
+    
+        [Fact]
+        public void UsageFlush_QueuesAnAppUsagePayloadOfTheApplicationRun()
+        {
+            var exe = StartExecutable("tool");
+            WriteLastScan(exe);
+            var service = ServiceWithPolicy("{\"EnableApplicationUsage\": true, \"EnableApplicationMetrics\": true, \"ApplicationMetricIntervalMs\": 200, " +
+                "\"AppUsagePayloadFlushIntervalSecs\": 1, \"MaxMissedFullScanIntervals\": 0, \"PlatformWindows\": {\"UsageMonitorCheckIntervalSec\": 1}}");
+
+            service.ServiceInit();
+            try
+            {
+                WaitFor(() => ReadOutboxPayload("app_usage")?["AppUsageReport"].Any() == true);
+            }
+            finally
+            {
+                typeof(ServiceMain).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            }
+
+            var payload = ReadOutboxPayload("app_usage");
+            Assert.Equal("Tool", (string)Assert.Single(payload["Applications"])["Name"]);
+            var executable = (JObject)payload["AppUsageReport"][0]["Usage"][0]["Executables"][0];
+            Assert.Equal(exe.ToLower(), (string)executable["Path"]);
+            Assert.True((double)executable["TotalSecs"] > 0);
+            Assert.Contains("\"SubFeature\":\"app_usage\"", File.ReadAllText(Directory.GetFiles(Constants.OutboxPath, "app_usage_*.hdr").First()));
+        }
+
+        [Fact]
+        public void Watcher_CollectsAnExecutableOfNoApplication_AndQueuesItAsUnregistered()
+        {
+            WriteLastScan(Path.Combine(Constants.ComponentPath, "tool", "tool.exe"));
+            var exe = StartExecutable("loose");
+            var service = ServiceWithPolicy("{\"EnableUnregisteredAppCollection\": true, \"ApplicationMetricIntervalMs\": 200, " +
+                "\"UnregisteredAppPayloadFlushIntervalSecs\": 1, \"MaxMissedFullScanIntervals\": 0}");
+
+            service.ServiceInit();
+            try
+            {
+                WaitFor(() => ReadOutboxPayload("uregistered_apps") != null);
+            }
+            finally
+            {
+                typeof(ServiceMain).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            }
+
+            var files = ReadOutboxPayload("uregistered_apps")["Applications"].SelectMany(a => a["Evidence"]["FileSystem"]["Files"]);
+            Assert.Contains(exe.ToLower(), files.Select(f => (string)f["Path"]));
         }
     }
 }
