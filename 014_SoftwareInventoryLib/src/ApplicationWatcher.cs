@@ -227,7 +227,7 @@ namespace SoftwareInventoryLib
                 if (!_unregistered.TryGetValue(path, out FileRecord record))
                 {
                     _logger.Log(LogLevel.Debug, $"ApplicationWatcher: {path} (pid:{process.Id}) belongs to no registered application");
-                    record = new FileRecord { Path = path, HasRun = true };
+                    record = new FileRecord { Path = path, HasRun = true, HasRecentlyRun = true };
                     _unregistered[path] = record;
                 }
                 record.ProcessStartCount++;
