@@ -103,11 +103,11 @@ namespace SoftwareInventoryService.Tests
                 "\"evidence\": {\"fileSystem\": {\"files\": [{\"path\": " + Newtonsoft.Json.JsonConvert.ToString(exe.ToLower()) + "}]}}}]}");
         }
 
-        static JObject ReadOutboxPayload(string name)
+        static JObject[] ReadOutboxPayloads(string name)
         {
-            var zip = Directory.Exists(Constants.OutboxPath) ? Directory.GetFiles(Constants.OutboxPath, name + "_*.zip").FirstOrDefault() : null;
             var logger = new SngLogService();
-            return zip == null ? null : JObject.Parse(new CompressionUtils(logger, new FileSystemUtils(logger)).DecompressZipEntryToString(zip));
+            var zips = Directory.Exists(Constants.OutboxPath) ? Directory.GetFiles(Constants.OutboxPath, name + "_*.zip") : new string[0];
+            return zips.Select(zip => JObject.Parse(new CompressionUtils(logger, new FileSystemUtils(logger)).DecompressZipEntryToString(zip))).ToArray();
         }
 
         static void WaitFor(Func<bool> condition)
@@ -198,21 +198,22 @@ namespace SoftwareInventoryService.Tests
             var service = ServiceWithPolicy("{\"EnableApplicationUsage\": true, \"EnableApplicationMetrics\": true, \"ApplicationMetricIntervalMs\": 200, " +
                 "\"AppUsagePayloadFlushIntervalSecs\": 1, \"MaxMissedFullScanIntervals\": 0, \"PlatformWindows\": {\"UsageMonitorCheckIntervalSec\": 1}}");
 
+            // The first collection may come right after the process was seen, with no runtime yet.
+            Func<JObject> withRuntime = () => ReadOutboxPayloads("app_usage").FirstOrDefault(p => (double?)p.SelectToken("AppUsageReport[0].Usage[0].Executables[0].TotalSecs") > 0);
+
             service.ServiceInit();
             try
             {
-                WaitFor(() => ReadOutboxPayload("app_usage")?["AppUsageReport"].Any() == true);
+                WaitFor(() => withRuntime() != null);
             }
             finally
             {
                 typeof(ServiceMain).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
             }
 
-            var payload = ReadOutboxPayload("app_usage");
+            var payload = withRuntime();
             Assert.Equal("Tool", (string)Assert.Single(payload["Applications"])["Name"]);
-            var executable = (JObject)payload["AppUsageReport"][0]["Usage"][0]["Executables"][0];
-            Assert.Equal(exe.ToLower(), (string)executable["Path"]);
-            Assert.True((double)executable["TotalSecs"] > 0);
+            Assert.Equal(exe.ToLower(), (string)payload.SelectToken("AppUsageReport[0].Usage[0].Executables[0].Path"));
             Assert.Contains("\"SubFeature\":\"app_usage\"", File.ReadAllText(Directory.GetFiles(Constants.OutboxPath, "app_usage_*.hdr").First()));
         }
 
@@ -227,14 +228,14 @@ namespace SoftwareInventoryService.Tests
             service.ServiceInit();
             try
             {
-                WaitFor(() => ReadOutboxPayload("uregistered_apps") != null);
+                WaitFor(() => ReadOutboxPayloads("uregistered_apps").Any());
             }
             finally
             {
                 typeof(ServiceMain).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
             }
 
-            var files = ReadOutboxPayload("uregistered_apps")["Applications"].SelectMany(a => a["Evidence"]["FileSystem"]["Files"]);
+            var files = ReadOutboxPayloads("uregistered_apps")[0]["Applications"].SelectMany(a => a["Evidence"]["FileSystem"]["Files"]);
             Assert.Contains(exe.ToLower(), files.Select(f => (string)f["Path"]));
         }
     }
