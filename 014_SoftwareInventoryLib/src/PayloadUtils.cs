@@ -12,9 +12,8 @@ using System.Text;
 namespace SoftwareInventoryLib
 {
     /// <summary>
-    /// The payload files in the component folder: LastScan.json, the Temp folder where payloads
-    /// are built and the Outbox they are queued in. The has-run data file belongs to the usage
-    /// monitoring; until that work fills them those members throw.
+    /// The payload files in the component folder: LastScan.json, HasRunData.json, the Temp folder
+    /// where payloads are built and the Outbox they are queued in.
     /// </summary>
     public class PayloadUtils : IPayloadUtils
     {
@@ -276,7 +275,7 @@ namespace SoftwareInventoryLib
             try
             {
                 var json = JsonConvert.SerializeObject(hasRunData.HasRunDict, Formatting.Indented);
-                return _fileSystemUtils.FileWriteAtomic(path, System.Text.Encoding.UTF8.GetBytes(json));
+                return _fileSystemUtils.FileWriteAtomic(path, Encoding.UTF8.GetBytes(json));
             }
             catch (Exception e)
             {
@@ -284,7 +283,6 @@ namespace SoftwareInventoryLib
                 return false;
             }
         }
-    
 
         /// <summary>
         /// Queues a usage payload ("app_usage", "uregistered_apps"): written into Temp as
