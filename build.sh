@@ -27,12 +27,13 @@ for proj in tests/*/*.csproj; do
   if grep -q '<TargetFramework>net48<' "$proj"; then
     # Windows Forms tests need a display: they run under xvfb-run.
     run=mono; grep -q 'System.Windows.Forms' "$proj" && run="xvfb-run -a mono"
-    $run "$xunit" "$dir/bin/Release/net48/$name.dll" -noshadow -xml "$results/$name.xml" || status=1
+    # A runner that hangs after writing its report is stopped and judged by the report.
+    timeout -k 15 900 $run "$xunit" "$dir/bin/Release/net48/$name.dll" -noshadow -xml "$results/$name.xml" || [ -s "$results/$name.xml" ] || status=1
   else
-    dotnet test "$proj" -c Release --no-build -nologo --logger "trx;LogFileName=$results/$name.trx" || status=1
+    timeout -k 15 900 dotnet test "$proj" -c Release --no-build -nologo --logger "trx;LogFileName=$results/$name.trx" || [ -s "$results/$name.trx" ] || status=1
   fi
 done
-python3 - "$results" <<'PY'
+if python3 - "$results" <<'PY'
 import glob, re, sys
 passed = failed = 0
 for f in glob.glob(sys.argv[1] + "/*"):
@@ -48,5 +49,7 @@ for f in glob.glob(sys.argv[1] + "/*"):
             passed += int(re.search(r'passed="(\d+)"', m.group(0)).group(1))
             failed += int(re.search(r'failed="(\d+)"', m.group(0)).group(1))
 print(f"{passed} passed, {failed} failed")
+sys.exit(1 if failed else 0)
 PY
+then :; else status=1; fi
 exit $status
