@@ -395,7 +395,11 @@ namespace SoftwareInventoryService
                     // has-run setting no longer matches the policy.
                     _applicationWatcher.Stop();
 
-                    _currentApplicationMetricIntval = 30000;
+                    _currentApplicationMetricIntval = _policyConfig.CurrentPolicy.ApplicationMetricIntervalMs;
+                    if (_currentApplicationMetricIntval <= 0)
+                    {
+                        _currentApplicationMetricIntval = 30000;
+                    }
 
                     var correlated = _applicationScanner.IsLastFullPayloadCorrelated();
                     if (correlated)

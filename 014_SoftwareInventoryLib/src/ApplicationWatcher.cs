@@ -227,7 +227,10 @@ namespace SoftwareInventoryLib
                 if (!_unregistered.TryGetValue(path, out FileRecord record))
                 {
                     _logger.Log(LogLevel.Debug, $"ApplicationWatcher: {path} (pid:{process.Id}) belongs to no registered application");
-                    record = new FileRecord { Path = path, HasRun = true, HasRecentlyRun = true };
+                    record = _fileRecordUtils.GetFileRecord(process.Path, policy.IncludeFileHash);
+                    record.Path = path;
+                    record.HasRun = true;
+                    record.HasRecentlyRun = true;
                     _unregistered[path] = record;
                 }
                 record.ProcessStartCount++;

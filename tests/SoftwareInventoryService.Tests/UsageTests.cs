@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Ixbeza.Common;
 using Ixbeza.Compression;
@@ -195,8 +196,9 @@ namespace SoftwareInventoryService.Tests
         {
             var exe = StartExecutable("tool");
             WriteLastScan(exe);
-            var service = ServiceWithPolicy("{\"EnableApplicationUsage\": true, \"EnableApplicationMetrics\": true, \"ApplicationMetricIntervalMs\": 200, " +
-                "\"AppUsagePayloadFlushIntervalSecs\": 1, \"MaxMissedFullScanIntervals\": 0, \"PlatformWindows\": {\"UsageMonitorCheckIntervalSec\": 1}}");
+            var policy = "{\"EnableApplicationUsage\": true, \"EnableApplicationMetrics\": true, \"ApplicationMetricIntervalMs\": 200, " +
+                "\"AppUsagePayloadFlushIntervalSecs\": 1, \"MaxMissedFullScanIntervals\": 0, \"PlatformWindows\": {\"UsageMonitorCheckIntervalSec\": 1}}";
+            var service = ServiceWithPolicy(policy);
 
             // The first collection may come right after the process was seen, with no runtime yet.
             Func<JObject> withRuntime = () => ReadOutboxPayloads("app_usage").FirstOrDefault(p => (double?)p.SelectToken("AppUsageReport[0].Usage[0].Executables[0].TotalSecs") > 0);
@@ -205,6 +207,15 @@ namespace SoftwareInventoryService.Tests
             try
             {
                 WaitFor(() => withRuntime() != null);
+
+                // A change of the metrics setting restarts the watcher; a later change of another
+                // setting leaves it running.
+                var policyCheck = typeof(ServiceMain).GetMethod("_policyCheckTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+                ServiceTests.WritePolicy(policy.Replace("\"EnableApplicationMetrics\": true", "\"EnableApplicationMetrics\": false"));
+                policyCheck.Invoke(service, new object[] { null, null });
+                ServiceTests.WritePolicy(policy.Replace("\"EnableApplicationMetrics\": true", "\"EnableApplicationMetrics\": false").Replace("\"AppUsagePayloadFlushIntervalSecs\": 1", "\"AppUsagePayloadFlushIntervalSecs\": 2"));
+                policyCheck.Invoke(service, new object[] { null, null });
+                Assert.Equal(2, Regex.Matches(console.ToString(), "ApplicationWatcher: starting").Count);
             }
             finally
             {
@@ -236,7 +247,8 @@ namespace SoftwareInventoryService.Tests
             }
 
             var files = ReadOutboxPayloads("uregistered_apps")[0]["Applications"].SelectMany(a => a["Evidence"]["FileSystem"]["Files"]);
-            Assert.Contains(exe.ToLower(), files.Select(f => (string)f["Path"]));
+            var file = files.Single(f => (string)f["Path"] == exe.ToLower());
+            Assert.Equal(new FileInfo(exe).Length, (long)file["Size"]);
         }
     }
 }
