@@ -193,6 +193,25 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
+        public void Overdue_inventory_alone_triggers_both_inventories_without_ccmrepair_or_WMI_rebuild()
+        {
+            SeedClient(healthy: true);
+            SeedWmi();
+            WriteWmiData(@"root\ccm\invagt", "InventoryActionStatus",
+                new Dictionary<string, object> { ["InventoryActionID"] = "{00000000-0000-0000-0000-000000000001}", ["LastCycleStartedDate"] = DateTime.UtcNow.AddDays(-1) },
+                new Dictionary<string, object> { ["InventoryActionID"] = "{00000000-0000-0000-0000-000000000002}", ["LastCycleStartedDate"] = DateTime.UtcNow.AddDays(-12) });
+
+            Program.Main(new[] { output, "repair", "hwinventory", "swinventory", "silent" });
+
+            string calls = InvokedMethods();
+            Assert.Contains(@"root\ccm SMS_Client TriggerSchedule sScheduleID={00000000-0000-0000-0000-000000000001}", calls);
+            Assert.Contains(@"root\ccm SMS_Client TriggerSchedule sScheduleID={00000000-0000-0000-0000-000000000002}", calls);
+            string log = File.ReadAllText(Path.Combine(output, "SCCMHealthCheck.log"));
+            Assert.DoesNotContain("ccmrepair.exe", log);
+            Assert.DoesNotContain("wmirepair.bat", log);
+        }
+
+        [Fact]
         public void Saved_result_loads_after_a_second_run()
         {
             SeedClient(healthy: false);

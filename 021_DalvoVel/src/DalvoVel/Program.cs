@@ -34,8 +34,14 @@ namespace DalvoVel
             if (options[Repair])
             {
                 bool healthyBefore = healthy;
-                GlobalDefinitions.repair = RepairOptions.Registry | RepairOptions.Services | RepairOptions.WMI
-                    | (options[Admin] ? RepairOptions.AdminShare : RepairOptions.None)
+                // The repairs follow the failed tests, each naming its repair (a step whose tests passed
+                // is not run); the inventory triggers follow their options. RepairWMI runs RepairSCCM
+                // (ccmrepair.exe) first, so the client's tests call for it too.
+                List<string> repairs = healthCheck.failedTests.Select(test => test.fixcall).ToList();
+                GlobalDefinitions.repair = (repairs.Contains("RepairRegistry") ? RepairOptions.Registry : RepairOptions.None)
+                    | (repairs.Contains("RepairServices") ? RepairOptions.Services : RepairOptions.None)
+                    | (repairs.Contains("RepairWMI") || repairs.Contains("RepairSCCM") ? RepairOptions.WMI : RepairOptions.None)
+                    | (options[Admin] && repairs.Contains("RepairAdminShare") ? RepairOptions.AdminShare : RepairOptions.None)
                     | (options[HardwareInventoy] ? RepairOptions.HWInventory : RepairOptions.None)
                     | (options[SoftwareInventory] ? RepairOptions.SWInventory : RepairOptions.None);
                 GlobalDefinitions.HWInventoryEnabled = options[HardwareInventoy];

@@ -198,7 +198,7 @@ namespace DalvoVel
             ExecuteCommand(cmd);
             Logger.Log(@"ccmrepair.exe finished");
             var sccmHealthCheck = new SCCMHealthCheck(outputDir);
-            if (sccmHealthCheck.Check_Client_info(false, sitecodeCheck))
+            if (ClientAnswers(sccmHealthCheck, sitecodeCheck))
             {
                 Logger.Log(@"ccmrepair.exe succeeded");
                 return true;
@@ -209,8 +209,18 @@ namespace DalvoVel
         }
 
         /// <summary>
-        /// The cheaper ccmrepair.exe runs first. The WMI repository is rebuilt only when the client
-        /// check still fails afterwards.
+        /// Checks the client as its repair is judged: by the tests that RepairWMI and RepairSCCM
+        /// mend (WMI, the client answering), not by the inventories triggered only afterwards.
+        /// </summary>
+        private static bool ClientAnswers(SCCMHealthCheck sccmHealthCheck, bool sitecodeCheck)
+        {
+            sccmHealthCheck.Check_Client_info(false, sitecodeCheck);
+            return !sccmHealthCheck.failedTests.Exists(test => test.fixcall == "RepairWMI" || test.fixcall == "RepairSCCM");
+        }
+
+        /// <summary>
+        /// The cheaper ccmrepair.exe runs first. The WMI repository is rebuilt only when WMI or the
+        /// client still fail their tests afterwards.
         /// </summary>
         public bool RepairWMI(string SCCMpath, bool sitecodeCheck)
         {
@@ -273,7 +283,7 @@ namespace DalvoVel
                     {
                         winmgmtStarted = CheckServiceStartupAndStart("winmgmt");
                     }
-                    if (sccmHealthCheck.Check_Client_info(false, sitecodeCheck))
+                    if (ClientAnswers(sccmHealthCheck, sitecodeCheck))
                     {
                         Logger.Log("WMI rebuild finished");
                         return true;
