@@ -1,5 +1,3 @@
-// Stand-in for the framework's System.ServiceProcess.ServiceController in DalvoVel (021), compiled into
-// its project: Status, Start and Refresh over advapi32's service control manager calls.
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;

@@ -1,5 +1,3 @@
-// Stand-in for the framework's System.ServiceProcess.ServiceController in SoftwareInventoryLib (014),
-// compiled into its project: GetServices and GetDevices over ScmApi's list of services.
 using System.Linq;
 using System.ServiceProcess;
 
