@@ -138,7 +138,8 @@ namespace Ixbeza.CDFClientLibrary
             string CDFJson = SerializeCDFCollection();
 
             // Write to file
-            WriteToFile(filePath, CDFJson);
+            if (!WriteToFile(filePath, CDFJson))
+                throw new Exception(String.Format("Error. Could not write CDF JSON to \"{0}\"", filePath));
 
             // Empty the CDFCollection object in order to reuse it
             ClearCDFCollection();
