@@ -338,7 +338,7 @@ namespace Ixbeza.PluginCore
 
                     if (resolvedParameters == null || resolvedParameters.Count == 0)
                     {
-                        result = methodInfo.Invoke(this, null);
+                        result = methodInfo.Invoke(this, new object[methodInfo.GetParameters().Length]);
                     }
                     else
                     {
