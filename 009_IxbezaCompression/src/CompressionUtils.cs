@@ -403,7 +403,6 @@ namespace Ixbeza.Compression
                         retVal = _fileSystemUtils.FileWriteAtomic(zipFilePath, compressedResult);
                     }
                 }
-                retVal = true;
             }
             catch (Exception e)
             {
