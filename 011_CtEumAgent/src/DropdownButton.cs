@@ -11,7 +11,8 @@ namespace CtEumAgent
 
         protected override void OnMouseDown(MouseEventArgs mevent)
         {
-            Menu.Show(this, new System.Drawing.Point(0, 0), ToolStripDropDownDirection.AboveRight);
+            if (Menu != null)
+                Menu.Show(this, new System.Drawing.Point(0, 0), ToolStripDropDownDirection.AboveRight);
         }
 
         protected override void OnPaint(PaintEventArgs pevent)
