@@ -507,6 +507,7 @@ namespace CtEumAgent
         {
             try
             {
+                e.ReturnValue = false;
                 HtmlElement element = (HtmlElement)sender;
                 string hyperLink = element.GetAttribute("href");
                 if (string.IsNullOrEmpty(hyperLink))
