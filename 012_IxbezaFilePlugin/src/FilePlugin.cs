@@ -336,7 +336,8 @@ namespace Ixbeza.FilePlugin
 				path1 = path1.Replace("/", "\\");
 				path2 = path2.Replace("/", "\\");
 			}
-			path1 = path1.TrimEnd(new char[] { '\\', '/' });
+			string trimmedPath1 = path1.TrimEnd(new char[] { '\\', '/' });
+			path1 = trimmedPath1.Length == 0 && path1.Length > 0 ? path1.Substring(0, 1) : trimmedPath1;
 			path2 = path2.TrimStart(new char[] { '\\', '/' });
 
 			return Path.Join(path1, path2);
