@@ -83,7 +83,7 @@ namespace SoftwareInventoryLib
             }
 
             // ESP-16106 ~ if IncludeMetaData is false and fileSystem is not a null value, remove metaData
-            if (!IncludeMetaData && token["evidence"]["fileSystem"] is JValue == false)
+            if (!IncludeMetaData && token["evidence"] is JObject evidence && evidence["fileSystem"] is JValue == false)
             {
                 // Only reached when fileSystem is not a JValue, because indexing a JValue such as
                 // null by name would throw.
