@@ -656,9 +656,9 @@ namespace SoftwareInventoryLib
                 }
 
                 // Payloads from change-triggered scans are not destroyed because they now live in
-                // _lastScanPayload. Full-scan payloads are destroyed even though they were just
-                // stored there too.
-                if(scanType != ScanTypes.Change)
+                // _lastScanPayload. Full-scan payloads are destroyed only when they were not
+                // stored there.
+                if(scanType != ScanTypes.Change && !ReferenceEquals(this._lastScanPayload, pendingScanPayload))
                 {
                     this._payloadFactory.Destroy(pendingScanPayload);
                 }
@@ -954,10 +954,10 @@ namespace SoftwareInventoryLib
             }
 
             // Matching requires stored evidence paths to be lowercase. Applications with null
-            // Evidence or FileSystem would throw here.
+            // Evidence or FileSystem are skipped.
             string executablePathLower = executablePath.ToLower();
 
-            app = this._lastScanPayload.Applications.FirstOrDefault(p => p.Evidence.FileSystem.Files.Count(f => f.Path == executablePathLower) > 0);
+            app = this._lastScanPayload.Applications.FirstOrDefault(p => p?.Evidence?.FileSystem?.Files?.Count(f => f?.Path == executablePathLower) > 0);
 
             return app;
         }
