@@ -1334,13 +1334,13 @@ namespace SoftwareInventoryLib
                             {
                                 avExtraFileInfo = _registryUtils.GetRegistryValueHKLMToString("Software\\Sophos\\SAVService\\Application", "Path") + "vvf.xml";
                                 string sItem4 = ParseDefinitionFileEngineSophos(avExtraFileInfo);
-                                // The index points one character past "VirusData Version=", which
+                                // The value starts one character past "VirusData Version=", which
                                 // skips the opening quote. The value runs up to the next double
                                 // quote.
-                                int index13 = sItem4.IndexOf("VirusData Version=") + "VirusData Version=".Length + 1;
+                                int index13 = sItem4.IndexOf("VirusData Version=");
                                 if (-1 != index13)
                                 {
-                                    string sItemTmpDef2 = sItem4.Substring(index13);
+                                    string sItemTmpDef2 = sItem4.Substring(index13 + "VirusData Version=".Length + 1);
                                     avFileDefinition = sItemTmpDef2.Substring(0, sItemTmpDef2.IndexOf('"'));
                                 }
                                 // The AutoUpdate LastUpdateTime DWORD is the preferred date. The
@@ -1351,12 +1351,12 @@ namespace SoftwareInventoryLib
                                 {
                                     break;
                                 }
-                                int index14 = sItem4.IndexOf("date=") + "date=".Length + 1;
+                                int index14 = sItem4.IndexOf("date=");
                                 if (-1 == index14)
                                 {
                                     break;
                                 }
-                                string sItemTmpDef3 = sItem4.Substring(index14);
+                                string sItemTmpDef3 = sItem4.Substring(index14 + "date=".Length + 1);
                                 avFileDefinitionDate = _avUtils.ConvertStringToUTC(sItemTmpDef3.Substring(0, sItemTmpDef3.IndexOf('"')), "yyyy-M-d");
                                 break;
                             }
