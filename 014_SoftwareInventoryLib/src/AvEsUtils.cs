@@ -106,9 +106,9 @@ namespace SoftwareInventoryLib
                 // The string starts one character before ":\" so the drive letter is kept. For
                 // example, "\"C:\\a.exe\"" starts at index 1.
                 int lastDQ = path.LastIndexOf('"');
-                if (lastDQ != -1 && lastDQ > 0)
+                if (lastDQ != -1 && lastDQ > pathDriveIndex)
                 {
-                    return path.Substring(pathDriveIndex - 1, lastDQ - 1);
+                    return path.Substring(pathDriveIndex - 1, lastDQ - pathDriveIndex + 1);
                 }
                 else
                 {
@@ -234,9 +234,9 @@ namespace SoftwareInventoryLib
                                 short secondPart = (short)((Marshal.ReadByte(rLangCode, 3) * 256) + Marshal.ReadByte(rLangCode, 2));
                                 string subBlock = "\\StringFileInfo\\" + firstPart.ToString("X4") + secondPart.ToString("X4") + "\\" + info;
 
-                                if (VerQueryValue(array, subBlock, out string infoOutStr, out length))
+                                if (VerQueryValue(array, subBlock, out IntPtr infoOutPtr, out length))
                                 {
-                                    result = infoOutStr;
+                                    result = Marshal.PtrToStringAnsi(infoOutPtr);
                                 }
                             }
                         }
@@ -385,8 +385,9 @@ namespace SoftwareInventoryLib
                 process.StartInfo.WorkingDirectory = "/tmp/..";
                 process.StartInfo.UseShellExecute = false;
                 process.Start();
+                process.BeginErrorReadLine();
                 // The whole of stdout is read before WaitForExit so the child cannot block on a
-                // full pipe. Stderr is redirected but never read.
+                // full pipe. Stderr is drained asynchronously and discarded.
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return output;
