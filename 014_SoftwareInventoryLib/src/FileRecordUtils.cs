@@ -224,9 +224,10 @@ namespace SoftwareInventoryLib
                 unsafe
                 {
                     // A short read at end of file gives fewer bytes than the struct size.
-                    fixed (byte* p = reader.ReadBytes(buffSize))
+                    var bytes = reader.ReadBytes(buffSize);
+                    fixed (byte* p = bytes)
                     {
-                        if (p != null)
+                        if (p != null && bytes.Length >= buffSize)
                         {
                             rv = (T)Marshal.PtrToStructure(new IntPtr(p), typeof(T));
                         }
@@ -327,12 +328,11 @@ namespace SoftwareInventoryLib
         {
             var fileRecord = new FileRecord { Path = filePath };
             var isSuccess = File.Exists(filePath);
-            // The retry path only replaces lowercase "system32"; the case-sensitive Replace does
-            // not change "System32". Path keeps the caller's value even when the sysnative file is
-            // used.
-            if (!isSuccess && filePath.Contains("system32"))
+            // The retry path replaces "system32" in any letter case. Path keeps the caller's value
+            // even when the sysnative file is used.
+            if (!isSuccess && filePath.IndexOf("system32", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                filePath = filePath.Replace("system32", "sysnative");
+                filePath = Regex.Replace(filePath, "system32", "sysnative", RegexOptions.IgnoreCase);
                 isSuccess = File.Exists(filePath);
             }
             if (isSuccess)
@@ -418,11 +418,10 @@ namespace SoftwareInventoryLib
                 return signInfo;
             }
             var isFound = !string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath);
-            // The search is case-insensitive, but the Replace below only changes lowercase
-            // "system32".
+            // The search is case-insensitive, and so is the Replace below.
             if (!isFound && filePath.IndexOf("system32", StringComparison.InvariantCultureIgnoreCase) >= 0)
             {
-                filePath = filePath.Replace("system32", "sysnative");
+                filePath = Regex.Replace(filePath, "system32", "sysnative", RegexOptions.IgnoreCase);
                 isFound = File.Exists(filePath);
             }
             if (!isFound)
