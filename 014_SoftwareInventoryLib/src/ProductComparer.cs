@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace SoftwareInventoryLib
 {
     /// <summary>
-    /// Two products are duplicates when Name and Ver match, ignoring case. Hashes use lowercase
-    /// forms so they agree with Equals.
+    /// Two products are duplicates when Name and Ver match, ignoring case. Hashes use the same
+    /// ordinal case-insensitive comparison so they agree with Equals.
     /// </summary>
     public class ProductComparer : IEqualityComparer<EsProduct>
     {
@@ -33,8 +33,8 @@ namespace SoftwareInventoryLib
             }
             else
             {
-                int hashProductEdition = product.Name == null ? 0 : product.Name.ToLower().GetHashCode();
-                int hashVersion = product.Ver == null ? 0 : product.Ver.ToLower().GetHashCode();
+                int hashProductEdition = product.Name == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(product.Name);
+                int hashVersion = product.Ver == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(product.Ver);
 
                 // When both fields are null the hash is 0, the same as for a null product.
                 return (hashProductEdition ^ hashVersion);
