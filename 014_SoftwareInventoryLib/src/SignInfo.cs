@@ -33,9 +33,10 @@ namespace SoftwareInventoryLib
             IssuerName = cert.GetNameInfo(X509NameType.SimpleName, true);
             
             // Seconds since 1970-01-01, from a local-time string parsed again by the current
-            // culture; cast to int, so dates past 2038 overflow.
+            // culture; cast to int, so start dates past 2038 overflow and expiry dates past 2038
+            // are held at int.MaxValue.
             ValidFrom = (int) (DateTime.Parse(cert.GetEffectiveDateString()) - epoch).TotalSeconds;
-            ValidTo = (int)(DateTime.Parse(cert.GetExpirationDateString()) - epoch).TotalSeconds;
+            ValidTo = (int)Math.Min((DateTime.Parse(cert.GetExpirationDateString()) - epoch).TotalSeconds, int.MaxValue);
             SerialNumber = cert.GetSerialNumberString();
             Thumbprint = cert.Thumbprint;
         }
