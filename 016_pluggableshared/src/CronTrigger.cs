@@ -66,8 +66,12 @@ namespace pluggableshared
             DateTime nextTriggerTimeUtc = DateTime.MaxValue;
             if (cronExpression != null)
             {
-                // Unlike IsTriggerSatisfied, the input is not converted to UTC here. With no next
+                // As in IsTriggerSatisfied, the input is converted to UTC here. With no next
                 // occurrence the result is DateTime.MaxValue.
+                if (lastTriggerTime.Kind != DateTimeKind.Utc)
+                {
+                    lastTriggerTime = lastTriggerTime.ToUniversalTime();
+                }
                 var nextOccurrence = cronExpression.GetNextOccurrence(lastTriggerTime);
                 if (nextOccurrence != null)
                 {
