@@ -213,6 +213,11 @@ namespace pluggableshared
                               // log the error also
                               _logger.Log(LogLevel.Error, "Evaluation for rule '" + evalParams.key + "' failed with error: " + e.Message);
                           }
+                          finally
+                          {
+                              // clear any interrupt still pending on this pool thread
+                              try { Thread.Sleep(0); } catch (ThreadInterruptedException) { }
+                          }
                       }, cancellationToken).Wait(cancellationToken);   // wait until the above action finishes, respecting cancellation
 
                      // anything above can throw this
@@ -245,6 +250,10 @@ namespace pluggableshared
                      // log to the warning to the evaluation trace is a non-dictionary result is returned 
                      if ((untypedResult != null) && (result == null))
                          _logger.Log(LogLevel.Warning, "Rule evaluation for rule '" + evalParams.key + "' did not result in a valid dictionary.  Result will be 'null' in payload.");
+                 }
+                 catch (Exception) when (cancellationToken.IsCancellationRequested)
+                 {
+                     cancellationToken.ThrowIfCancellationRequested();
                  }
                  catch (PluginException pluginException)
                  {
@@ -279,10 +288,10 @@ namespace pluggableshared
                 _logger.Log(LogLevel.Warning, "Cannot impersonate using in-process evaluation engine, impersonation parameter will be ignored.");
             }
 
-            CancellationTokenSource cts = new CancellationTokenSource();
+            using CancellationTokenSource cts = new CancellationTokenSource();
             // Linked so the evaluation stops either on a threshold violation here or on
             // environment shutdown.
-            var combined = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { cts.Token, _environment.CancellationToken });
+            using var combined = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { cts.Token, _environment.CancellationToken });
 
 
             Dictionary<string, dynamic> result = null;
