@@ -119,9 +119,18 @@ namespace pluggableshared
 						// Interrupting the worker thread on cancel breaks it out of a sleep, wait
 						// or join inside a plugin call; the registration is disposed when the
 						// delegate ends.
-						using var registration = cancellationToken.Register(Thread.CurrentThread.Interrupt);
+						var registration = cancellationToken.Register(Thread.CurrentThread.Interrupt);
 
-						untypedResult = evaluator.Apply(expression, dataContext);
+						try
+						{
+							untypedResult = evaluator.Apply(expression, dataContext);
+						}
+						finally
+						{
+							registration.Dispose();
+							// Clears an interrupt that arrived without a blocking call to consume it.
+							try { Thread.Sleep(0); } catch (ThreadInterruptedException) { }
+						}
 					}, cancellationToken).Wait(cancellationToken);
 
 					// Wait returns normally if the task finished, so cancellation requested just
@@ -172,7 +181,7 @@ namespace pluggableshared
 		// item should be a JSON string or JObject
 		public Dictionary<string, object> Evaluate(object item, IEvaluationTrace evaluationTrace = null, int timeoutMs = -1)
 		{
-			var synchronizedCancellationTokenSource = new CancellationTokenSource();
+			using var synchronizedCancellationTokenSource = new CancellationTokenSource();
 
 			// The local source lets a timeout cancel evaluation; the environment token, when
 			// present, is linked so a shutdown also cancels it.
@@ -182,7 +191,7 @@ namespace pluggableshared
             {
 				combinedTokens.Add(environmentToken.Value);
             }
-			CancellationTokenSource timeoutTokenSource = CancellationTokenSource.CreateLinkedTokenSource(combinedTokens.ToArray());
+			using CancellationTokenSource timeoutTokenSource = CancellationTokenSource.CreateLinkedTokenSource(combinedTokens.ToArray());
 
 			Dictionary<string, object> result = null;
             try
