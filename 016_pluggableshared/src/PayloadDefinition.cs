@@ -402,8 +402,7 @@ namespace pluggableshared
             {
                 _triggers = value;
                 // Building triggers inside the setter means the trigger list is current as soon as
-                // deserialization assigns this map. A null map causes a failure inside
-                // LoadTriggersFromJsonStr.
+                // deserialization assigns this map. A null map leaves the trigger list empty.
                 LoadTriggersFromJsonStr();
             }
         }
@@ -424,6 +423,11 @@ namespace pluggableshared
         {
             // Cleared first so that calling this again does not duplicate triggers.
             _payloadTriggers.Clear();
+
+            if (_triggers == null)
+            {
+                return;
+            }
 
             // The keys are case-sensitive: "cron", "periodic" and "events". Any other key is
             // logged and skipped.
@@ -596,8 +600,12 @@ namespace pluggableshared
             {
                 _thresholdsFromPolicy = value;
 
-                // A null list throws at this point. Invalid entries are logged before they are
-                // removed from the same list.
+                if (_thresholdsFromPolicy == null)
+                {
+                    return;
+                }
+
+                // Invalid entries are logged before they are removed from the same list.
                 foreach (var invalidThresh in _thresholdsFromPolicy.Where(t => !t.ValidateThresholdValueType()))
                 {
                     _logger.Log(LogLevel.Warning, "Skipping threshold " + invalidThresh.Name + " which has invalid value type " + invalidThresh.Value.GetType().ToString());
