@@ -31,9 +31,9 @@ namespace pluggableshared
             {
                 lock(_policyLock)
                 {
-                    // The lock covers only fetching the collection; callers enumerate the live
+                    // The lock covers copying the collection; callers enumerate a snapshot of the
                     // dictionary values outside it.
-                    return _policies.Values;
+                    return _policies.Values.ToList();
                 }
             }
         }
