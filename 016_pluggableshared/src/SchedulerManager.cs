@@ -277,10 +277,9 @@ namespace pluggableshared
                             }
 
                             // Gathered across all policies, not only this one, and recomputed for
-                            // each policy that has payloads. A policy whose PolicyVersion1 is null
-                            // makes this throw, which is caught below and leaves the previous list
-                            // in place.
-                            uniqueEventTypes = _policyConfig.Policies.Select(r => r.PolicyVersion1).SelectMany(r => r.Payloads).SelectMany(r => r.PayloadTriggers).OfType<IEventTrigger>().Select(r => r.EventType).Distinct().ToList();
+                            // each policy that has payloads. Policies without version-1 data or
+                            // without a payload list are skipped.
+                            uniqueEventTypes = _policyConfig.Policies.Select(r => r.PolicyVersion1).Where(r => r != null && r.Payloads != null).SelectMany(r => r.Payloads).SelectMany(r => r.PayloadTriggers).OfType<IEventTrigger>().Select(r => r.EventType).Distinct().ToList();
                         }
                         else
                         {
