@@ -387,7 +387,10 @@ namespace Ixbeza.Compression
                         // Rewound so the write starts at the beginning of the archive, not at the
                         // end left by compression.
                         zippedStream.Seek(0, SeekOrigin.Begin);
-                        success = _fileSystemUtils.FileWriteAtomic(zipFilePath, zippedStream);
+                        if (!_fileSystemUtils.FileWriteAtomic(zipFilePath, zippedStream))
+                        {
+                            throw new Exception("failed to write compressed data to " + zipFilePath);
+                        }
                     }
                 }
                 success = true;
