@@ -13,9 +13,13 @@ namespace CtesDurSvc
         {
 
             string date = "";
-            // Only a DateTimeOffset yields a date; any other value, including a DateTime, writes
-            // an empty string.
+            // Only a DateTimeOffset or a DateTime yields a date; any other value writes an empty
+            // string.
             var nullible = value as DateTimeOffset?;
+            if (!nullible.HasValue && value is DateTime)
+            {
+                nullible = new DateTimeOffset((DateTime)value);
+            }
             if (nullible.HasValue)
             {
                 // Fixed culture keeps the digits and separators identical on every machine's
@@ -51,7 +55,7 @@ namespace CtesDurSvc
                 result = readValue.ToObject<DateTimeOffset>();
             }
 
-            return result;
+            return objectType == typeof(DateTime) ? (object)result.DateTime : result;
         }
 
         public override bool CanRead
@@ -72,7 +76,7 @@ namespace CtesDurSvc
 
         public override bool CanConvert(Type objectType)
         {
-            // DateTime is claimed too, but ReadJson still returns a DateTimeOffset.
+            // DateTime is claimed too, and ReadJson returns a DateTime for it.
             return (objectType == typeof(DateTimeOffset)) || (objectType == typeof(DateTime));
         }
     }
