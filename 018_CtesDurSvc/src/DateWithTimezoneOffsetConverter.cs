@@ -78,7 +78,7 @@ namespace CtesDurSvc
                 result = readValue.ToObject<DateTime>();
             }
 
-            return result;
+            return result.DateTime;
         }
 
         public override bool CanRead
