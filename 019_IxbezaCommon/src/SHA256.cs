@@ -93,23 +93,21 @@ public class SHA256
     }
 
     /// <summary>
-    /// Gets the SHA256 hash of an ASCII string.
+    /// Gets the SHA256 hash of a string, taken over its UTF-8 bytes.
     /// </summary>
     /// <param name="input">The input.</param>
     /// <returns>The hash of the string</returns>
     public string GetHash(string input)
     {
-        // Only this string overload resets the state. The byte[] overload keeps accumulating on
-        // top of any earlier AddData calls and on top of a previously finished hash.
+        // This string overload resets the state first. The byte[] overload keeps accumulating on
+        // top of any earlier AddData calls and resets the state once its hash is finished.
         Init();
 
         var hexResult = string.Empty;
 
         try
         {
-            // Characters outside ASCII become '?' before hashing, so two different non-ASCII
-            // strings can hash the same.
-            var bytes = Encoding.ASCII.GetBytes(input);
+            var bytes = Encoding.UTF8.GetBytes(input);
             hexResult = GetHash(bytes);
         }
         catch (Exception ex)
@@ -171,6 +169,7 @@ public class SHA256
             {
                 AddData(bytes, 0, (uint)bytes.Length);
                 var hashResult = toByteArray(GetHashUInt32());
+                Init();
                 var sb = new StringBuilder();
 
                 foreach (var b in hashResult) sb.Append(b.ToString("x2"));
