@@ -32,8 +32,8 @@ namespace Ixbeza.Common {
 		public DateTime LastSystemBootTimeUtc
 		{
 			get {
-				// Start from local time so ToUniversalTime below converts a Local-kind value.
-				DateTime time = DateTime.Now;
+				// Start from UTC time so no offset change between boot and now shifts the result.
+				DateTime time = DateTime.UtcNow;
 				// Tick count is in milliseconds; dividing by 1000.0 keeps the fraction, e.g.
 				// 90061500 ms gives 90061.5 s subtracted.
 				time = time.AddSeconds(GetTickCount64()/1000.0 *-1);
