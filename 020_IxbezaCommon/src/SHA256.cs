@@ -101,7 +101,7 @@ namespace Ixbeza.Common
             try
             {
                 // encode into a byte array, then pass that to GetHash(byte[])
-                var bytes = System.Text.Encoding.ASCII.GetBytes(input);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(input);
                 ret = GetHash(bytes);
             }
             catch (Exception ex)
