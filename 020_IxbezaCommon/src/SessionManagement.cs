@@ -187,7 +187,7 @@ namespace Ixbeza.Common
 
                             var sInfo = new SessionInfo();
                             sInfo.Id = (uint)pSession.SessionID;
-                            sInfo.IsUnlocked = (sessionInfo.Data.WTSInfoExLevel1.SessionFlags & WTS_SESSIONSTATE_UNLOCK) == WTS_SESSIONSTATE_UNLOCK;
+                            sInfo.IsUnlocked = sessionInfo.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_UNLOCK;
                             //----------------------------
                             //Windows 7 - bug fix.
                             //---------------------------
@@ -195,7 +195,7 @@ namespace Ixbeza.Common
                                 (Environment.OSVersion.Version.Major == 6) &&
                                 (Environment.OSVersion.Version.Minor == 1))
                             {
-                                sInfo.IsUnlocked = !sInfo.IsUnlocked;
+                                sInfo.IsUnlocked = sessionInfo.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_LOCK;
                             }
                             //----------------------------
                             sInfo.State = sessionInfo.Data.WTSInfoExLevel1.SessionState;
@@ -336,7 +336,7 @@ namespace Ixbeza.Common
                 var sessionInfo = (WTSINFOEX)Marshal.PtrToStructure(pMemory, typeof(WTSINFOEX));
 
                  
-                session_info.IsUnlocked = (sessionInfo.Data.WTSInfoExLevel1.SessionFlags & WTS_SESSIONSTATE_UNLOCK) == WTS_SESSIONSTATE_UNLOCK;
+                session_info.IsUnlocked = sessionInfo.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_UNLOCK;
                 //----------------------------
                 //Windows 7 - bug fix.
                 //---------------------------
@@ -344,7 +344,7 @@ namespace Ixbeza.Common
                     (Environment.OSVersion.Version.Major == 6) &&
                     (Environment.OSVersion.Version.Minor == 1))
                 {
-                    session_info.IsUnlocked = !session_info.IsUnlocked;
+                    session_info.IsUnlocked = sessionInfo.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_LOCK;
                 }
                 //----------------------------
                 session_info.State = sessionInfo.Data.WTSInfoExLevel1.SessionState;
