@@ -35,7 +35,7 @@ namespace NameSpace
 
                 GlobalDefinitions.repair |= RepairOptions.AdminShare;
 
-                if (GlobalDefinitions.repair == RepairOptions.AdminShare && parser.NeedRepairForItemByPolicy("AdminShareCheck"))
+                if ((GlobalDefinitions.repair & RepairOptions.AdminShare) == RepairOptions.AdminShare && parser.NeedRepairForItemByPolicy("AdminShareCheck"))
                 {
                     RepairAdminShare();
                 }
@@ -153,7 +153,7 @@ namespace NameSpace
                 // automatic but delayed.
                 if (servicename == "ccmexec")
                 {
-                    value = (int)reg.GetValue("DelayedAutostart");
+                    value = (int)reg.GetValue("DelayedAutostart", 0);
                     if (value != 1)
                         reg.SetValue("DelayedAutostart", 1);
                 }
