@@ -69,14 +69,14 @@ public class SessionManagement : ISessionManagement
                         var info = new SessionInfo
                         {
                             Id = (uint)currentSession.SessionID,
-                            IsUnlocked = (sessionData.Data.WTSInfoExLevel1.SessionFlags & 0x01) == 0x01
+                            IsUnlocked = sessionData.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_UNLOCK
                         }; // between vista and 7, it was reversed
 
                         // On version 6.1 the flag meaning is inverted, so the value is flipped;
                         // other versions keep the raw reading.
                         if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 6 &&
                             Environment.OSVersion.Version.Minor == 1)
-                            info.IsUnlocked = !info.IsUnlocked;
+                            info.IsUnlocked = sessionData.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_LOCK;
 
                         info.State = sessionData.Data.WTSInfoExLevel1.SessionState;
                         info.TimeLoggedOn = sessionData.Data.WTSInfoExLevel1.LogonTime;
@@ -204,10 +204,10 @@ public class SessionManagement : ISessionManagement
             // EnumerateSessions.
             var sessionData = (WTSINFOEX)Marshal.PtrToStructure(pBuffer, typeof(WTSINFOEX));
 
-            info.IsUnlocked = (sessionData.Data.WTSInfoExLevel1.SessionFlags & 0x01) == 0x01; // between vista and 7, it was reversed
+            info.IsUnlocked = sessionData.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_UNLOCK; // between vista and 7, it was reversed
 
             if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1)
-                info.IsUnlocked = !info.IsUnlocked;
+                info.IsUnlocked = sessionData.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_LOCK;
 
             info.State = sessionData.Data.WTSInfoExLevel1.SessionState;
             info.TimeLoggedOn = sessionData.Data.WTSInfoExLevel1.LogonTime;
