@@ -388,7 +388,7 @@ namespace Ixbeza.PluginCore
 
 					if (arguments == null || arguments.Count == 0)
 					{
-						retVal = methodInfo.Invoke(this, null);
+						retVal = methodInfo.Invoke(this, new object[methodInfo.GetParameters().Length]);
 					}
 					else
 					{
