@@ -215,14 +215,14 @@ namespace pluggableshared
 
             // This local source lets the timeout loop cancel one evaluation without touching the
             // agent-wide token, while either of them can cancel the task.
-            CancellationTokenSource ruleEvalCancel = new CancellationTokenSource();
+            using CancellationTokenSource ruleEvalCancel = new CancellationTokenSource();
 
             List<CancellationToken> cancellationTokens = new List<CancellationToken>() {
                 ruleEvalCancel.Token,
                 _environment.CancellationToken
             };
 
-            var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokens.ToArray());
+            using var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokens.ToArray());
 
             Dictionary<string, object>? result = null;
 
