@@ -29,5 +29,21 @@ namespace Ixbeza.CDFClientLibrary.Tests
             Assert.Throws<Exception>(() => CDFParser.CompleteCDFProcessing());
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void KeepsTheCollectionWhenTheOutputFileCannotBeWritten()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.True(CDFParser.SetCDFOutputFilePath(Path.Combine(dir, "missing", "cdf.out")));
+            CDFParser.AddCDF("Owner", "Finance", CDFType.Text);
+            Assert.Throws<Exception>(() => CDFParser.CompleteCDFProcessing());
+
+            Directory.CreateDirectory(dir);
+            var output = Path.Combine(dir, "cdf.out");
+            Assert.True(CDFParser.SetCDFOutputFilePath(output));
+            Assert.Equal("{\"CDFs\":[{\"name\":\"Owner\",\"value\":\"Finance\"}]}", CDFParser.CompleteCDFProcessing());
+            Assert.True(File.Exists(output));
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -63,6 +63,7 @@ namespace Ixbeza.Common.Tests
             Assert.Equal(expected, sha.GetHash(bytes));
             Assert.Equal(expected, sha.GetHash(bytes));
             Assert.Equal(expected, sha.GetHash("abc"));
+            Assert.Equal(new HashUtils().GetHash("d\u00e9j\u00e0", HashType.Sha256), sha.GetHash("d\u00e9j\u00e0"));
         }
     }
 

@@ -77,5 +77,6 @@ public class FilePluginTests : IDisposable
     public void JoinsPathsWithOneSeparatorOfThisSystem()
     {
         Assert.Equal("/var/log/app/x.log", Call("pathjoin", "/var\\log\\", "/app/x.log"));
+        Assert.Equal("/etc/hosts", Call("pathjoin", "/", "etc/hosts"));
     }
 }

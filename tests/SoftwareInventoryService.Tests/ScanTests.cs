@@ -208,5 +208,16 @@ namespace SoftwareInventoryService.Tests
             Assert.Equal(new[] { "Contoso Notes", "Contoso", "1.2.0.0" }, new[] { notes.Name, notes.Publisher, notes.Version });
             Assert.EndsWith("notes.exe", notes.Evidence.FileSystem.Files.Single().Path);
         }
+
+        [Fact]
+        public void PayloadRules_WriteAnApplicationWithoutEvidence_AndTakeTheQuotedPathAfterALauncher()
+        {
+            var app = new Application { Name = "Bare", HashUtils = new HashUtils() };
+            var settings = new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver(), NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore };
+            settings.Converters.Add(new ApplicationJsonConverter { AllowNonVisible = true });
+            Assert.Equal("Bare", (string)JObject.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(app, settings))["name"]);
+
+            Assert.Equal(@"C:\Program Files\Acme\acme.exe", Resolve<IAvEsUtils>().ValidatePath(@"launcher.exe ""C:\Program Files\Acme\acme.exe"""));
+        }
     }
 }

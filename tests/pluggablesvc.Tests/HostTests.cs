@@ -100,4 +100,23 @@ public class HostTests
         Assert.Equal(1, trace.ErrorCount);
         Assert.Contains("Unable to execute method:regenumkeys targeting Windows on operating system:linux", trace.LastError.Message);
     }
+
+    [Fact]
+    public void PayloadWithNullTriggersAndThresholdsLoads()
+    {
+        using var engine = new Engine();
+        var policy = engine.Container.Resolve<IPolicySerializer>().DeserializePolicyObject(
+            """{"version1": {"payloads": [{"payloadId": "p", "triggers": null, "thresholds": null, "items": []}]}}""");
+        var payload = Assert.Single(policy.PolicyVersion1.Payloads);
+        Assert.Empty(payload.PayloadTriggers);
+    }
+
+    [Fact]
+    public void CronTriggerGivesTheNextTimeAfterALocalTime()
+    {
+        using var engine = new Engine();
+        var now = DateTime.Now;
+        var next = new CronTrigger("*/5 * * * * *", engine.Container.Resolve<Ixbeza.Common.ILogService>()).NextTriggerTime(now);
+        Assert.InRange(next - now, TimeSpan.Zero, TimeSpan.FromSeconds(5));
+    }
 }
