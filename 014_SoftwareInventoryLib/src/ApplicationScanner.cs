@@ -738,12 +738,12 @@ namespace SoftwareInventoryLib
                         that enough time passes for 1 change scan to occur.
                         This ensures that the changes are only included in a single payload.
                         */
-                        Random foo = new Random();
+                        Random random = new Random();
                         // Random.Next(n) returns 0 to n-1 and throws if n is negative, so
                         // ChangeScanIntervalSeconds must be at least 1 here (the branch condition
                         // guarantees it is above 0). Example: an interval of 3600 gives 0 to 3598
                         // seconds.
-                        int newRandomSeconds = foo.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds - 1);
+                        int newRandomSeconds = random.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds - 1);
                         // The last full payload time is backdated by the policy interval minus the
                         // random offset, so the full scan becomes due within newRandomSeconds.
                         // Example: now = 1,000,000, interval = 604,800, offset = 120 gives
@@ -781,8 +781,8 @@ namespace SoftwareInventoryLib
                             if (this._policyConfig.CurrentPolicy.StaggerInitialScan)
                             {
                                 scanTimeDefaultValue = (long)TimeSpan.FromTicks(this._dateTimeUtils.CurrentTimeUtc.Ticks).TotalSeconds;
-                                Random foo = new Random();
-                                scanTimeDefaultValue -= foo.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds);
+                                Random random = new Random();
+                                scanTimeDefaultValue -= random.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds);
                             }
 
                             this._lastScanTime = key.GetValueInt64("LastFullScanTime", scanTimeDefaultValue);
