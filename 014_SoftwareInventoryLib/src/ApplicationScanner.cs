@@ -345,7 +345,7 @@ namespace SoftwareInventoryLib
         public bool ChangeScan()
         {
             bool hasChanges = false;
-            bool scanRegistry = true;
+            bool quickScan = true;
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
@@ -362,15 +362,15 @@ namespace SoftwareInventoryLib
                 return true;
             }
             
-            // scanRegistry is true here and false in FullScan; the scanners read it. Any
+            // quickScan is true here and false in FullScan; the scanners read it. Any
             // sub-scanner failure returns false, meaning no changes, and the state stays
             // ChangeScan until Scan's finally block resets it.
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, scanRegistry)) 
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, quickScan)) 
             {
                 return false;
             }
 
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, scanRegistry))
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, quickScan))
             {
                 return false;
             }
@@ -430,16 +430,16 @@ namespace SoftwareInventoryLib
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            bool scanRegistry = false;
+            bool quickScan = false;
             SetLastScanState(ScanState.FullScan);
             payload.ScanTimeUtc = _dateTimeUtils.CurrentTimeUtc;
 
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, scanRegistry))
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, quickScan))
             {
                 return false;
             }
 
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, scanRegistry))
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, quickScan))
             {
                 return false;
             }
