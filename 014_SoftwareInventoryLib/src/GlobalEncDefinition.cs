@@ -371,7 +371,7 @@ namespace SoftwareInventoryLib
         /// Error code shared through a static field; zero is the starting value, set before any
         /// operation has run.
         /// </summary>
-        public static int iErrorCode = (int)0;
+        public static int iErrorCode = 0;
 
         //------------
         public static Boolean isATASecuritySupported = false;
