@@ -108,8 +108,8 @@ namespace SoftwareInventoryLib
                             if (product.Name.ToUpperInvariant().Contains("McAfee Anti-Virus and Anti-Spyware".ToUpperInvariant()))
                             {
                                 _logger.Log(LogLevel.Debug, "AVProductDetails: product name not found for McAfee AV, searching using default file.");
-                                string path = _avUtils.GetVersionFromFile("McAfee Anti-Virus and Anti-Spyware", "");
-                                product.Version = path.Replace(',', '.');
+                                string version = _avUtils.GetVersionFromFile("McAfee Anti-Virus and Anti-Spyware", "");
+                                product.Version = version.Replace(',', '.');
                             }
                             if (product.Name.ToUpperInvariant().Contains("Check Point Endpoint Security Antivirus".ToUpperInvariant()))
                             {
@@ -144,11 +144,11 @@ namespace SoftwareInventoryLib
                                 // location before reading the file version.
                                 product.ExePath = @"C:\Program Files\Windows Defender\MsMpEng.exe";
                             }
-                            string path = _avUtils.GetVersionFromFile(product.Name, product.ExePath);
+                            string version = _avUtils.GetVersionFromFile(product.Name, product.ExePath);
                             // Whitespace is stripped before commas become dots, so "1, 2, 3" turns
                             // into "1.2.3".
-                            path = Regex.Replace(path, @"\s+", "");
-                            product.Version = path.Replace(',', '.');
+                            version = Regex.Replace(version, @"\s+", "");
+                            product.Version = version.Replace(',', '.');
                             // An empty version from the first file triggers one retry against a
                             // vendor-specific companion executable.
                             if (product.Version.Length == 0)
@@ -172,9 +172,9 @@ namespace SoftwareInventoryLib
                                 }
                                 // For products that are neither Cisco nor Faronics, this retry
                                 // reads the same file again.
-                                path = _avUtils.GetVersionFromFile(product.Name, product.ExePath);
-                                path = Regex.Replace(path, @"\s+", "");
-                                product.Version = path.Replace(',', '.');
+                                version = _avUtils.GetVersionFromFile(product.Name, product.ExePath);
+                                version = Regex.Replace(version, @"\s+", "");
+                                product.Version = version.Replace(',', '.');
                             }
                         }
                     }
@@ -197,14 +197,14 @@ namespace SoftwareInventoryLib
                     // overriding any value found earlier.
                     if (product.Name.ToUpperInvariant().Contains("Bitdefender Endpoint Security".ToUpperInvariant()))
                     {
-                        string path = _avUtils.GetVersionFromFile("Bitdefender Endpoint Security", "");
-                        product.Version = path.Replace(',', '.');
+                        string version = _avUtils.GetVersionFromFile("Bitdefender Endpoint Security", "");
+                        product.Version = version.Replace(',', '.');
                     }
 
                     if (product.Name.ToUpperInvariant().Contains("Avast".ToUpperInvariant()))
                     {
-                        string path = _registryUtils.GetRegistryValueHKLMToString(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Avast Antivirus", "DisplayVersion");
-                        product.Version = path.Replace(',', '.');
+                        string version = _registryUtils.GetRegistryValueHKLMToString(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Avast Antivirus", "DisplayVersion");
+                        product.Version = version.Replace(',', '.');
                     }
 
                     string action = _avDetailedInfo.GetActionFromXml(product.Name, product.Version);
