@@ -367,9 +367,7 @@ namespace SoftwareInventoryLib
             // Null               x00
 
             Regex stripThese = new Regex(@"[\0-\x08\x0b-\x0c\x0e-\x1f\x22-\x2c\x3c\x3e\x3b]");
-            string sReturn = stripThese.Replace(sXML, "");
-
-            return sReturn;
+            return stripThese.Replace(sXML, "");
         }
 
         public string ExecuteToOutputString(string command, string args)
