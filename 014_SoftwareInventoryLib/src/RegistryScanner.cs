@@ -143,7 +143,7 @@ namespace SoftwareInventoryLib
                         // The evidence key is the lower-cased key path plus the lower-cased subkey
                         // name. Quick scans look apps up by exactly this string, so both parts
                         // must be built the same way on every scan.
-                        string s = System.IO.Path.Combine(basePath, subKeyName.ToLower());
+                        string normalizedKey = System.IO.Path.Combine(basePath, subKeyName.ToLower());
 
                         // save off the last modified date of the reg key in UTC
                         if (!subkey.LastModifiedDateUtc.HasValue)
@@ -159,7 +159,7 @@ namespace SoftwareInventoryLib
                         // On a quick scan, an entry that was already reported under this same
                         // evidence key is re-parsed only if the registry key changed since then.
                         // Any key not in the map is parsed in full.
-                        if (quickScan && _quickscanMap.TryGetValue(s, out List<Application> appList))
+                        if (quickScan && _quickscanMap.TryGetValue(normalizedKey, out List<Application> appList))
                         {
                             int count = 0;
                             foreach (Application app in appList)
@@ -171,7 +171,7 @@ namespace SoftwareInventoryLib
                                 if (count > 0)
                                 {
                                     // we shouldn't find more than 1 app in the list
-                                    _logger.Log(LogLevel.Debug, "Quick scan detected duplicate app entries for key " + s);
+                                    _logger.Log(LogLevel.Debug, "Quick scan detected duplicate app entries for key " + normalizedKey);
                                     quickScanFound = false;
                                     break;
                                 }
@@ -192,7 +192,7 @@ namespace SoftwareInventoryLib
                                 else
                                 {
                                     // note that we don't put this in the working app list just yet (see comment in !quickScanFound block)
-                                    newApp = GetApplication(subkey, s, userkeyName);
+                                    newApp = GetApplication(subkey, normalizedKey, userkeyName);
 
                                     // If the key changed but still yields the same Id, the stored
                                     // entry stays as found and is not re-added. A key that no
@@ -205,7 +205,7 @@ namespace SoftwareInventoryLib
                                     }
                                     else
                                     {
-                                        _logger.Log(LogLevel.Debug, "Quick scan detected update for key " + s);
+                                        _logger.Log(LogLevel.Debug, "Quick scan detected update for key " + normalizedKey);
                                     }
                                 }
                                 count = count + 1;
@@ -217,7 +217,7 @@ namespace SoftwareInventoryLib
                         {
                             if (newApp == null)
                             {
-                                newApp = GetApplication(subkey, s, userkeyName);
+                                newApp = GetApplication(subkey, normalizedKey, userkeyName);
                             }
 
                             if (newApp != null)
@@ -237,7 +237,7 @@ namespace SoftwareInventoryLib
                                 }
                                 else
                                 {
-                                    _logger.Log(LogLevel.Warn, "Uninstall registry key " + s + " has no last modified date.");
+                                    _logger.Log(LogLevel.Warn, "Uninstall registry key " + normalizedKey + " has no last modified date.");
                                 }
                                 // AddedOrUpdated, not QuickScanFound, is what marks this app as
                                 // present in this scan. The not-logged-in user pass below relies
