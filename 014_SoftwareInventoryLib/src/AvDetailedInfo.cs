@@ -1527,8 +1527,8 @@ namespace SoftwareInventoryLib
                                 if (File.Exists(avJson))
                                 {
                                     string[] lines = File.ReadAllLines(avJson);
-                                    int lcont = lines.Length;
-                                    for (int i = 0; i < lcont; ++i)
+                                    int lineCount = lines.Length;
+                                    for (int i = 0; i < lineCount; ++i)
                                     {
                                         int index10 = lines[i].IndexOf("Signature number: ", StringComparison.CurrentCultureIgnoreCase);
                                         if (-1 != index10)
@@ -1675,8 +1675,8 @@ namespace SoftwareInventoryLib
                                 }
                                 avFileDefinitionDate = _avUtils.GetTimeStampFromFile(defsIniPath);
                                 string[] lines = File.ReadAllLines(defsIniPath);
-                                int lcont = lines.Length;
-                                for (int i = 0; i < lcont; ++i)
+                                int lineCount = lines.Length;
+                                for (int i = 0; i < lineCount; ++i)
                                 {
                                     // The first "Latest=" line, matched ignoring case, holds the
                                     // definition version. The date is the ini file's own
@@ -2034,8 +2034,8 @@ namespace SoftwareInventoryLib
             if (File.Exists(path))
             {
                 string[] lines = File.ReadAllLines(path);
-                int lcont = lines.Length;
-                for (int i = 0; i < lcont; ++i)
+                int lineCount = lines.Length;
+                for (int i = 0; i < lineCount; ++i)
                 {
                     int index10 = lines[i].IndexOf("[CONTINUOUS_ENGINE", StringComparison.CurrentCultureIgnoreCase);
                     if (-1 != index10)
@@ -2578,8 +2578,8 @@ namespace SoftwareInventoryLib
         {
             string[] lines = File.ReadAllLines(Constants.GetAppdataPath() + @"\baidu\Antivirus\config.ini");
 
-            int lcont = lines.Length;
-            for (int i = 0; i < lcont; ++i)
+            int lineCount = lines.Length;
+            for (int i = 0; i < lineCount; ++i)
             {
                 if (lines[i].Contains("AvUpdateDate="))
                 {
@@ -2605,8 +2605,8 @@ namespace SoftwareInventoryLib
         {
             string[] lines = File.ReadAllLines(Constants.GetAppdataPath() + @"\baidu\Antivirus\config.ini");
 
-            int lcont = lines.Length;
-            for (int i = 0; i < lcont; ++i)
+            int lineCount = lines.Length;
+            for (int i = 0; i < lineCount; ++i)
             {
                 if (lines[i].Contains("AvUpdateDate="))
                 {
@@ -2791,8 +2791,8 @@ namespace SoftwareInventoryLib
             {
                 string[] lines = File.ReadAllLines(filePath);
 
-                int lcont = lines.Length;
-                for (int i = 0; i < lcont; ++i)
+                int lineCount = lines.Length;
+                for (int i = 0; i < lineCount; ++i)
                 {
                     if (lines[i].Contains("Signature:"))
                     {
@@ -2834,8 +2834,8 @@ namespace SoftwareInventoryLib
             // "definitionReleasedAt" value becomes the definition name, not the date.
             string[] lines = File.ReadAllLines(avFileDefinitionPath);
 
-            int lcont = lines.Length;
-            for (int i = 0; i < lcont; ++i)
+            int lineCount = lines.Length;
+            for (int i = 0; i < lineCount; ++i)
             {
                 if (lines[i].Contains("definitionReleasedAt\" : \""))
                 {
@@ -2871,8 +2871,8 @@ namespace SoftwareInventoryLib
             {
                 string[] lines = File.ReadAllLines(filePath);
 
-                int lcont = lines.Length;
-                for (int i = 0; i < lcont; ++i)
+                int lineCount = lines.Length;
+                for (int i = 0; i < lineCount; ++i)
                 {
                     if (lines[i].Contains("Signature number: "))
                     {
@@ -2982,8 +2982,8 @@ namespace SoftwareInventoryLib
                 avFileDefinitionDate = _avUtils.GetTimeStampFromFile(avPath);
                 string[] lines = File.ReadAllLines(avPath);
 
-                int lcont = lines.Length;
-                for (int i = 0; i < lcont; ++i)
+                int lineCount = lines.Length;
+                for (int i = 0; i < lineCount; ++i)
                 {
                     if (lines[i].Contains("Ver="))
                     {
@@ -3127,8 +3127,8 @@ namespace SoftwareInventoryLib
             if (File.Exists(defPath + product))
             {
                 string[] lines = File.ReadAllLines(defPath + product);
-                int lcont = lines.Length;
-                for (int i = 0; i < lcont; ++i)
+                int lineCount = lines.Length;
+                for (int i = 0; i < lineCount; ++i)
                 {
                     if (lines[i].Contains("Signature number: "))
                     {
