@@ -876,11 +876,11 @@ namespace SoftwareInventoryLib
                 {
                     FileRecord record = _fileRecordUtils.GetFileRecord(serviceExecutablePath.ToLower(), true);
 
-                    SignInfo x = _fileRecordUtils.GetCertificateInfo(record, ref cache);
+                    SignInfo signInfo = _fileRecordUtils.GetCertificateInfo(record, ref cache);
 
-                    if (x != null)
+                    if (signInfo != null)
                     {
-                        record.SignInfo = x;
+                        record.SignInfo = signInfo;
                     }
 
                     // if there was no error getting the FileRecord
