@@ -345,7 +345,7 @@ namespace SoftwareInventoryLib
         public bool ChangeScan()
         {
             bool hasChanges = false;
-            bool scanRegistry = true;
+            bool quickScan = true;
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
@@ -362,15 +362,15 @@ namespace SoftwareInventoryLib
                 return true;
             }
             
-            // scanRegistry is true here and false in FullScan; the scanners read it. Any
+            // quickScan is true here and false in FullScan; the scanners read it. Any
             // sub-scanner failure returns false, meaning no changes, and the state stays
             // ChangeScan until Scan's finally block resets it.
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, scanRegistry)) 
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, quickScan)) 
             {
                 return false;
             }
 
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, scanRegistry))
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, quickScan))
             {
                 return false;
             }
@@ -430,16 +430,16 @@ namespace SoftwareInventoryLib
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            bool scanRegistry = false;
+            bool quickScan = false;
             SetLastScanState(ScanState.FullScan);
             payload.ScanTimeUtc = _dateTimeUtils.CurrentTimeUtc;
 
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, scanRegistry))
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableRegistryScan && !_policyConfig.ShutdownRequested && !_registryScanner.ScanUninstallRegistry(ref payload, ref _cache, quickScan))
             {
                 return false;
             }
 
-            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, scanRegistry))
+            if (this._policyConfig.CurrentPolicy.PlatformWindows.EnableWindowsStoreScan && !_policyConfig.ShutdownRequested && !_windowsStoreScanner.ScanWindowsStore(ref payload, ref _cache, quickScan))
             {
                 return false;
             }
@@ -738,12 +738,12 @@ namespace SoftwareInventoryLib
                         that enough time passes for 1 change scan to occur.
                         This ensures that the changes are only included in a single payload.
                         */
-                        Random foo = new Random();
+                        Random random = new Random();
                         // Random.Next(n) returns 0 to n-1 and throws if n is negative, so
                         // ChangeScanIntervalSeconds must be at least 1 here (the branch condition
                         // guarantees it is above 0). Example: an interval of 3600 gives 0 to 3598
                         // seconds.
-                        int newRandomSeconds = foo.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds - 1);
+                        int newRandomSeconds = random.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds - 1);
                         // The last full payload time is backdated by the policy interval minus the
                         // random offset, so the full scan becomes due within newRandomSeconds.
                         // Example: now = 1,000,000, interval = 604,800, offset = 120 gives
@@ -781,8 +781,8 @@ namespace SoftwareInventoryLib
                             if (this._policyConfig.CurrentPolicy.StaggerInitialScan)
                             {
                                 scanTimeDefaultValue = (long)TimeSpan.FromTicks(this._dateTimeUtils.CurrentTimeUtc.Ticks).TotalSeconds;
-                                Random foo = new Random();
-                                scanTimeDefaultValue -= foo.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds);
+                                Random random = new Random();
+                                scanTimeDefaultValue -= random.Next(this._policyConfig.CurrentPolicy.ChangeScanIntervalSeconds);
                             }
 
                             this._lastScanTime = key.GetValueInt64("LastFullScanTime", scanTimeDefaultValue);
