@@ -187,8 +187,8 @@ namespace Ixbeza.FilePlugin
 				return computedHash;
 
 			// hashType must not be null; ToUpper throws on it.
-			string loweredHashType = hashType.ToUpper();
-			switch (loweredHashType)
+			string upperHashType = hashType.ToUpper();
+			switch (upperHashType)
 			{
 				case "MD5":
 					// The whole file is loaded into memory before hashing, so memory use grows
