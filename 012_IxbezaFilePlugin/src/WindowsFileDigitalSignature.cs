@@ -185,7 +185,7 @@ namespace Ixbeza.FilePlugin
 			fileInfo.hFile = IntPtr.Zero;
 			fileInfo.pgKnownSubject = IntPtr.Zero;
 
-			IntPtr fileInfoPtr = Marshal.AllocHGlobal((int)fileInfo.cbStruct);
+			IntPtr fileInfoPtr = Marshal.AllocHGlobal(fileInfo.cbStruct);
 			Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
 
 			//intialize the WINTRUST_DATA structure
@@ -225,7 +225,7 @@ namespace Ixbeza.FilePlugin
 				signatureSettings.dwVerifiedSigIndex = 0;
 				signatureSettings.pCryptoPolicy = IntPtr.Zero;
 
-				signatureSettingsPtr = Marshal.AllocHGlobal((int)signatureSettings.cbStruct);
+				signatureSettingsPtr = Marshal.AllocHGlobal(signatureSettings.cbStruct);
 			}
 
 			try
@@ -239,7 +239,7 @@ namespace Ixbeza.FilePlugin
 				IntPtr actionGuidPtr = Marshal.AllocHGlobal(actionGuidBytes.Length);
 				Marshal.Copy(actionGuidBytes, 0, actionGuidPtr, actionGuidBytes.Length);
 
-				IntPtr trustDataPtr = Marshal.AllocHGlobal((int)trustData.cbStruct);
+				IntPtr trustDataPtr = Marshal.AllocHGlobal(trustData.cbStruct);
 				try
 				{
 					Marshal.StructureToPtr(trustData, trustDataPtr, false);
@@ -422,7 +422,7 @@ namespace Ixbeza.FilePlugin
 			fileInfo.hFile = IntPtr.Zero;
 			fileInfo.pgKnownSubject = IntPtr.Zero;
 
-			IntPtr fileInfoPtr = Marshal.AllocHGlobal((int)fileInfo.cbStruct);
+			IntPtr fileInfoPtr = Marshal.AllocHGlobal(fileInfo.cbStruct);
 			Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
 			
 
@@ -468,7 +468,7 @@ namespace Ixbeza.FilePlugin
 			IntPtr actionGuidPtr = Marshal.AllocHGlobal(actionGuidBytes.Length);
 			Marshal.Copy(actionGuidBytes, 0, actionGuidPtr, actionGuidBytes.Length);
 
-			IntPtr trustDataPtr = Marshal.AllocHGlobal((int)trustData.cbStruct);
+			IntPtr trustDataPtr = Marshal.AllocHGlobal(trustData.cbStruct);
 			Marshal.StructureToPtr(trustData, trustDataPtr, false);
 
 			//WinVerifyTrust can take file path, catalog or a blob from memory as validation object
