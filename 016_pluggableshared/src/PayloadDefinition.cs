@@ -491,11 +491,11 @@ namespace pluggableshared
                             {
                                 try
                                 {
-                                    string event_ = (string)token;
+                                    string eventText = (string)token;
                                     // Only the first two parts are used. For example
                                     // "datapoint:a:b" gives the key "a", and ":b" is dropped.
-                                    string[] eventParts = event_.Split(':');      // We allow for >1 part eg. "dataPoint:<key>"
-                                    string event__ = eventParts[0];
+                                    string[] eventParts = eventText.Split(':');      // We allow for >1 part eg. "dataPoint:<key>"
+                                    string eventName = eventParts[0];
                                     string eventArg = String.Empty;
 
                                     if (eventParts.Length > 1)
@@ -505,7 +505,7 @@ namespace pluggableshared
                                      
                                     // Event names are matched in lower case, so "UserLogon" and
                                     // "userlogon" both work.
-                                    switch (event__.ToLower())
+                                    switch (eventName.ToLower())
                                     {
                                         case "payloadchange":
                                             _payloadTriggers.Add(new PayloadChangeEventTrigger(_logger));
@@ -545,7 +545,7 @@ namespace pluggableshared
                                             {
                                                 // This break leaves only the inner switch, so the
                                                 // loop goes on to the next event.
-                                                _logger.Log(LogLevel.Warning, "Invalid data point trigger " + event_ + ".  Data point triggers must be in format 'datapoint:<key>'");
+                                                _logger.Log(LogLevel.Warning, "Invalid data point trigger " + eventText + ".  Data point triggers must be in format 'datapoint:<key>'");
                                                 break;
                                             }
 
@@ -555,7 +555,7 @@ namespace pluggableshared
                                         case "custom":
                                             if (string.IsNullOrEmpty(eventArg))
                                             {
-                                                _logger.Log(LogLevel.Warning, "Invalid data point trigger " + event_ + ".  Custom triggers must be in format 'custom:<id>'");
+                                                _logger.Log(LogLevel.Warning, "Invalid data point trigger " + eventText + ".  Custom triggers must be in format 'custom:<id>'");
                                                 break;
                                             }
 
