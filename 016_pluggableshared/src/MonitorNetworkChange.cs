@@ -179,8 +179,8 @@ namespace pluggableshared
 
                 if (_triggerTypes.Contains(EventTriggerTypes.PublicIpChange))
                 {
-                    string pubic_ip_address = GetPublicIP();
-                    if (String.IsNullOrEmpty(pubic_ip_address))
+                    string public_ip_address = GetPublicIP();
+                    if (String.IsNullOrEmpty(public_ip_address))
                     {
                         if (canRetry)
                             StartNetworkChangeTimer();
@@ -192,9 +192,9 @@ namespace pluggableshared
                     // and raises no trigger.
                     if (!String.IsNullOrEmpty(_payloadScheduleResults.LastPublicIPAddress))
                     {
-                        if (String.Compare(pubic_ip_address, _payloadScheduleResults.LastPublicIPAddress, true) != 0)
+                        if (String.Compare(public_ip_address, _payloadScheduleResults.LastPublicIPAddress, true) != 0)
                         {
-                            _logger.Log(LogLevel.Verbose, "ProcessNetworkAddressChanged: Public IP Changed - last:" + _payloadScheduleResults.LastPublicIPAddress + " current:" + pubic_ip_address);
+                            _logger.Log(LogLevel.Verbose, "ProcessNetworkAddressChanged: Public IP Changed - last:" + _payloadScheduleResults.LastPublicIPAddress + " current:" + public_ip_address);
                             foreach (var policy in _policyConfig.Policies)
                             {
                                 policy.PolicyVersion1.RaisePayloadEventTrigger(EventTriggerTypes.PublicIpChange, null);
@@ -203,7 +203,7 @@ namespace pluggableshared
                     }
                     // The new address is stored even when unchanged, and the results are saved
                     // below.
-                    _payloadScheduleResults.LastPublicIPAddress = pubic_ip_address;
+                    _payloadScheduleResults.LastPublicIPAddress = public_ip_address;
                     bChanged = true;
                 }
 
