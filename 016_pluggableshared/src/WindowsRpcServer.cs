@@ -114,7 +114,7 @@ namespace pluggableshared
         /// These serve as both the StringBuilder capacities and the in/out sizes passed to
         /// UnpackActionMessage.
         /// </summary>
-        private readonly uint MaxDeafultActionPayloadLength = 1024;
+        private readonly uint MaxDefaultActionPayloadLength = 1024;
 
         public WindowsRpcServer(ILogService logger, IEnvironment env)
         {
@@ -271,7 +271,7 @@ namespace pluggableshared
             bool ret = false;
             // Sizes start at the buffer capacities below and are updated by native code.
             uint dwActionTypeSize = MaxDefaultActionTypeLength;
-            uint dwActionPayloadSize = MaxDeafultActionPayloadLength;
+            uint dwActionPayloadSize = MaxDefaultActionPayloadLength;
             actionType = "";
             actionPayload = "";
 
@@ -279,7 +279,7 @@ namespace pluggableshared
             {
                 // ActionType and ActionPayload have no size limitation, so need to specify upper limit.
                 StringBuilder actionTypeStringBuilder = new StringBuilder((int)MaxDefaultActionTypeLength);
-                StringBuilder actionPayloadStringBuilder = new StringBuilder((int)MaxDeafultActionPayloadLength);
+                StringBuilder actionPayloadStringBuilder = new StringBuilder((int)MaxDefaultActionPayloadLength);
 
                 ret = UnpackActionPayload(message, (int)messageSize, ref dwActionTypeSize, actionTypeStringBuilder, ref dwActionPayloadSize, actionPayloadStringBuilder);
                 if (ret)
