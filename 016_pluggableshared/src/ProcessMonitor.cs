@@ -98,7 +98,7 @@ namespace pluggableshared
                 if (_intervals > 0)
                 {
                     // Mean of per-interval fractions as a percent; 0.25 and 0.75 give 50.
-                    return (_totalCpuUsage / ((double)_intervals)) * 100;
+                    return (_totalCpuUsage / _intervals) * 100;
                 }
                 return 0;
             }
