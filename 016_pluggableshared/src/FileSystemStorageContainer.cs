@@ -169,10 +169,10 @@ namespace pluggableshared
                 }
                 
                 // read max age of data from our storage 
-                var sMaxAge = cdcSettings.GetValue("maxDataAgeSeconds");
-                if(sMaxAge != null && sMaxAge is long)
+                var storedMaxAge = cdcSettings.GetValue("maxDataAgeSeconds");
+                if(storedMaxAge != null && storedMaxAge is long)
                 {
-                    maxDataAgeSeconds = (long)sMaxAge;
+                    maxDataAgeSeconds = (long)storedMaxAge;
                 }
                 else
                 {
