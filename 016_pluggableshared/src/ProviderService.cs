@@ -167,7 +167,7 @@ namespace pluggableshared
                         if (_rpcServer.ReceiveMessage(out receivedMsgId, out senderName, out senderQueue, out data, out size) == true)
                         {
                             //process message
-                            if (receivedMsgId == 248)
+                            if (receivedMsgId == Constants.ActionMessageID)
                             {
                                 string actionType;
                                 string actionPayload;
