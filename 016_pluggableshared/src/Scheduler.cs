@@ -260,8 +260,8 @@ namespace pluggableshared
                         // invalid-range test in the next condition cannot be true after this.
                         if (payloadDefinition.MaxStaggerInitialScanDelayMinutes < payloadDefinition.MinStaggerInitialScanDelayMinutes)
                         {
-                            payloadDefinition.MaxStaggerInitialScanDelayMinutes = 10;
-                            payloadDefinition.MinStaggerInitialScanDelayMinutes = 5;
+                            payloadDefinition.MaxStaggerInitialScanDelayMinutes = Constants.defaultMaxStaggerInitialScanDelayMinutes;
+                            payloadDefinition.MinStaggerInitialScanDelayMinutes = Constants.defaultMinStaggerInitialScanDelayMinutes;
                         }
                         if (payloadDefinition.MaxStaggerInitialScanDelayMinutes < payloadDefinition.MinStaggerInitialScanDelayMinutes ||
                             (payloadDefinition.MaxStaggerInitialScanDelayMinutes == 0 && payloadDefinition.MinStaggerInitialScanDelayMinutes == 0))
