@@ -116,13 +116,13 @@ namespace pluggableshared
                                 // The wait is clamped to between one second and one hour. A wakeup
                                 // already in the past becomes a one-second wait, which keeps the
                                 // loop from spinning.
-                                if (timeToWakeup.TotalMilliseconds < 1000)
+                                if (timeToWakeup.TotalMilliseconds < Constants.MinScheduleIntervalMs)
                                 {
-                                    timeToWakeup = new TimeSpan(0, 0, 0, 0, 1000);
+                                    timeToWakeup = new TimeSpan(0, 0, 0, 0, Constants.MinScheduleIntervalMs);
                                 }
-                                else if (timeToWakeup.TotalMilliseconds > 1 * 60 * 60 * 1000)  // 60 mins
+                                else if (timeToWakeup.TotalMilliseconds > Constants.MaxScheduleIntervalMs)  // 60 mins
                                 {
-                                    timeToWakeup = new TimeSpan(0, 0, 0, 0, 1 * 60 * 60 * 1000);
+                                    timeToWakeup = new TimeSpan(0, 0, 0, 0, Constants.MaxScheduleIntervalMs);
                                 }
 
                                 // spit apart to allow wakeup in seconds rather than waiting full timeToWakeup
@@ -187,7 +187,7 @@ namespace pluggableshared
                 // about ten seconds, the start counts as failed and Start returns false.
                 while (_started == false)
                 {
-                    if (sw.ElapsedMilliseconds > 10000)
+                    if (sw.ElapsedMilliseconds > Constants.SchedulerStartTimeoutMs)
                     {
                         throw new Exception($"Scheduler '{_groupName}' timed out after {sw.ElapsedMilliseconds} ms attempting to start scheduler ");
                     }
@@ -472,13 +472,13 @@ namespace pluggableshared
             }
             if (nextWakeup == DateTimeOffset.MaxValue)
             {
-                _logger.Log(LogLevel.warning, $"Scheduler '{_groupName}': no payload returned a valid next trigger time, using failsafe of {1 * 60 * 60 * 1000} ms.");
+                _logger.Log(LogLevel.warning, $"Scheduler '{_groupName}': no payload returned a valid next trigger time, using failsafe of {Constants.MaxScheduleIntervalMs} ms.");
                 //failsafe value = 1hr
             }
-            if (nextWakeup > scanAndCheckTimeUtc.AddMilliseconds(1 * 60 * 60 * 1000))   //1hr
+            if (nextWakeup > scanAndCheckTimeUtc.AddMilliseconds(Constants.MaxScheduleIntervalMs))   //1hr
             {
-                _logger.Log(LogLevel.debug, $"Scheduler '{_groupName}': next scheduler wakeup is later than max interval of {1 * 60 * 60 * 1000}, adjusting next wakeup time.");
-                nextWakeup = scanAndCheckTimeUtc.AddMilliseconds(1 * 60 * 60 * 1000);
+                _logger.Log(LogLevel.debug, $"Scheduler '{_groupName}': next scheduler wakeup is later than max interval of {Constants.MaxScheduleIntervalMs}, adjusting next wakeup time.");
+                nextWakeup = scanAndCheckTimeUtc.AddMilliseconds(Constants.MaxScheduleIntervalMs);
             }
             _logger.Log(LogLevel.debug, "Next scheduler wakeup for scheduler '" + _groupName + "' will be " + nextWakeup.LocalDateTime.ToString("o"));
             return nextWakeup;
