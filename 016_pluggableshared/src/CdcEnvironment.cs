@@ -18,10 +18,9 @@ namespace pluggableshared
         private const long MAX_DATA_AGE_SECS = 2592000; // 30 days
         private const long EVAL_PROCESS_RECYCLE_SECS = 3600; // 1 hour
         /// <summary>
-        /// Despite the _SECS name, this value is used as milliseconds by
-        /// EvalProcessStartupTimeoutMs: 60000 ms is 1 minute.
+        /// EvalProcessStartupTimeoutMs returns this value as milliseconds: 60000 ms is 1 minute.
         /// </summary>
-        private const long EVAL_PROCESS_STARTUP_TIMEOUT_SECS = 60000; // 1 min
+        private const long EVAL_PROCESS_STARTUP_TIMEOUT_MS = 60000; // 1 min
         private const long PERSISTED_STORAGE_CACHE_REFRESH_CHECK_MS = 30000; // 30 secs
 
         private string _componentPath;
@@ -274,7 +273,7 @@ namespace pluggableshared
         public long DataAgingIntervalSeconds { get { return DATA_AGE_INTERVAL_SECS; } }
         public long MaxDataAgeSeconds { get { return MAX_DATA_AGE_SECS; } }
         public long EvalProcessRecycleTimeSecs { get { return EVAL_PROCESS_RECYCLE_SECS; } }
-        public long EvalProcessStartupTimeoutMs { get { return EVAL_PROCESS_STARTUP_TIMEOUT_SECS; } }
+        public long EvalProcessStartupTimeoutMs { get { return EVAL_PROCESS_STARTUP_TIMEOUT_MS; } }
         public long PersistedStorageCacheRefreshCheckMs { get { return PERSISTED_STORAGE_CACHE_REFRESH_CHECK_MS; } }
 
     }
