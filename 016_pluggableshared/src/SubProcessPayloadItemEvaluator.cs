@@ -478,9 +478,9 @@ namespace pluggableshared
                         }
                         evalParams.evaluationTrace.LastError = ruleTrace.LastError;
                         evalParams.evaluationTrace.EvalStatus = ruleTrace.EvalStatus;
-                        foreach (var triggerdEvent in ruleTrace.TriggeredEvents)
+                        foreach (var triggeredEvent in ruleTrace.TriggeredEvents)
                         {
-                            evalParams.evaluationTrace.TriggeredEvents.Add(triggerdEvent);
+                            evalParams.evaluationTrace.TriggeredEvents.Add(triggeredEvent);
                         }
                     }
                 }
