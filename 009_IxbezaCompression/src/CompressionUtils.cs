@@ -386,13 +386,13 @@ namespace Ixbeza.Compression
             bool retVal = false;
             try
             {
-                using (MemoryStream xas = new MemoryStream(inputBytes))
+                using (MemoryStream inputStream = new MemoryStream(inputBytes))
                 {
                     using (MemoryStream compressedResult = new MemoryStream())
                     {
                         // DateTime.Now gives the entry a local timestamp, which is the same basis
                         // CompressToStream uses.
-                        if (!CompressStreamToStream(xas, compressedResult, zipEntryName, DateTime.Now))
+                        if (!CompressStreamToStream(inputStream, compressedResult, zipEntryName, DateTime.Now))
                         {
                             throw new Exception("failed to compress input data for " + zipFilePath);
                         }
