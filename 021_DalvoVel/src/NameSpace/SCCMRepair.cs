@@ -233,7 +233,7 @@ namespace NameSpace
             // before it is stopped so it cannot restart while its DLLs and MOFs are re-registered.
             // After the repository reset it is set back to auto and started again. The %% is
             // required for loop variables inside a batch file.
-            string line1 = "@echo off\r\n"
+            string batContent = "@echo off\r\n"
                          + "                            net stop ccmexec /y\r\n"
                          + "                            sc config winmgmt start= disabled\r\n"
                          + "                            net stop winmgmt /y\r\n"
@@ -262,7 +262,7 @@ namespace NameSpace
                 System.IO.Directory.SetCurrentDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
                 using (StreamWriter writer = new StreamWriter("wmirepair.bat", false))
                     {
-                    writer.Write(line1);
+                    writer.Write(batContent);
                 }
                 Logger.Log("wmirepair.bat executed");
                 ExecuteCommand("wmirepair.bat");
