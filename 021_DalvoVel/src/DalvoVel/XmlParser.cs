@@ -165,11 +165,11 @@ namespace DalvoVel
                 {
                     // This reads the .lst written just above; the name is derived from the main
                     // file name, which matches it.
-                    using (Stream s1 = File.OpenRead(result_out + ".lst"))
+                    using (Stream source = File.OpenRead(result_out + ".lst"))
                     {
-                        using (Stream s2 = new FileStream(result_out, FileMode.Create, FileAccess.Write, FileShare.None))
+                        using (Stream destination = new FileStream(result_out, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
-                            CopyTo(s1, s2);
+                            CopyTo(source, destination);
                         }
                     }
                 } catch(Exception ex)
