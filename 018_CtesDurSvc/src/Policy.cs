@@ -18,7 +18,7 @@ namespace CtesDurSvc
         /// <summary>
         /// These defaults apply whenever the JSON leaves the field out.
         /// </summary>
-        public int SleepWakeDelay { get; set; } = 300;
+        public int SleepWakeDelay { get; set; } = Constants.SleepWakeDelaySecs;
 
         public int PolicyCheckIntervalSecs { get; set; } = 600;
     }
