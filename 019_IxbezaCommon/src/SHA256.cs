@@ -129,7 +129,7 @@ public class SHA256
         AddData(
             new byte[]
             {
-                (byte)0x80
+                0x80
             }, 0, 1);
 
         // Get the padding bits
