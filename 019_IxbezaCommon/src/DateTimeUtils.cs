@@ -48,8 +48,7 @@ namespace Ixbeza.Common
         {
             // The en-us culture is looked up on each call and keeps the Gregorian calendar, so
             // digits and year do not shift with the thread culture.
-            string date_string = this.GetDateTimeIso8601(date_time, CultureInfo.GetCultureInfo("en-us"));
-            return date_string;
+            return this.GetDateTimeIso8601(date_time, CultureInfo.GetCultureInfo("en-us"));
         }
 
         /// <summary>
@@ -63,8 +62,7 @@ namespace Ixbeza.Common
             // The 'Z' is a quoted literal, so it is appended whatever the Kind of date_time; a
             // local or unspecified value is printed unchanged and still ends in Z. The quoted
             // separators stay fixed for any culture.
-            string date_string = date_time.ToString(_timeformatString, ci);
-            return date_string;
+            return date_time.ToString(_timeformatString, ci);
         }
     }
 }
