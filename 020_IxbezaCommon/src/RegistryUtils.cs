@@ -56,11 +56,11 @@ namespace Ixbeza.Common
                 // from inside it.
                 using (key)
                 {
-                    using (var registryValue = key.OpenSubKey(registryPath, false))
+                    using (var subKey = key.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -80,11 +80,11 @@ namespace Ixbeza.Common
             {
                 using (key)
                 {
-                    using (var registryValue = key.OpenSubKey(registryPath, false))
+                    using (var subKey = key.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -104,13 +104,13 @@ namespace Ixbeza.Common
             {
                 using (key64)
                 {
-                    using (var registryValue = key64.OpenSubKey(registryPath, false))
+                    using (var subKey = key64.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
                             // Returning here ends the search, so an existing 64-bit subkey always
                             // wins over the 32-bit one.
-                            return registryValue.GetValueInt64(registryKey, 0L);
+                            return subKey.GetValueInt64(registryKey, 0L);
                         }
                     }
                 }
@@ -121,11 +121,11 @@ namespace Ixbeza.Common
             {
                 using (key86)
                 {
-                    using (var registryValue = key86.OpenSubKey(registryPath, false))
+                    using (var subKey = key86.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt64(registryKey, 0L);
+                            return subKey.GetValueInt64(registryKey, 0L);
                         }
                     }
                 }
@@ -144,11 +144,11 @@ namespace Ixbeza.Common
             {
                 using (key64)
                 {
-                    using (var registryValue = key64.OpenSubKey(registryPath, false))
+                    using (var subKey = key64.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt(registryKey, 0);
+                            return subKey.GetValueInt(registryKey, 0);
                         }
                     }
                 }
@@ -159,11 +159,11 @@ namespace Ixbeza.Common
             {
                 using (key86)
                 {
-                    using (var registryValue = key86.OpenSubKey(registryPath, false))
+                    using (var subKey = key86.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt(registryKey, 0);
+                            return subKey.GetValueInt(registryKey, 0);
                         }
                     }
                 }
@@ -182,11 +182,11 @@ namespace Ixbeza.Common
             {
                 using (key)
                 {
-                    using (var registryValue = key.OpenSubKey(registryPath, false))
+                    using (var subKey = key.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -197,11 +197,11 @@ namespace Ixbeza.Common
             {
                 using (key86)
                 {
-                    using (var registryValue = key86.OpenSubKey(registryPath, false))
+                    using (var subKey = key86.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -265,11 +265,11 @@ namespace Ixbeza.Common
             {
                 using (key64)
                 {
-                    using (var registryValue = key64.OpenSubKey(registryPath, false))
+                    using (var subKey = key64.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -280,11 +280,11 @@ namespace Ixbeza.Common
             {
                 using (key86)
                 {
-                    using (var registryValue = key86.OpenSubKey(registryPath, false))
+                    using (var subKey = key86.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -300,11 +300,11 @@ namespace Ixbeza.Common
             {
                 using (key64)
                 {
-                    using (var registryValue = key64.OpenSubKey(registryPath, false))
+                    using (var subKey = key64.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt(registryKey, 0);
+                            return subKey.GetValueInt(registryKey, 0);
                         }
                     }
                 }
@@ -315,11 +315,11 @@ namespace Ixbeza.Common
             {
                 using (key86)
                 {
-                    using (var registryValue = key86.OpenSubKey(registryPath, false))
+                    using (var subKey = key86.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt(registryKey, 0);
+                            return subKey.GetValueInt(registryKey, 0);
                         }
                     }
                 }
@@ -334,11 +334,11 @@ namespace Ixbeza.Common
             {
                 using (key64)
                 {
-                    using (var registryValue = key64.OpenSubKey(registryPath, false))
+                    using (var subKey = key64.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt64(registryKey, 0L);
+                            return subKey.GetValueInt64(registryKey, 0L);
                         }
                     }
                 }
@@ -349,11 +349,11 @@ namespace Ixbeza.Common
             {
                 using (key86)
                 {
-                    using (var registryValue = key86.OpenSubKey(registryPath, false))
+                    using (var subKey = key86.OpenSubKey(registryPath, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt64(registryKey, 0L);
+                            return subKey.GetValueInt64(registryKey, 0L);
                         }
                     }
                 }
@@ -377,11 +377,11 @@ namespace Ixbeza.Common
                     // For example, "S-1-5-21-x" with "Software\\X" becomes
                     // "S-1-5-21-x\\Software\\X".
                     var path = Path.Combine(user, registryPath);
-                    using (var registryValue = key.OpenSubKey(path, false))
+                    using (var subKey = key.OpenSubKey(path, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueString(registryKey, "");
+                            return subKey.GetValueString(registryKey, "");
                         }
                     }
                 }
@@ -397,11 +397,11 @@ namespace Ixbeza.Common
                 using (key)
                 {
                     var path = Path.Combine(user, registryPath);
-                    using (var registryValue = key.OpenSubKey(path, false))
+                    using (var subKey = key.OpenSubKey(path, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt(registryKey, 0);
+                            return subKey.GetValueInt(registryKey, 0);
                         }
                     }
                 }
@@ -417,11 +417,11 @@ namespace Ixbeza.Common
                 using (key)
                 {
                     var path = Path.Combine(user, registryPath);
-                    using (var registryValue = key.OpenSubKey(path, false))
+                    using (var subKey = key.OpenSubKey(path, false))
                     {
-                        if (registryValue != null)
+                        if (subKey != null)
                         {
-                            return registryValue.GetValueInt64(registryKey, 0L);
+                            return subKey.GetValueInt64(registryKey, 0L);
                         }
                     }
                 }
