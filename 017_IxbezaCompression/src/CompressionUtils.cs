@@ -155,8 +155,8 @@ namespace Ixbeza.Compression
                     throw new ArgumentException("The specified output path '" + path + "' does not exist.");
                 }
 
-                var zipStream = new ZipFile(inputStream);
-                foreach (ZipEntry zipEntry in zipStream)
+                var zipFile = new ZipFile(inputStream);
+                foreach (ZipEntry zipEntry in zipFile)
                 {
                     try
                     {
@@ -200,7 +200,7 @@ namespace Ixbeza.Compression
                             }
 
                             var buffer = new byte[4096];
-                            using (var zipStreamReader = zipStream.GetInputStream(zipEntry))
+                            using (var zipStreamReader = zipFile.GetInputStream(zipEntry))
                             {
                                 // Only entry names holding '/' need their parent folder created;
                                 // zip entry names use '/' as the separator.
@@ -307,8 +307,8 @@ namespace Ixbeza.Compression
 
             try
             {
-                var zipStream = new ZipFile(inputStream);
-                foreach (ZipEntry zipEntry in zipStream)
+                var zipFile = new ZipFile(inputStream);
+                foreach (ZipEntry zipEntry in zipFile)
                 {
                     // With an empty entryName the first file entry is taken and directory entries
                     // are skipped; with a name, the entry whose name matches ignoring case is
@@ -319,7 +319,7 @@ namespace Ixbeza.Compression
                         && (!String.IsNullOrEmpty(entryName) || (zipEntry.IsFile)))
                     {
                         var buffer = new byte[4096];
-                        using (var zipStreamReader = zipStream.GetInputStream(zipEntry))
+                        using (var zipStreamReader = zipFile.GetInputStream(zipEntry))
                         {
                             using (var outputStream = new MemoryStream())
                             {
@@ -417,8 +417,8 @@ namespace Ixbeza.Compression
         public System.Collections.Generic.List<ZipFileEntry> ListZipEntries(Stream inputStream)
         {
             System.Collections.Generic.List<ZipFileEntry> returnList = new System.Collections.Generic.List<ZipFileEntry>();
-            var zipStream = new ZipFile(inputStream);
-            foreach (ZipEntry zipEntry in zipStream)
+            var zipFile = new ZipFile(inputStream);
+            foreach (ZipEntry zipEntry in zipFile)
             {
                 if (zipEntry.IsFile || zipEntry.IsDirectory)
                 {
