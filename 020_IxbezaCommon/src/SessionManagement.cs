@@ -172,21 +172,21 @@ namespace Ixbeza.Common
                 {
                     try
                     {
-                        var pSession = (WTS_SESSION_INFO)Marshal.PtrToStructure(new IntPtr(addr), typeof(WTS_SESSION_INFO));
+                        var currentSession = (WTS_SESSION_INFO)Marshal.PtrToStructure(new IntPtr(addr), typeof(WTS_SESSION_INFO));
                         // The pointer advances before any query that can fail. A throwing session
                         // then doesn't stop the walk over the rest of the array.
                         addr += dataSize;
 
                         IntPtr buffer;
                         uint bytesReturned;
-                        if (WTSQuerySessionInformation(hServer, (uint)pSession.SessionID,
+                        if (WTSQuerySessionInformation(hServer, (uint)currentSession.SessionID,
                             WTS_INFO_CLASS.WTSSessionInfoEx, out buffer, out bytesReturned) != 0)
                         {
                             // The buffer is read as level 1 without checking the Level field.
                             var sessionInfo = (WTSINFOEX)Marshal.PtrToStructure(buffer, typeof(WTSINFOEX));
 
                             var sInfo = new SessionInfo();
-                            sInfo.Id = (uint)pSession.SessionID;
+                            sInfo.Id = (uint)currentSession.SessionID;
                             sInfo.IsUnlocked = sessionInfo.Data.WTSInfoExLevel1.SessionFlags == WTS_SESSIONSTATE_UNLOCK;
                             //----------------------------
                             //Windows 7 - bug fix.
@@ -214,7 +214,7 @@ namespace Ixbeza.Common
                             WTSFreeMemory(buffer);
 
                             // For some reason this isn't part of WTS_INFO_CLASS.WTSSessionInfoEx
-                            if (WTSQuerySessionInformation(hServer, (uint)pSession.SessionID,
+                            if (WTSQuerySessionInformation(hServer, (uint)currentSession.SessionID,
                                 WTS_INFO_CLASS.WTSIsRemoteSession, out buffer, out bytesReturned) != 0)
                             {
                                 // The remote flag is read as a 32-bit value, where 1 means remote.
