@@ -1,6 +1,6 @@
 // Stands in for the AuthenticodeExaminer library's SignatureCheckResult (not served by any
 // registry here): the outcome of an Authenticode check as a Windows HRESULT. Only the members
-// the tree names and 014's AuthenticodeService answers.
+// the tree names and SoftwareInventoryLib's AuthenticodeService answers.
 namespace AuthenticodeExaminer
 {
     public enum SignatureCheckResult : uint

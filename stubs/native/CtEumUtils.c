@@ -1,5 +1,5 @@
 /* Stand-in for CtEumUtils.dll, the native display agent that drives the end-user message agent
- * (011, CtEumAgent), which is not had here. StartDisplayAgent returns at once; its threads read
+ * (CtEumAgent), which is not had here. StartDisplayAgent returns at once; its threads read
  * the request db, call the display callback for each request on a worker thread, write each
  * answer into the response db, show a snoozed message again after its snoozedSecond, and call the
  * terminate callback when a message's time runs out. IsSessionLocked answers from the "sessions"

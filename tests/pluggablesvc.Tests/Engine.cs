@@ -10,10 +10,10 @@ namespace pluggablesvc.Tests;
 public sealed class Engine : IDisposable
 {
     /// <summary>
-    /// The host's output folder: 022_pluggablesvc/bin/&lt;configuration&gt;/net10.0.
+    /// The host's output folder: pluggablesvc/bin/&lt;configuration&gt;/net10.0.
     /// </summary>
     public static readonly string HostDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../022_pluggablesvc/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
+        "../../../../../pluggablesvc/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
 
     public readonly TestEnvironment Environment = new TestEnvironment();
     public readonly Autofac.IContainer Container;
