@@ -60,8 +60,8 @@ namespace pluggableshared
                     // Linked to the caller's token, so either the caller or Stop can end the
                     // worker.
                     _cts = CancellationTokenSource.CreateLinkedTokenSource(token);
-                    _workerTask = Task.Run(() => ProcessMessages(_cts.Token), _cts.Token);
                     IsRunning = true;
+                    _workerTask = Task.Run(() => ProcessMessages(_cts.Token), _cts.Token);
                     started = true;
                 }
                 else
