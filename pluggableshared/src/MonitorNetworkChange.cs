@@ -312,10 +312,9 @@ namespace pluggableshared
                     string ipStart = "!--";
                     int ipStartPos = 0;
                     int ipEndPos = 0;
-                    // IndexOf returns -1 when the marker is missing, so the start becomes 2 and
-                    // the check below still passes; the end search then decides.
+                    // A missing marker (IndexOf -1) leaves the start below the marker's length.
                     ipStartPos = retVal.IndexOf(ipStart) + ipStart.Length;
-                    if (ipStartPos >= 0)
+                    if (ipStartPos >= ipStart.Length)
                     {
                         ipEndPos = retVal.IndexOf("-->", ipStartPos);
                         if (ipEndPos > ipStartPos)
@@ -336,7 +335,7 @@ namespace pluggableshared
                         ipStart = "address is:";
                         ipStartPos = retVal.IndexOf(ipStart) + ipStart.Length;
                         ipEndPos = retVal.IndexOf("<BR", ipStartPos);
-                        if (ipEndPos > ipStartPos)
+                        if (ipStartPos >= ipStart.Length && ipEndPos > ipStartPos)
                         {
                             ip_address = retVal.Substring(ipStartPos, ipEndPos - ipStartPos).Trim();
                         }

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Autofac;
 using Ixbeza.PluginManager;
@@ -118,5 +120,32 @@ public class HostTests
         var now = DateTime.Now;
         var next = new CronTrigger("*/5 * * * * *", engine.Container.Resolve<Ixbeza.Common.ILogService>()).NextTriggerTime(now);
         Assert.InRange(next - now, TimeSpan.Zero, TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public void PublicIpLookupTakesNoAddressFromAnAnswerWithoutOne()
+    {
+        using var engine = new Engine();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            stream.Read(new byte[4096]);
+            var body = "<html><body>Service unavailable<BR></body></html>";
+            stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
+        });
+        Environment.SetEnvironmentVariable("PLUGGABLESVC_PUBLIC_IP_URL", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+        try
+        {
+            var monitor = new MonitorNetworkChange(engine.Container.Resolve<Ixbeza.Common.ILogService>(), null, null, null);
+            Assert.Equal("", monitor.GetPublicIP());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PLUGGABLESVC_PUBLIC_IP_URL", null);
+            listener.Stop();
+        }
     }
 }
