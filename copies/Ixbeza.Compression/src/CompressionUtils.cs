@@ -181,14 +181,13 @@ namespace Ixbeza.Compression
                 foreach (ZipEntry zipEntry in zf)
                 {
                     // Each entry has its own catch, so one bad entry is logged and skipped while
-                    // the rest are still extracted. The overall result stays true in that case.
+                    // the rest are still extracted. The overall result becomes false in that case.
                     try
                     {
                         if (zipEntry.IsDirectory)
                         {
                             // Every entry path is resolved and must stay inside the output folder.
-                            // An entry such as "../x" is rejected through the per-entry catch and
-                            // only logged.
+                            // An entry such as "../x" is rejected through the per-entry catch.
                             string dir = Path.Combine(path, zipEntry.Name);
                             if (!IsInsideFolder(path, dir))
                             {
@@ -236,6 +235,7 @@ namespace Ixbeza.Compression
                                     {
                                         _logger.Log(LogLevel.Debug,
                                             "Unable to create sub-directory for zip entry " + zipEntry.Name + ", skipping...");
+                                        retVal = false;
                                         continue;
                                     }
                                 }
@@ -259,6 +259,7 @@ namespace Ixbeza.Compression
                     catch (Exception ee)
                     {
                         _logger.Log(LogLevel.Debug, "Unable to decompress zip entry " + zipEntry.Name + ": " + ee.Message);
+                        retVal = false;
                     }
                 }
             }
