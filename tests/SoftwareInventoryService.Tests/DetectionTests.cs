@@ -118,6 +118,9 @@ namespace SoftwareInventoryService.Tests
         [Fact]
         public void ChangeScan_FindsTheEncryptionProductsAgain_AndScansAnewWhenOneHasGone()
         {
+            // Mono's registry keeps no key times, so a change scan parses every key again; with the
+            // version in its key, ESET's entry parses to the Id that the full scan stored.
+            Key(Registry.LocalMachine, Uninstall + @"\ESET Security", "DisplayVersion", "9.1.2051.0");
             RunProgram("fullscan");
             var first = Assert.Single(Payloads());
 
